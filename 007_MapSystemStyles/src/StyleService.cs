@@ -1,0 +1,54 @@
+using Microsoft.Extensions.Logging;
+using MapSystem.Core.Domain;
+
+namespace MapSystem.Styles;
+
+/// <summary>Renders style definitions in the two forms clients request.</summary>
+public sealed class StyleService : IStyleService
+{
+    private readonly IStyleConverter _converter;
+    private readonly ILogger<StyleService> _logger;
+
+    public StyleService(IStyleConverter converter, ILogger<StyleService> logger)
+    {
+        _converter = converter;
+        _logger = logger;
+    }
+
+    public string GetStyleJson(StyleConfig style, string sourceName, string sourceLayer)
+    {
+        // Native GL style: return as-is.
+        if (!string.IsNullOrEmpty(style.LegacyStyleJson))
+            return style.LegacyStyleJson!;
+
+        if (!string.IsNullOrEmpty(style.Sld))
+        {
+            string json = _converter.SldToStyleJson(style.Sld!, sourceName, sourceLayer);
+            // Stores the converted JSON on the style so later requests return it directly; the
+            // style object is mutated, so it must be the one reused across requests.
+            style.LegacyStyleJson = json;          // cache the conversion
+            return json;
+        }
+
+        _logger.LogWarning("Style {Style} has neither GL-style nor SLD content.", style.Id);
+        // An empty version-8 style with no layers, so clients still receive a parseable document
+        // when neither format is present.
+        return "{\"version\":8,\"layers\":[]}";
+    }
+
+    public string GetSld(StyleConfig style)
+    {
+        if (!string.IsNullOrEmpty(style.Sld)) return style.Sld!;
+        if (!string.IsNullOrEmpty(style.LegacyStyleJson))
+        {
+            // The reverse conversion ignores source name and layer; the result is written back so
+            // later SLD requests skip conversion.
+            string sld = _converter.StyleJsonToSld(style.LegacyStyleJson!);
+            style.Sld = sld;
+            return sld;
+        }
+        // An empty SLD 1.1.0 root element rather than null, so callers always get a well-formed
+        // document.
+        return "<StyledLayerDescriptor xmlns=\"http://www.opengis.net/sld\" version=\"1.1.0\"/>";
+    }
+}
