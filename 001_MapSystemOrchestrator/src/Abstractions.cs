@@ -8,21 +8,6 @@ using MapSystem.Orchestrator.Models;
 namespace MapSystem.Orchestrator;
 public enum ClusterMode { Shared, Mesh }
 /// <summary>
-/// When Enabled is false, callers should not rely on join, validation or credential state.
-/// </summary>
-public interface IClusterAuthority
-{
-    bool Enabled { get; }
-    Task PublishJoinTokenAsync(string joinToken, CancellationToken ct = default);
-    Task<bool> IsBootstrapPendingAsync(CancellationToken ct = default);
-    Task<JoinResult> JoinAsync(string requestedNodeId, string joinToken, string address,
-        string issuedBy, CancellationToken ct = default);
-    Task<bool> ValidateAsync(string nodeId, string token, CancellationToken ct = default);
-    Task<IReadOnlyList<NodeCredential>> ListAsync(CancellationToken ct = default);
-    Task<bool> RevokeAsync(string nodeId, CancellationToken ct = default);
-    Task<bool> ForgetAsync(string nodeId, CancellationToken ct = default);
-}
-/// <summary>
 /// Applies state sent by peers in mesh mode: catalog, heartbeats, placement maps, routing,
 /// credentials and election votes.
 /// </summary>

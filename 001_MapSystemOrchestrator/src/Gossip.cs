@@ -18,3 +18,13 @@ public sealed record MapGossip(string Kind, Dictionary<string, string[]> Map);
 public sealed record RoutingGossip(string Json);
 public sealed record CredentialGossip(string Json);
 public sealed record JoinTokenGossip(string Hash);
+/// <summary>
+/// A single workspace id sent to a peer; serialises as the { workspaceId } body the
+/// workspace-removed gossip route reads.
+/// </summary>
+public sealed record TextGossip<T>(T WorkspaceId);
+/// <summary>
+/// A single node id sent to a peer; serialises as the { nodeId } body the credential-forgotten
+/// gossip route reads.
+/// </summary>
+public sealed record NodeIdGossip<T>(T NodeId);

@@ -1,7 +1,8 @@
 namespace MapSystem.Orchestrator;
 
 /// <summary>
-/// Who belongs to the cluster, and with which credential.
+/// Who belongs to the cluster, and with which credential. When Enabled is false, callers should
+/// not rely on join, validation or credential state.
 /// </summary>
 public interface IClusterAuthority
 {

@@ -70,7 +70,7 @@ public sealed class RedisRoutingStore : IRoutingStore
         var value = await _redis.GetDatabase().StringGetAsync(_key);
         // A missing key or a JSON "null" value yields an empty table.
         return value.HasValue
-            ? JsonSerializer.Deserialize<List<LayerPlacement>>(value!) ?? []
+            ? JsonSerializer.Deserialize<List<LayerPlacement>>((string)value!) ?? []
             : [];
     }
 }

@@ -33,7 +33,7 @@ public sealed class MeshClusterAuthority : IClusterAuthority
         => _local.IsBootstrapPendingAsync(ct);
 
     public async Task<JoinResult> JoinAsync(string requestedNodeId, string joinToken,
-        string address, string issuedBy, CancellationToken ct = default)
+        string? address, string? issuedBy, CancellationToken ct = default)
     {
         var result = await _local.JoinAsync(requestedNodeId, joinToken, address, issuedBy, ct);
         // A rejected join broadcasts nothing.

@@ -48,7 +48,7 @@ public sealed class PlacementEngine : IPlacementEngine
     }
 
     public IReadOnlyList<LayerPlacement> Plan(
-        IReadOnlyList<(string Workspace, string Layer)> layers,
+        IReadOnlyList<(string WorkspaceId, string LayerId)> layers,
         IReadOnlyList<NodeInfo> liveNodes)
     {
         // Retiring nodes drain gracefully: take no NEW unpinned work and hand off their

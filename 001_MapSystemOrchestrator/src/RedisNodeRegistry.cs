@@ -55,7 +55,7 @@ public sealed class RedisNodeRegistry : INodeRegistry
                 var value = await _redis.GetDatabase().StringGetAsync(key);
                 if (!value.HasValue) continue;
 
-                var info = JsonSerializer.Deserialize<Models.NodeInfo>(value!);
+                var info = JsonSerializer.Deserialize<Models.NodeInfo>((string)value!);
                 if (info is null) continue;
 
                 // Independent of key TTL: a record whose stored timestamp is older than the

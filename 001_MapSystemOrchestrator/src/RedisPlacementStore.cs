@@ -33,7 +33,7 @@ public sealed class RedisPlacementStore : IPlacementStore
             // A missing key yields an empty map, still case-insensitive.
             if (value.IsNullOrEmpty)
                 return new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-            var map = JsonSerializer.Deserialize<Dictionary<string, string[]>>(value!);
+            var map = JsonSerializer.Deserialize<Dictionary<string, string[]>>((string)value!);
             // The deserialized dictionary uses the default ordinal comparer, so it is copied into
             // a case-insensitive one. A JSON "null" value gives an empty map.
             return map is null

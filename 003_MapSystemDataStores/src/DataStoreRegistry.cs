@@ -50,17 +50,17 @@ public sealed class DataStoreRegistry : IDataStoreFactory
                 return new GeoPackageDataStore(config.ConnectionString);
             case DataStoreKind.Shapefile:
                 return new ShapefileDataStore(config.ConnectionString);
-            case DataStoreKind.Raster:
+            case DataStoreKind.Cog:
                 return new RasterDataStore(config.ConnectionString);
             case DataStoreKind.FlatGeobuf:
                 throw new NotSupportedException(Core.Text.UiText.T(
                     "FlatGeobuf henüz desteklenmiyor.", "FlatGeobuf is not supported yet.") +
                     " PostGIS, SQL Server, Oracle, GeoPackage, Shapefile, raster (GeoTIFF/COG), cascading WFS/WMS.");
-            case DataStoreKind.WfsCascade:
+            case DataStoreKind.WfsProxy:
                 return new WfsCascadeDataStore(config.ConnectionString, _httpFactory,
                     config.Options.TryGetValue("authHeader", out var wa) ? wa : null,
                     config.Options.TryGetValue("version", out var wv) ? wv : null);
-            case DataStoreKind.WmsCascade:
+            case DataStoreKind.WmsProxy:
                 return new WmsCascadeDataStore(config.ConnectionString, _httpFactory,
                     config.Options.TryGetValue("authHeader", out var ca) ? ca : null,
                     config.Options.TryGetValue("version", out var cv) ? cv : null);

@@ -340,13 +340,13 @@ public static class BackupApiEndpoints
 
         return new BackupManifest(
             FileName: fileName,
-            SizeBytes: size,
+            Size: size,
             Entries: entries.Count,
             HasKeyRing: entries.Any(e => e.StartsWith("keys/", StringComparison.OrdinalIgnoreCase)),
             HasCatalog: entries.Any(e => e.StartsWith("workspaces/", StringComparison.OrdinalIgnoreCase)),
             HasUsers: entries.Any(e => e.Equals("users.json", StringComparison.OrdinalIgnoreCase)),
             HasNodeToken: entries.Any(e => e.Equals("node.token", StringComparison.OrdinalIgnoreCase)),
-            HasCache: entries.Any(e => e.StartsWith("tile-cache/", StringComparison.OrdinalIgnoreCase)),
+            IncludesCache: entries.Any(e => e.StartsWith("tile-cache/", StringComparison.OrdinalIgnoreCase)),
             Workspaces: workspaces);
     }
 

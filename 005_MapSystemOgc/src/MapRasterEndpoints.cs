@@ -25,27 +25,27 @@ public static class MapRasterEndpoints
                 var col = OgcShared.ParseCollectionId(collection);
                 if (col is null) return Results.NotFound();
 
-                var ws = catalog.GetWorkspace(col.Value.Ws);
+                var ws = catalog.GetWorkspace(col.Value.WorkspaceId);
 
                 // An active LAYER GROUP is rendered straight from the viewport renderer
                 // at EPSG:3857, without the meta-tile cache.
-                if (ws?.FindLayerGroup(col.Value.Id) is { Status: LayerStatus.Active } grp)
+                if (ws?.FindLayerGroup(col.Value.LayerId) is { Status: LayerStatus.Published } grp)
                 {
-                    if (!ws.IsServiceEnabled(ServiceProtocols.Maps | ServiceProtocols.OpenMaps | ServiceProtocols.Outputs | ServiceProtocols.VectorTiles))
+                    if (!ws.IsServiceEnabled(ServiceProtocols.OgcApiMaps | ServiceProtocols.OgcApiTiles))
                         return Results.NotFound();
                     if (!TileMatrix.IsValid(z, x, y)) return Results.NotFound();
                     var groupBounds = TileMatrix.TileBounds3857(z, x, y);
-                    var r3 = await renderer.RenderGroupAsync(col.Value.Ws, grp.Id, groupBounds, 256, 256, "image/png", transparent: true, cqlFilter: null, ct);
+                    var r3 = await renderer.RenderGroupAsync(col.Value.WorkspaceId, grp.Id, groupBounds, 256, 256, "image/png", transparent: true, attributeFilter: null, ct);
                     ctx.Response.Headers.CacheControl = "public, max-age=300";
                     return OgcShared.ConditionalBytes(ctx, r3.Content, r3.ContentType);
                 }
 
-                var resolved = catalog.ResolveServable(col.Value.Ws, col.Value.Id, ServiceProtocols.OpenMaps);
+                var resolved = catalog.ResolveServable(col.Value.WorkspaceId, col.Value.LayerId, ServiceProtocols.OgcApiMaps);
                 ws = resolved?.Workspace;
 
                 // Maps is OFF: the resource is NOT ADVERTISED at all (WFS-style) — a real
                 // 404 on the raster data endpoint.
-                if (ws is null || !ws.IsServiceEnabled(ServiceProtocols.Maps | ServiceProtocols.OpenMaps | ServiceProtocols.Outputs))
+                if (ws is null || !ws.IsServiceEnabled(ServiceProtocols.OgcApiMaps))
                     return Results.NotFound();
                 if (!TileMatrix.IsValid(z, x, y)) return Results.NotFound();
 
@@ -61,7 +61,7 @@ public static class MapRasterEndpoints
                 if (cql is not null)
                 {
                     var bounds = TileMatrix.TileBounds3857(z, x, y);
-                    result = await renderer.RenderAsync(new RenderRequest(col.Value.Ws, col.Value.Id, bounds, 256, 256, style, "image/png", true, cql), ct);
+                    result = await renderer.RenderAsync(new RenderRequest(col.Value.WorkspaceId, col.Value.LayerId, bounds, 256, 256, style, "image/png", true, AttributeFilter: cql), ct);
                     ctx.Response.Headers.CacheControl = "no-store";
                 }
                 else
@@ -76,7 +76,7 @@ public static class MapRasterEndpoints
                     var metaBounds = new BoundingBox(blockBounds.MinX, blockFarBounds.MinY, blockFarBounds.MaxX, blockBounds.MaxY, 3857);
 
                     var styleId = style ?? resolved!.Layer.DefaultStyleId;
-                    result = await meta.GetTileAsync(col.Value.Ws, col.Value.Id, z, x, y, metaBounds, styleId,
+                    result = await meta.GetTileAsync(col.Value.WorkspaceId, col.Value.LayerId, z, x, y, metaBounds, styleId,
                         OgcShared.CacheStamp(ws, resolved!.Layer, styleId), ct, "WebMercatorQuad",
                         resolved!.Layer.CachesFormat("png"));
 
@@ -94,7 +94,7 @@ public static class MapRasterEndpoints
             {
                 var parsed = OgcShared.ParseCollectionId(collection);
                 if (parsed is null) return Results.NotFound();
-                var ws = catalog.GetWorkspace(parsed.Value.Ws);
+                var ws = catalog.GetWorkspace(parsed.Value.WorkspaceId);
                 if (ws is null) return Results.NotFound();
                 if (!TileMatrix.IsValid(z, x, y)) return Results.NotFound();
 
@@ -102,24 +102,24 @@ public static class MapRasterEndpoints
                 // A cached LAYER GROUP jpg renders straight from the viewport
                 // renderer (no per-tile mosaic artifacts); anything else goes
                 // the store → resolver path.
-                bool isGroup = ws.FindLayerGroup(parsed.Value.Id) is { Status: LayerStatus.Active };
-                var resolved = isGroup ? null : catalog.ResolveServable(parsed.Value.Ws, parsed.Value.Id, ServiceProtocols.OpenMaps);
+                bool isGroup = ws.FindLayerGroup(parsed.Value.LayerId) is { Status: LayerStatus.Published };
+                var resolved = isGroup ? null : catalog.ResolveServable(parsed.Value.WorkspaceId, parsed.Value.LayerId, ServiceProtocols.OgcApiMaps);
                 if (!isGroup && resolved is null) return Results.NotFound();
                 var styleId = style ?? resolved?.Layer.DefaultStyleId;
                 long stamp = resolved is null ? 0 : OgcShared.CacheStamp(ws, resolved.Layer, styleId);
-                var cached = store.Get(parsed.Value.Ws, parsed.Value.Id, "WebMercatorQuad", z, x, y, "image/jpeg", styleId, stamp);
+                var cached = store.Get(parsed.Value.WorkspaceId, parsed.Value.LayerId, "WebMercatorQuad", z, x, y, "image/jpeg", styleId, stamp);
                 if (cached is { Length: > 0 })
                 {
                     ctx.Response.Headers.CacheControl = "public, max-age=300";
                     return OgcShared.ConditionalBytes(ctx, cached, "image/jpeg");
                 }
                 RenderResult result = isGroup
-                    ? await renderer.RenderGroupAsync(parsed.Value.Ws, parsed.Value.Id, bounds, 256, 256,
-                        "image/jpeg", transparent: false, cqlFilter: null, ct)
-                    : await renderer.RenderAsync(new RenderRequest(parsed.Value.Ws, parsed.Value.Id, bounds, 256, 256,
-                        styleId, "image/jpeg", transparent: false), ct);
+                    ? await renderer.RenderGroupAsync(parsed.Value.WorkspaceId, parsed.Value.LayerId, bounds, 256, 256,
+                        "image/jpeg", transparent: false, attributeFilter: null, ct)
+                    : await renderer.RenderAsync(new RenderRequest(parsed.Value.WorkspaceId, parsed.Value.LayerId, bounds, 256, 256,
+                        styleId, "image/jpeg", Transparent: false), ct);
                 if (resolved?.Layer.CachesFormat("jpg") ?? true)  // group: always stored
-                    store.Set(parsed.Value.Ws, parsed.Value.Id, "WebMercatorQuad", z, x, y,
+                    store.Set(parsed.Value.WorkspaceId, parsed.Value.LayerId, "WebMercatorQuad", z, x, y,
                         "image/jpeg", styleId, stamp, result.Content);
                 ctx.Response.Headers.CacheControl = "public, max-age=300";
                 return OgcShared.ConditionalBytes(ctx, result.Content, result.ContentType);
@@ -133,11 +133,11 @@ public static class MapRasterEndpoints
             var col = OgcShared.ParseCollectionId(collection);
             if (col is null) return Results.NotFound();
 
-            var resolved = catalog.ResolveServable(col.Value.Ws, col.Value.Id, ServiceProtocols.OpenMaps);
+            var resolved = catalog.ResolveServable(col.Value.WorkspaceId, col.Value.LayerId, ServiceProtocols.OgcApiMaps);
             var ws = resolved?.Workspace;
 
             // Maps / vector tiles OFF → the tile DATA resource is NOT ADVERTISED.
-            if (ws is null || !ws.IsServiceEnabled(ServiceProtocols.Maps | ServiceProtocols.VectorTiles))
+            if (ws is null || !ws.IsServiceEnabled(ServiceProtocols.OgcApiMaps | ServiceProtocols.OgcApiTiles))
                 return Results.NotFound();
             if (!TileMatrix.IsValid(z, x, y)) return Results.NotFound();
             if (z < resolved!.Layer.MinZoom || z > resolved.Layer.MaxZoom)
@@ -150,7 +150,7 @@ public static class MapRasterEndpoints
             var effectiveCql = !string.IsNullOrWhiteSpace(cql) && (ctx.User.IsInRole("Admin") || ctx.User.IsInRole("Editor"))
                 ? cql : null;
 
-            var result = await tiles.GetTileAsync(new TileRequest(col.Value.Ws, col.Value.Id, z, x, y, effectiveCql), ct);
+            var result = await tiles.GetTileAsync(new TileRequest(col.Value.WorkspaceId, col.Value.LayerId, z, x, y, effectiveCql), ct);
             ctx.Response.Headers.CacheControl = "public, max-age=300";
             return OgcShared.TileContent(ctx, result);
         });
@@ -163,7 +163,7 @@ public static class MapRasterEndpoints
         {
             var col = OgcShared.ParseCollectionId(collection);
             if (col is null) return Results.NotFound();
-            var resolved = catalog.ResolveServable(col.Value.Ws, col.Value.Id, ServiceProtocols.OpenMaps);
+            var resolved = catalog.ResolveServable(col.Value.WorkspaceId, col.Value.LayerId, ServiceProtocols.OgcApiMaps);
             if (resolved is null) return Results.NotFound();
 
             var styleId = !string.IsNullOrEmpty(style) ? style : resolved.Layer.DefaultStyleId;
@@ -171,7 +171,7 @@ public static class MapRasterEndpoints
             var styleCfg = styleId is null ? null : workspace.FindStyle(styleId);
             var native = styleCfg?.Definition;
 
-            var cacheKey = $"{col.Value.Ws}:{styleId}:{(styleCfg is not null ? styleCfg.UpdatedUtc.UtcTicks : 0L)}";
+            var cacheKey = $"{col.Value.WorkspaceId}:{styleId}:{(styleCfg is not null ? styleCfg.UpdatedUtc.UtcTicks : 0L)}";
             if (!StyleJsonCache.TryGetValue(cacheKey, out var json))
             {
                 MapStyle mapStyle;

@@ -85,16 +85,16 @@ public static class OgcApiEndpoints
             // servable for tiles. The client cannot tell which one failed.
             var scoped = OgcShared.ResolveScopedLayer(collectionId, OgcShared.Scope(ctx));
             if (scoped is null) return Results.NotFound();
-            var ws = catalog.GetWorkspace(scoped.Value.Workspaceid);
+            var ws = catalog.GetWorkspace(scoped.Value.WorkspaceId);
             // A null workspace gives a null comparison, which is not true, so a missing workspace
             // is handled the same way as a disabled service.
             if (ws?.IsServiceEnabled(ServiceProtocols.Wmts) != true) return Results.NotFound();
             if (!OgcApiTiles.InRange(tileMatrixSetId, z, x, y)) return Results.NotFound();
-            if (catalog.ResolveServable(scoped.Value.Workspaceid, scoped.Value.Layerid, ServiceProtocols.Wmts) is null)
+            if (catalog.ResolveServable(scoped.Value.WorkspaceId, scoped.Value.LayerId, ServiceProtocols.Wmts) is null)
                 return Results.NotFound();
 
             var tile = await tiles.GetTileAsync(
-                new TileRequest(scoped.Value.Workspaceid, scoped.Value.Layerid, z, x, y), ct);
+                new TileRequest(scoped.Value.WorkspaceId, scoped.Value.LayerId, z, x, y), ct);
             // An empty tile still returns a success response with a zero-length body and the
             // vector tile media type, and it skips the caching headers set for non-empty tiles.
             if (tile.IsEmpty)
@@ -114,16 +114,16 @@ public static class OgcApiEndpoints
             // route.
             var scoped = OgcShared.ResolveScopedLayer(collectionId, OgcShared.Scope(ctx));
             if (scoped is null) return Results.NotFound();
-            var ws = catalog.GetWorkspace(scoped.Value.Workspaceid);
+            var ws = catalog.GetWorkspace(scoped.Value.WorkspaceId);
             if (ws?.IsServiceEnabled(ServiceProtocols.Wmts) != true) return Results.NotFound();
             // The tile matrix set is fixed to WebMercatorQuad by the literal path segment, so the
             // range check uses that name rather than a route value.
             if (!OgcApiTiles.InRange("WebMercatorQuad", z, x, y)) return Results.NotFound();
-            if (catalog.ResolveServable(scoped.Value.Workspaceid, scoped.Value.Layerid, ServiceProtocols.Wmts) is null)
+            if (catalog.ResolveServable(scoped.Value.WorkspaceId, scoped.Value.LayerId, ServiceProtocols.Wmts) is null)
                 return Results.NotFound();
 
             var tile = await tiles.GetTileAsync(
-                new TileRequest(scoped.Value.Workspaceid, scoped.Value.Layerid, z, x, y), ct);
+                new TileRequest(scoped.Value.WorkspaceId, scoped.Value.LayerId, z, x, y), ct);
             if (tile.IsEmpty)
                 return Results.Bytes(ReadOnlyMemory<byte>.Empty, "application/vnd.mapbox-vector-tile");
             OgcShared.SetImmutableTileResponseHeaders(ctx, tile);
@@ -151,9 +151,9 @@ public static class OgcApiEndpoints
     private static ResolvedLayer? Resolve(HttpContext ctx, ICatalog catalog, string collectionId)
     {
         var scoped = OgcShared.ResolveScopedLayer(collectionId, OgcShared.Scope(ctx));
-        var resolved = scoped is null ? null : catalog.ResolveLayer(scoped.Value.Workspaceid, scoped.Value.Layerid);
+        var resolved = scoped is null ? null : catalog.ResolveLayer(scoped.Value.WorkspaceId, scoped.Value.LayerId);
         // Any layer status other than Active is treated as not found, just like an unknown id.
-        return resolved?.Layer is { Status: LayerStatus.Active } ? resolved : null;
+        return resolved?.Layer is { Status: LayerStatus.Published } ? resolved : null;
     }
 
     private static object Collection(HttpContext ctx, string basePath, ResolvedLayer r, string lang)

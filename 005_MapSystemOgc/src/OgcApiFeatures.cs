@@ -39,7 +39,7 @@ internal static class OgcApiFeatures
         {
             // An unknown collection and one not servable over OGC give the same 404, so neither is
             // distinguished to the caller.
-            if (resolve(ctx, catalog, collectionId) is not { } r || !r.IsServable(ServiceProtocols.Ogc))
+            if (resolve(ctx, catalog, collectionId) is not { } r || !r.IsServable(ServiceProtocols.OgcApiFeatures))
                 return NotFound("Collection not found.");
             var q = ctx.Request.Query;
             // Any parameter outside the known set is rejected and never ignored. The check is
@@ -154,7 +154,7 @@ internal static class OgcApiFeatures
         group.MapGet("/collections/{collectionId}/items/{featureId}", async (HttpContext ctx,
             ICatalog catalog, IDataStoreFactory factory, string collectionId, string featureId, CancellationToken ct) =>
         {
-            if (resolve(ctx, catalog, collectionId) is not { } r || !r.IsServable(ServiceProtocols.Ogc))
+            if (resolve(ctx, catalog, collectionId) is not { } r || !r.IsServable(ServiceProtocols.OgcApiFeatures))
                 return NotFound("Collection not found.");
             var bad = ctx.Request.Query.Keys.FirstOrDefault(k => !ItemParams.Contains(k));
             if (bad is not null) return BadRequest($"Unknown query parameter '{bad}'.");
@@ -277,7 +277,7 @@ internal static class OgcApiFeatures
         var collectionIds = new JsonArray();
         // The collectionId enum is built per request from the catalog, so the definition lists
         // exactly the layers currently served over OGC.
-        foreach (var r in catalog.LayersWithProtocol(ServiceProtocols.Ogc)) collectionIds.Add(OgcShared.CollectionId(r.Workspace.Id, r.Layer.Id));
+        foreach (var r in catalog.LayersWithProtocol(ServiceProtocols.OgcApiFeatures)) collectionIds.Add(OgcShared.CollectionId(r.Workspace.Id, r.Layer.Id));
         return new JsonObject
         {
             ["openapi"] = "3.0.3",

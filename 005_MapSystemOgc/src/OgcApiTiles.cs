@@ -68,7 +68,7 @@ internal static class OgcApiTiles
             var tilesets = new JsonArray();
             // When the request carries a workspace scope, only vector layers from that workspace
             // are listed. A null scope lists all of them.
-            foreach (var r in catalog.LayersWithProtocol(ServiceProtocols.Vector).Where(r => scope is null || r.Workspace.Id == scope))
+            foreach (var r in catalog.LayersWithProtocol(ServiceProtocols.OgcApiTiles).Where(r => scope is null || r.Workspace.Id == scope))
             {
                 tilesets.Add(TilesetSummary(ctx, basePath, r));
             }
@@ -80,7 +80,7 @@ internal static class OgcApiTiles
         group.MapGet("/collections/{collectionId}/tiles", (HttpContext ctx, ICatalog catalog, string collectionId) =>
         {
             var r = resolve(ctx, catalog, collectionId);
-            if (r is null || !r.IsServable(ServiceProtocols.Vector))
+            if (r is null || !r.IsServable(ServiceProtocols.OgcApiTiles))
             {
                 return Results.NotFound();
             }
@@ -100,7 +100,7 @@ internal static class OgcApiTiles
             var r = resolve(ctx, catalog, collectionId);
             // A missing layer, a layer not servable as vector tiles, and an unknown matrix set all
             // give the same 404.
-            if (r is null || !r.IsServable(ServiceProtocols.Vector) || tileMatrixSetId != Tms)
+            if (r is null || !r.IsServable(ServiceProtocols.OgcApiTiles) || tileMatrixSetId != Tms)
             {
                 return Results.NotFound();
             }

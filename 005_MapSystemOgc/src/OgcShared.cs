@@ -11,7 +11,7 @@ public static class OgcShared
 {
     public const string ScopeItem = "MapSystem.WorkspaceScope";
 
-    public static (string Workspace, string Layer)? ParseCollectionId(string collectionId)
+    public static (string WorkspaceId, string LayerId)? ParseCollectionId(string collectionId)
     {
         // Splits at the first colon only, so "ws:a:b" gives workspace "ws" and layer "a:b". A
         // colon at the start or end, or none at all, yields null rather than an empty part.
@@ -46,7 +46,7 @@ public static class OgcShared
     /// that same workspace (ordinal match) or the result is null. Without a scope the token must be
     /// qualified.
     /// </summary>
-    public static (string Workspace, string Layer)? ResolveScopedLayer(string token, string? scope)
+    public static (string WorkspaceId, string LayerId)? ResolveScopedLayer(string token, string? scope)
     {
         if (string.IsNullOrWhiteSpace(token))
         {
@@ -61,7 +61,7 @@ public static class OgcShared
 
         return parsed is null
             ? (scope, token.Trim())
-            : string.Equals(parsed.Value.Workspace, scope, StringComparison.Ordinal) ? parsed : null;
+            : string.Equals(parsed.Value.WorkspaceId, scope, StringComparison.Ordinal) ? parsed : null;
     }
 
     public static void SetTileCacheHeaders(HttpContext ctx) => ctx.Response.Headers.CacheControl = "public, max-age=3600";

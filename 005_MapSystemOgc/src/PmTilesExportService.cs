@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using MapSystem.Core.Catalog;
 using MapSystem.Core.Configuration;
+using MapSystem.Core.Domain;
 using MapSystem.Tiles;
 using MapSystem.Tiles.Archives;
 using Microsoft.Extensions.Hosting;

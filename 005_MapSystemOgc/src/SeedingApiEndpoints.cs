@@ -44,7 +44,7 @@ public static class SeedingApiEndpoints
                 return Results.BadRequest($"Job too large ({estimated} tiles > {5_000_000}). Narrow the bbox or zoom range.");
 
             // Report initial progress before enqueueing so a client polling right after this call sees a non-null status.
-            await progress.ReportAsync(new SeedProgress(job.JobId, 0, estimated), ct);
+            await progress.ReportAsync(new SeedProgress(job.JobId, 0, estimated, false, null), ct);
             await queue.EnqueueAsync(job, ct);
             return Results.Json(new { jobId = job.JobId, estimatedTiles = estimated });
         });

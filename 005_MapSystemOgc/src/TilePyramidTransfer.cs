@@ -110,15 +110,16 @@ public sealed class TilePyramidTransfer
                 return (false, $"{sourceAddress} did not return the pyramid.", 0L);
             }
 
+            // The layer's cached state describes the old file; invalidate it before the move, as
+            // invalidating also drops the tiles of the file in place.
+            _raster.InvalidateLayer(pyramid.Workspace, pyramid.Layer, pyramid.GridSet, pyramid.Format);
+
             // Releasing pooled sqlite connections first is what lets the file actually be replaced
             // on Windows.
             SqliteConnection.ClearAllPools();
             // This must come after the pool clear. It overwrites the target, so readers on this
             // node see either the old database or the new one, never a half-written file.
             File.Move(temp, target, overwrite: true);
-
-            // The layer's cached state describes the old file; invalidate it.
-            _raster.InvalidateLayer(pyramid.Workspace, pyramid.Layer, pyramid.GridSet, pyramid.Format);
 
             _logger.LogInformation("Pulled pyramid {Pyramid} ({Bytes} bytes) from {Source}.", pyramid.Describe(), bytes, sourceAddress);
             return (true, $"{pyramid.Describe()} copied from {sourceAddress}.", bytes);

@@ -450,7 +450,7 @@ public sealed class SkiaMapRenderer : IMapRenderer
                     var layer = _catalog.ResolveLayer(workspaceId, layerId)?.Layer;
                     // Inactive or unresolved members are skipped silently rather than failing the
                     // group tile.
-                    if (layer is null || layer.Status != LayerStatus.Active) continue;
+                    if (layer is null || layer.Status != LayerStatus.Published) continue;
                     // Each member is rendered transparent with its default style; the shared
                     // format only matters for the final encode.
                     using var member = await RenderToBitmapAsync(
@@ -485,7 +485,7 @@ public sealed class SkiaMapRenderer : IMapRenderer
             var group = ws.FindLayerGroup(m.LayerId);
             // Only an active group expands. An inactive group's id falls through and is tried as a
             // plain layer id, then is skipped if it does not resolve.
-            if (group is not null && group.Status == LayerStatus.Active)
+            if (group is not null && group.Status == LayerStatus.Published)
             {
                 foreach (var childId in group.LayerIds)
                     members.Add((m.WorkspaceId, childId, null));

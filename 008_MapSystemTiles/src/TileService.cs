@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using MapSystem.Core.ApiModels;
 using MapSystem.Core.Catalog;
 using MapSystem.Core.Domain;
 using MapSystem.Core.Runtime;
@@ -112,7 +111,7 @@ public sealed class TileService : ITileService
         {
             _stats.Record(layerKey, hit: true, ms: sw.Elapsed.TotalMilliseconds);
             _metrics?.TileServed(hit: true);
-            return new TileResult(cached, "application/vnd.mapbox-vector-tile", CacheHit: true,
+            return new TileResult(cached, "application/vnd.mapbox-vector-tile", FromCache: true,
                 sw.Elapsed.TotalMilliseconds, TileGzip.IsGzip(cached) ? "gzip" : null);
         }
 
@@ -148,7 +147,7 @@ public sealed class TileService : ITileService
             }
 
             _stats.Record(layerKey, hit: false, ms: sw.Elapsed.TotalMilliseconds);
-            return new TileResult(produced, "application/vnd.mapbox-vector-tile", CacheHit: false,
+            return new TileResult(produced, "application/vnd.mapbox-vector-tile", FromCache: false,
                 sw.Elapsed.TotalMilliseconds, TileGzip.IsGzip(produced) ? "gzip" : null);
         }
         finally

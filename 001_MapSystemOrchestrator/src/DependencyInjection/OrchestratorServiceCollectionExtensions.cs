@@ -6,6 +6,7 @@ using MapSystem.Orchestrator.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 namespace MapSystem.Orchestrator.DependencyInjection;
 public static class OrchestratorServiceCollectionExtensions
@@ -44,6 +45,7 @@ public static class OrchestratorServiceCollectionExtensions
             services.AddSingleton<RedisPlacementStore>();
             services.AddSingleton<LeaseBook>();
             services.AddSingleton<IMeshReceiver, MeshReceiver>();
+            services.AddSingleton<ICatalogCache, MeshCatalogCache>();
             services.AddSingleton<IClusterAuthority, MeshClusterAuthority>();
             services.AddSingleton<INodeRegistry, MeshNodeRegistry>();
             services.AddSingleton<IRoutingStore, MeshRoutingStore>();

@@ -4,7 +4,13 @@ namespace MapSystem.Orchestrator.Models;
 /// Explicit values matter because System.Text.Json writes enums as numbers by default. Renumbering
 /// would change the meaning of stored heartbeats.
 /// </summary>
-public enum NodeRole { Core = 0, Shard = 1 }
+public enum NodeRole { Core = 0, Shard = 1, Serving = 2, Worker = 3, ControlPlane = 4 }
+
+/// <summary>
+/// A layer is identified by the pair of workspace and layer ID; NodeIds lists every node assigned
+/// to it.
+/// </summary>
+public sealed record LayerPlacement(string WorkspaceId, string LayerId, IReadOnlyList<string> NodeIds);
 
 /// <summary>Self-reported hardware/resource class of a node.</summary>
 public sealed record NodeCapabilities

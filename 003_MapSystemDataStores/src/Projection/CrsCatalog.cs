@@ -9,22 +9,6 @@ namespace MapSystem.DataStores.Projection;
 
 // Enumerates selectable map CRSs from the bundled PROJ database at runtime, so the list is never hand-maintained. A curated set is used when the
 // database is not available.
-public readonly struct CrsEntry(int epsg, string name, bool geographic, double west, double south, double east, double north)
-{
-    public int Epsg { get; } = epsg;
-
-    public string Name { get; } = name;
-
-    // True for a lon/lat CRS, false for a projected CRS.
-    public bool Geographic { get; } = geographic;
-
-    // WGS84 bounding box in degrees. All zero when the database did not provide the extent.
-    public double West { get; } = west;
-    public double South { get; } = south;
-    public double East { get; } = east;
-    public double North { get; } = north;
-}
-
 public static class CrsCatalog
 {
     private static readonly object Gate = new();

@@ -3,6 +3,8 @@ namespace MapSystem.DataStores.Projection;
 /// <summary>
 /// A coordinate reference system entry with bounds metadata.
 /// </summary>
+/// <param name="Geographic">True for a lon/lat CRS, false for a projected CRS.</param>
+/// <param name="West">WGS84 bounding box in degrees (West, South, East, North). All zero when the database did not provide the extent.</param>
 public readonly record struct CrsEntry(
     int Epsg,
     string Name,

@@ -19,6 +19,10 @@ public static class CrsRegistry
 
     private static string Resolve(int epsg)
     {
+        // GDAL's WKT for Web Mercator keeps its sphere only in a PROJ4 extension that the transformer
+        // does not read, so these codes always take the built-in WKT.
+        if (epsg is 3857 or 102100 or 900913)
+            return CoordinateTransformer.WebMercatorWkt;
         // Prefer the PROJ database that GDAL uses.
         try
         {

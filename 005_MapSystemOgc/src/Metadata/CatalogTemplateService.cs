@@ -158,7 +158,7 @@ public sealed class CatalogTemplateService
     private static IReadOnlyList<(string Name, CatalogFieldRole Role, string Value)> ResolveFields(
         CatalogTemplateConfig t, FeatureRecord f, string? groupValue)
     {
-        var list = new List<(string, CatalogFieldRole, string)>(t.Fields.Count + 1);
+        var list = new List<(string Name, CatalogFieldRole Role, string Value)>(t.Fields.Count + 1);
         foreach (var field in t.Fields)
         {
             var value = ResolveValue(field, f);

@@ -56,7 +56,7 @@ public static class AdvancedOwsEndpoints
     {
         // A layer is listed only if approved. A layer with no metadata counts as published, so
         // only an explicit Published = false hides an approved layer.
-        return layer.Status == LayerStatus.Approved && (layer.Metadata?.Published ?? true);
+        return layer.Status == LayerStatus.Published && (layer.Metadata?.Published ?? true);
     }
 
     private static string WpsCapabilities(ProcessRegistry registry)
@@ -186,7 +186,7 @@ public static class AdvancedOwsEndpoints
                         string? dcTerm = role switch
                         {
                             CatalogFieldRole.Abstract => "dct:abstract",
-                            CatalogFieldRole.Keyword => "dc:subject",
+                            CatalogFieldRole.Subject => "dc:subject",
                             CatalogFieldRole.Creator => "dc:creator",
                             CatalogFieldRole.Publisher => "dc:publisher",
                             CatalogFieldRole.Identifier => "dc:identifier",
@@ -266,7 +266,7 @@ public static class AdvancedOwsEndpoints
                 {
                     sb.AppendLine($"    <dct:abstract>{Escape(value)}</dct:abstract>");
                 }
-                else if (role == CatalogFieldRole.Keyword)
+                else if (role == CatalogFieldRole.Subject)
                 {
                     sb.AppendLine($"    <dc:subject>{Escape(!string.IsNullOrEmpty(label) ? label + ": " + value : value)}</dc:subject>");
                 }

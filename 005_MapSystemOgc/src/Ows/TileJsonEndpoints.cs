@@ -13,7 +13,7 @@ public static class TileJsonEndpoints
         app.MapGet(basePath + "/collections/{collectionId}/tilejson", (HttpContext ctx, ICatalog catalog, IOptions<TilesOptions> options, string collectionId) =>
         {
             var scoped = OgcShared.ResolveScopedLayer(collectionId, OgcShared.Scope(ctx));
-            var layer = scoped is null ? null : catalog.ResolveServable(scoped.Value.WorkspaceId, scoped.Value.LayerId, ServiceProtocols.Mvt);
+            var layer = scoped is null ? null : catalog.ResolveServable(scoped.Value.WorkspaceId, scoped.Value.LayerId, ServiceProtocols.OgcApiTiles);
             if (layer is null) return Results.NotFound();
             // Rebuilds the canonical workspace-qualified id so tile URLs do not depend on how the
             // request spelled it.

@@ -86,7 +86,7 @@ public static class WfsEndpoints
         // reported before the operation name is checked.
         var query = WfsXmlPost.ToQuery(doc, out var error);
         if (query is null)
-            return WfsException(error!.Value.Code, error.Value.Text, error.Value.Locator);
+            return WfsException(error!.Value.Code, error.Value.Message, error.Value.Locator);
 
         return (root?.ToLowerInvariant()) switch
         {

@@ -80,13 +80,13 @@ public static class WmsEndpoints
                 return WmsException($"LAYERS entry '{layerRefs[i]}' must be 'workspace:layer'.", "LayerNotDefined");
             var styleRef = i < styles.Length && styles[i].Length > 0 ? styles[i] : null;
             if (string.Equals(styleRef, InspireDefaultStyle, StringComparison.Ordinal)) styleRef = null;
-            if (catalog.ResolveServable(split.Value.WorkspaceId, split.Value.ResourceId, ServiceProtocols.Wms) is null)
+            if (catalog.ResolveServable(split.Value.WorkspaceId, split.Value.LayerId, ServiceProtocols.Wms) is null)
             {
-                var group = catalog.GetWorkspace(split.Value.WorkspaceId)?.FindLayerGroup(split.Value.ResourceId);
+                var group = catalog.GetWorkspace(split.Value.WorkspaceId)?.FindLayerGroup(split.Value.LayerId);
                 if (group is null || group.Status != LayerStatus.Published)
                     return WmsException($"Layer '{layerRefs[i]}' is not defined.", "LayerNotDefined");
             }
-            if (styleRef is not null && !StyleExists(catalog, split.Value.WorkspaceId, split.Value.ResourceId, styleRef))
+            if (styleRef is not null && !StyleExists(catalog, split.Value.WorkspaceId, split.Value.LayerId, styleRef))
                 return WmsException($"STYLES entry '{styleRef}' is not defined for layer '{layerRefs[i]}'.", "StyleNotDefined");
             resolvedRefs.Add((split.Value, styleRef));
         }
@@ -191,10 +191,10 @@ public static class WmsEndpoints
         {
             var parts = OgcShared.ResolveScopedLayer(entry, scope);
             if (parts is not null
-                && catalog.ResolveServable(parts.Value.WorkspaceId, parts.Value.ResourceId, ServiceProtocols.Wms) is not null)
+                && catalog.ResolveServable(parts.Value.WorkspaceId, parts.Value.LayerId, ServiceProtocols.Wms) is not null)
                 continue;
             var group = parts is not null
-                ? catalog.GetWorkspace(parts.Value.WorkspaceId)?.FindLayerGroup(parts.Value.ResourceId)
+                ? catalog.GetWorkspace(parts.Value.WorkspaceId)?.FindLayerGroup(parts.Value.LayerId)
                 : null;
             if (group is not null && group.Status == LayerStatus.Published)
                 continue;
@@ -209,7 +209,7 @@ public static class WmsEndpoints
         {
             var entryParts = OgcShared.ResolveScopedLayer(entry, scope);
             if (entryParts is null) continue;
-            var group = workspace.FindLayerGroup(entryParts.Value.ResourceId);
+            var group = workspace.FindLayerGroup(entryParts.Value.LayerId);
             if (group is not null && group.Status == LayerStatus.Published)
             {
                 foreach (var member in Enumerable.Reverse(group.LayerIds))
@@ -219,7 +219,7 @@ public static class WmsEndpoints
                 }
                 continue;
             }
-            var resolved = catalog.ResolveServable(entryParts.Value.WorkspaceId, entryParts.Value.ResourceId, ServiceProtocols.Wms);
+            var resolved = catalog.ResolveServable(entryParts.Value.WorkspaceId, entryParts.Value.LayerId, ServiceProtocols.Wms);
             if (resolved is not null) targets.Add(resolved);
         }
         if (targets.Count == 0) return Results.NotFound();
@@ -349,7 +349,7 @@ public static class WmsEndpoints
         if (split is null)
             return WmsException("LAYER must be 'workspace:layer'.", "LayerNotDefined");
         var style = q["STYLE"].ToString() is { Length: > 0 } ls && ls != InspireDefaultStyle ? ls : null;
-        var result = await renderer.RenderLegendAsync(split.Value.WorkspaceId, split.Value.ResourceId, style, ct);
+        var result = await renderer.RenderLegendAsync(split.Value.WorkspaceId, split.Value.LayerId, style, ct);
         return Results.Bytes(result.Content, result.ContentType);
     }
 

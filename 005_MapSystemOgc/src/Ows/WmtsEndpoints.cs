@@ -129,7 +129,7 @@ public static class WmtsEndpoints
         var parsed = OgcShared.ResolveScopedLayer(q["LAYER"].ToString(), scope);
         if (parsed is null) return WmtsException("InvalidParameterValue", "LAYER must be 'workspace:layer'.", "LAYER");
 
-        var ws = catalog.GetWorkspace(parsed.Value.workspaceId);
+        var ws = catalog.GetWorkspace(parsed.Value.WorkspaceId);
         // Here a workspace that is missing or has WMTS disabled gives a bare 404. GetTile reports
         // the same case as an InvalidParameterValue exception.
         if (ws?.IsServiceEnabled(ServiceProtocols.Wmts) != true) return Results.NotFound();
@@ -185,8 +185,8 @@ public static class WmtsEndpoints
         // FEATURE_COUNT is optional. When it parses, it is clamped to 1..10000, so 0 or a negative
         // value asks for one feature. When it is absent or unparsable, the count is 10.
         bool hasCount = int.TryParse(q["FEATURE_COUNT"], out int feature_count);
-        return await WmsEndpoints.QueryPointAsync(catalog, ctx.RequestServices, parsed.Value.workspaceId,
-            parsed.Value.layerId, pointBbox, hasCount ? Math.Clamp(feature_count, 1, 10000) : 10, infoFmt, ct);
+        return await WmsEndpoints.QueryPointAsync(catalog, ctx.RequestServices, parsed.Value.WorkspaceId,
+            parsed.Value.LayerId, pointBbox, hasCount ? Math.Clamp(feature_count, 1, 10000) : 10, infoFmt, ct);
     }
 
     /// <summary>KVP WMTS GetTile. TILEMATRIX may be plain ("0") or qualified ("matrixSet:0").</summary>
@@ -231,7 +231,7 @@ public static class WmtsEndpoints
             return WmtsException("MissingParameterValue", "LAYER is required.", "LAYER");
         var parsed = OgcShared.ResolveScopedLayer(layerParam, scope);
         if (parsed is null) return WmtsException("InvalidParameterValue", "LAYER must be 'workspace:layer'.", "LAYER");
-        var ws = catalog.GetWorkspace(parsed.Value.workspaceId);
+        var ws = catalog.GetWorkspace(parsed.Value.WorkspaceId);
         // Unlike GetFeatureInfo, a missing workspace or one with WMTS disabled is reported as an
         // OWS exception on LAYER.
         if (ws?.IsServiceEnabled(ServiceProtocols.Wmts) != true)
@@ -261,20 +261,20 @@ public static class WmtsEndpoints
             return WmtsException("InvalidParameterValue",
                 $"FORMAT '{format}' is not supported. Use image/png, image/jpeg, image/webp or application/vnd.mapbox-vector-tile.", "FORMAT");
 
-        var group = ws.FindLayerGroup(parsed.Value.layerId);
+        var group = ws.FindLayerGroup(parsed.Value.LayerId);
         // A layer group is looked up before any single layer of the same id. Groups skip the
         // style, published-grid-set and cache checks below. They render directly in any valid grid
         // set, and fall back to PNG when the request asked for MVT.
-        if (group is { Status: LayerStatus.Enabled })
+        if (group is { Status: LayerStatus.Published })
         {
             var box = gridSet.TileBounds(z, x, y);
             string fmt = wantRaster && format.Length > 0 ? format : "image/png";
-            var gmap = await renderer.RenderGroupAsync(parsed.Value.workspaceId, group.Id, box,
+            var gmap = await renderer.RenderGroupAsync(parsed.Value.WorkspaceId, group.Id, box,
                 TileSize, TileSize, fmt, true, null, ct);
             ctx.Response.Headers.CacheControl = "public, max-age=300";
             return Results.Bytes(gmap.Content, gmap.ContentType);
         }
-        var resolved = catalog.ResolveServable(parsed.Value.workspaceId, parsed.Value.layerId, ServiceProtocols.Wmts);
+        var resolved = catalog.ResolveServable(parsed.Value.WorkspaceId, parsed.Value.LayerId, ServiceProtocols.Wmts);
         if (resolved is null) return WmtsException("InvalidParameterValue", $"Layer '{layerParam}' was not found.", "LAYER");
 
         var zoomGrids = GridSetRegistry.ForLayer(resolved.Layer.GridSetIds);
@@ -309,7 +309,7 @@ public static class WmtsEndpoints
             if (wantJpeg || wantWebp)
             {
                 string fmt = wantJpeg ? "image/jpeg" : "image/webp";
-                byte[]? cached = store.Get(parsed.Value.workspaceId, parsed.Value.layerId, gridSet.Id, z,
+                byte[]? cached = store.Get(parsed.Value.WorkspaceId, parsed.Value.LayerId, gridSet.Id, z,
                                            x, y, fmt, style, stamp);
                 // A cached empty array is treated as a miss and the tile is rendered again.
                 if (cached is { Length: > 0 })
@@ -318,12 +318,12 @@ public static class WmtsEndpoints
                     return Results.Bytes(cached, fmt);
                 }
                 var fboxRaw = gridSet.TileBounds(z, x, y);
-                var frender = await renderer.RenderAsync(new RenderRequest(parsed.Value.workspaceId, parsed.Value.layerId, fboxRaw,
+                var frender = await renderer.RenderAsync(new RenderRequest(parsed.Value.WorkspaceId, parsed.Value.LayerId, fboxRaw,
                     TileSize, TileSize, style, fmt, wantWebp, null, null, null), ct);
                 // The tile is always rendered and returned, but it is stored only when the layer
                 // caches this format.
                 if (resolved.Layer.CachesFormat(wantJpeg ? "jpg" : "webp"))
-                    store.Set(parsed.Value.workspaceId, parsed.Value.layerId, gridSet.Id, z, x, y, fmt, style, stamp, frender.Content);
+                    store.Set(parsed.Value.WorkspaceId, parsed.Value.LayerId, gridSet.Id, z, x, y, fmt, style, stamp, frender.Content);
                 ctx.Response.Headers.CacheControl = "public, max-age=300";
                 return Results.Bytes(frender.Content, frender.ContentType);
             }
@@ -342,7 +342,7 @@ public static class WmtsEndpoints
             // from the far tile.
             var mbox = new BoundingBox(tileBox.MinX, farBox.MinY, farBox.MaxX, tileBox.MaxY, gridSet.Srid);
             // The requested x and y pick which sub-tile of the meta-render is returned.
-            var meta4 = await meta.GetTileAsync(parsed.Value.workspaceId, parsed.Value.layerId, z, x, y, mbox,
+            var meta4 = await meta.GetTileAsync(parsed.Value.WorkspaceId, parsed.Value.LayerId, z, x, y, mbox,
                 style, stamp, ct, gridSet.Id,
                 resolved.Layer.CachesFormat("png"));
             ctx.Response.Headers.CacheControl = "public, max-age=300";
@@ -353,7 +353,7 @@ public static class WmtsEndpoints
         if (gridSet.Id != GridSetRegistry.WebMercatorQuad.Id)
             return WmtsException("InvalidParameterValue", $"Vector tiles are only available in WebMercatorQuad; '{gridSet.Id}' supports image formats.",
                                  "FORMAT");
-        var result = await tiles.GetTileAsync(new TileRequest(parsed.Value.workspaceId, parsed.Value.layerId, z, x, y), ct);
+        var result = await tiles.GetTileAsync(new TileRequest(parsed.Value.WorkspaceId, parsed.Value.LayerId, z, x, y), ct);
         // An empty vector tile is answered with 204 and no body.
         if (result.IsEmpty) return Results.StatusCode(204);
 
@@ -466,7 +466,7 @@ public static class WmtsEndpoints
             foreach (var group in ws.LayerGroups)
             {
                 // Disabled groups and groups with no member layers are not advertised.
-                if (group.Status != LayerStatus.Enabled || group.LayerIds.Count == 0) continue;
+                if (group.Status != LayerStatus.Published || group.LayerIds.Count == 0) continue;
                 // Same ows:Identifier namespacing as the member layers above.
                 string id = OgcShared.CollectionId(ws.Id, group.Id);
                 var extent = GroupExtent(ws, group);

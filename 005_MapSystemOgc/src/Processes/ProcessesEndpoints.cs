@@ -59,7 +59,7 @@ public static class ProcessesEndpoints
             JsonObject inputs = body["inputs"] as JsonObject ?? new JsonObject();
             try
             {
-                JsonObject result = await p.ExecuteAsync(inputs, ct);
+                JsonNode result = await p.ExecuteAsync(inputs, ct);
                 return Results.Content(result.ToJsonString(), "application/json");
             }
             catch (ArgumentException ex)

@@ -149,12 +149,6 @@ public static class GridSetRegistry
     /// <c>null</c> if the code can't be served.</summary>
     public static GridSet? ForEpsg(int epsg) => Derived.GetOrAdd(epsg, Build);
 
-    /// <summary>A selectable grid set for GetCapabilities' <c>&lt;TileMatrixSet&gt;</c>.</summary>
-    /// <param name="WellKnown">True for an OGC-named grid set whose canonical
-    /// tile origin matches the standard (what third-party clients expect);
-    /// false for a catalogue CRS served under its own <c>EPSG:n</c> id.</param>
-    public sealed record GridSetOption(string Id, string Title, int Epsg, bool WellKnown);
-
     /// <summary>
     /// Every grid set a client may select: the well-known OGC sets first, then
     /// each catalogued EPSG CRS as <c>EPSG:&lt;epsg&gt;</c> (served via
@@ -302,3 +296,9 @@ public static class GridSetRegistry
         return any && maxX > minX && maxY > minY ? (minX, minY, maxX, maxY) : null;
     }
 }
+
+/// <summary>A selectable grid set for GetCapabilities' <c>&lt;TileMatrixSet&gt;</c>.</summary>
+/// <param name="WellKnown">True for an OGC-named grid set whose canonical
+/// tile origin matches the standard (what third-party clients expect);
+/// false for a catalogue CRS served under its own <c>EPSG:n</c> id.</param>
+public sealed record GridSetOption(string Id, string Name, int Epsg, bool WellKnown);

@@ -2,6 +2,7 @@ using NetTopologySuite.Features;
 using NetTopologySuite.IO.VectorTiles;
 using NetTopologySuite.IO.VectorTiles.Mapbox;
 using NetTopologySuite.IO.VectorTiles.Tiles;
+using Tile = NetTopologySuite.IO.VectorTiles.Tiles.Tile;
 using NetTopologySuite.Simplify;
 using NetTopologySuite.Geometries;
 using MapSystem.DataStores.Abstractions;

@@ -244,7 +244,7 @@ public sealed class SeedWorker : BackgroundService
                     var block = new BoundingBox(innerBbox.MinX, outerBbox.MinY, outerBbox.MaxX, innerBbox.MaxY, gridSet.Srid);
                     await _meta.GetTileAsync(
                         job.WorkspaceId, job.LayerId, z, x, y, block, styleId, stamp, ct,
-                        gridSetId: gridSet.Id, persist: true);
+                        gridSet: gridSet.Id, persist: true);
                     break;
 
                 case "jpg" or "webp":

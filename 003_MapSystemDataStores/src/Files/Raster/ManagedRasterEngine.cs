@@ -21,8 +21,8 @@ public sealed class ManagedRasterEngine : IRasterEngine
         // When neither an EPSG code nor WKT is present, the checks are flagged as unlocated and a
         // warning is set.
         return new RasterChecks(located, info.Width, info.Height, 4, located, info.Epsg, true, 0,
-            HasSummary: false, Engine: Name,
-            Warning: located ? null : UiText.T("Koordinat sistemi belirsiz (.prj/geokey yok) — WGS84 varsayılıyor.",
+            OverviewsRecommended: false, Engine: Name,
+            Message: located ? null : UiText.T("Koordinat sistemi belirsiz (.prj/geokey yok) — WGS84 varsayılıyor.",
                                               "Coordinate system unknown (no .prj/geokey) — assuming WGS84."));
     }
 

@@ -67,17 +67,17 @@ public sealed partial class GdalRasterEngine : IRasterEngine
                                             "No overviews — they will be built for fast display."));
 
         return new RasterChecks(
-            ChecksPassed: string.IsNullOrWhiteSpace(wkt) == false && geotiffGeoreferenced,
+            Ok: string.IsNullOrWhiteSpace(wkt) == false && geotiffGeoreferenced,
             Width: ds.RasterXSize,
             Height: ds.RasterYSize,
             Bands: ds.RasterCount,
             HasCrs: !string.IsNullOrWhiteSpace(wkt),
             Epsg: epsg,
-            GeoreferenceOk: geotiffGeoreferenced,
+            HasGeoreference: geotiffGeoreferenced,
             OverviewLevels: ovr,
-            NeedsOverviewBuild: needsOvr,
-            Provider: $"{Name}/{dataType}",
-            Problems: problems.Count == 0 ? null : string.Join(" ", problems));
+            OverviewsRecommended: needsOvr,
+            Engine: $"{Name}/{dataType}",
+            Message: problems.Count == 0 ? null : string.Join(" ", problems));
     }
 
     /// <summary>

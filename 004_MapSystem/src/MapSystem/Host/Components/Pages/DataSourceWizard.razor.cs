@@ -56,9 +56,9 @@ public partial class DataSourceWizard : ComponentBase
         new(DataStoreKind.Oracle, "Oracle", "🅾", false),
         new(DataStoreKind.GeoPackage, "GeoPackage", "📦", false),
         new(DataStoreKind.Shapefile, "Shapefile", "🗂", false),
-        new(DataStoreKind.Raster, "Raster", "🖼", false),
-        new(DataStoreKind.CascadeWfs, "Cascading WFS", "🔗", false),
-        new(DataStoreKind.CascadeWms, "Cascading WMS", "🖥", false),
+        new(DataStoreKind.Cog, "Raster", "🖼", false),
+        new(DataStoreKind.WfsProxy, "Cascading WFS", "🔗", false),
+        new(DataStoreKind.WmsProxy, "Cascading WMS", "🖥", false),
     };
 
     /// <summary>
@@ -85,8 +85,8 @@ public partial class DataSourceWizard : ComponentBase
     /// File kinds take a path or an upload. Cascade kinds reuse _filePath to hold the remote
     /// service URL. Every other kind builds a connection string from host, port and database.
     /// </summary>
-    private bool IsFileKind => _kind is DataStoreKind.Shapefile or DataStoreKind.GeoPackage or DataStoreKind.Raster;
-    private bool IsCascadeKind => _kind is DataStoreKind.CascadeWfs or DataStoreKind.CascadeWms;
+    private bool IsFileKind => _kind is DataStoreKind.Shapefile or DataStoreKind.GeoPackage or DataStoreKind.Cog;
+    private bool IsCascadeKind => _kind is DataStoreKind.WfsProxy or DataStoreKind.WmsProxy;
 
     private string DefaultPort => _kind switch
     {
@@ -109,7 +109,7 @@ public partial class DataSourceWizard : ComponentBase
     private string FilePlaceholder => _kind switch
     {
         DataStoreKind.GeoPackage => Localizer.IsEnglish ? @"C:\data\city.gpkg" : @"C:\veri\sehir.gpkg",
-        DataStoreKind.Raster => Localizer.IsEnglish ? @"C:\data\orthophoto.tif" : @"C:\veri\ortofoto.tif",
+        DataStoreKind.Cog => Localizer.IsEnglish ? @"C:\data\orthophoto.tif" : @"C:\veri\ortofoto.tif",
         _ => Localizer.IsEnglish ? @"C:\data\roads.shp" : @"C:\veri\yollar.shp",
     };
 
@@ -137,21 +137,21 @@ public partial class DataSourceWizard : ComponentBase
     /// Default protocol sets. The settings step changes them through ToggleProto, and they are
     /// shared by every layer saved in one run.
     /// </summary>
-    private ServiceProtocols _cProtoVec = ServiceProtocols.Vector | ServiceProtocols.Features
-        | ServiceProtocols.Wfs | ServiceProtocols.Wmts | ServiceProtocols.Maps | ServiceProtocols.Wms;
-    private ServiceProtocols _cProtoRas = ServiceProtocols.Tile | ServiceProtocols.Wmts
-        | ServiceProtocols.Maps | ServiceProtocols.Wms;
+    private ServiceProtocols _cProtoVec = ServiceProtocols.OgcApiTiles | ServiceProtocols.OgcApiFeatures
+        | ServiceProtocols.Wfs | ServiceProtocols.Wmts | ServiceProtocols.OgcApiMaps | ServiceProtocols.Wms;
+    private ServiceProtocols _cProtoRas = ServiceProtocols.OgcApiTiles | ServiceProtocols.Wmts
+        | ServiceProtocols.OgcApiMaps | ServiceProtocols.Wms;
 
     private IEnumerable<ProtoChoice> ProtocolChoices(LayerKind kind) => kind == LayerKind.Raster
-        ? new ProtoChoice[] { new(ServiceProtocols.Tile, "Tile (OGC API)"),
+        ? new ProtoChoice[] { new(ServiceProtocols.OgcApiTiles, "Tile (OGC API)"),
             new(ServiceProtocols.Wmts, "WMTS"),
-            new(ServiceProtocols.Maps, "OGC API Maps"), new(ServiceProtocols.Wms, "WMS"),
-            new(ServiceProtocols.Coverages, "OGC API Coverages"),
+            new(ServiceProtocols.OgcApiMaps, "OGC API Maps"), new(ServiceProtocols.Wms, "WMS"),
+            new(ServiceProtocols.OgcApiCoverages, "OGC API Coverages"),
             new(ServiceProtocols.Wcs, "WCS") }
-        : new ProtoChoice[] { new(ServiceProtocols.Vector, L["Vektör tile / MVT (OGC API Tiles)"]),
-            new(ServiceProtocols.Features, "OGC API Features"), new(ServiceProtocols.Wfs, "WFS"),
+        : new ProtoChoice[] { new(ServiceProtocols.OgcApiTiles, L["Vektör tile / MVT (OGC API Tiles)"]),
+            new(ServiceProtocols.OgcApiFeatures, "OGC API Features"), new(ServiceProtocols.Wfs, "WFS"),
             new(ServiceProtocols.Wmts, L["WMTS (sunucu render)"]),
-            new(ServiceProtocols.Maps, "OGC API Maps"), new(ServiceProtocols.Wms, "WMS") };
+            new(ServiceProtocols.OgcApiMaps, "OGC API Maps"), new(ServiceProtocols.Wms, "WMS") };
 
     private void ToggleProto(bool raster, ServiceProtocols p, ChangeEventArgs e)
     {
@@ -209,7 +209,7 @@ public partial class DataSourceWizard : ComponentBase
 
     private string UploadAccept => _kind switch
     {
-        DataStoreKind.Raster => ".tif,.tiff,.img,.jp2,.j2k,.pdf,.ntf,.nitf,.dem,.asc,.hgt,.png,.jpg,.jpeg,.bmp,.webp,.tfw,.jgw,.pgw,.wld,.prj,.ovr",
+        DataStoreKind.Cog => ".tif,.tiff,.img,.jp2,.j2k,.pdf,.ntf,.nitf,.dem,.asc,.hgt,.png,.jpg,.jpeg,.bmp,.webp,.tfw,.jgw,.pgw,.wld,.prj,.ovr",
         DataStoreKind.Shapefile => ".shp,.dbf,.shx,.prj,.cpg,.qix,.sbn,.sbx",
         DataStoreKind.GeoPackage => ".gpkg",
         _ => "*",

@@ -293,7 +293,7 @@ public class Layers : ComponentBase
         if (l.Status != LayerStatus.Published)
             Button(b, 16, "ms-btn ms-btn-sm", L["Yayınla"], () => SetStatus(ws.Id, l, LayerStatus.Published));
         else
-            Button(b, 17, "ms-btn ms-btn-sm", L["Durdur"], () => SetStatus(ws.Id, l, LayerStatus.Disabled));
+            Button(b, 17, "ms-btn ms-btn-sm", L["Durdur"], () => SetStatus(ws.Id, l, LayerStatus.Stopped));
         Button(b, 18, "ms-btn ms-btn-sm", L["Ayarlar"], () => BeginLayerEdit(ws.Id, l));
         Button(b, 19, "ms-btn ms-btn-sm ms-btn-danger", L["Sil"], () => DeleteLayer(ws.Id, l.Id));
         b.CloseElement();
@@ -823,11 +823,11 @@ public class Layers : ComponentBase
         .Where(w => w.DataStores.Any());
 
     private static bool Eq(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-    private static bool CanAddLayer(DataStoreKind kind) => kind is DataStoreKind.PostGIS or DataStoreKind.SqlServer
+    private static bool CanAddLayer(DataStoreKind kind) => kind is DataStoreKind.PostGis or DataStoreKind.SqlServer
         or DataStoreKind.Oracle or DataStoreKind.GeoPackage;
     private static string KindLabel(DataStoreKind k) => k switch
     {
-        DataStoreKind.PostGIS => "PostGIS",
+        DataStoreKind.PostGis => "PostGIS",
         DataStoreKind.SqlServer => "SQL Server",
         DataStoreKind.Oracle => "Oracle",
         DataStoreKind.GeoPackage => "GeoPackage",
@@ -839,7 +839,7 @@ public class Layers : ComponentBase
     {
         LayerStatus.Published => "ok",
         LayerStatus.Error => "err",
-        LayerStatus.Disabled => "warn",
+        LayerStatus.Stopped => "warn",
         _ => "muted",
     };
 
@@ -909,7 +909,7 @@ public class Layers : ComponentBase
         _editSchema = s.Options.TryGetValue("schema", out var sc) ? sc : "";
         switch (s.Kind)
         {
-            case DataStoreKind.PostGIS:
+            case DataStoreKind.PostGis:
                 _editHost = Pick(b, "Host", "Server");
                 _editPort = Pick(b, "Port");
                 break;
@@ -967,11 +967,11 @@ public class Layers : ComponentBase
     /// <summary>File/directory-based kinds — edited as a path and have no
     /// host/port/db/user/password/schema fields.</summary>
     private static bool IsFileKind(DataStoreKind k) =>
-        k == DataStoreKind.GeoPackage || k == DataStoreKind.Shapefile || k == DataStoreKind.File;
+        k == DataStoreKind.GeoPackage || k == DataStoreKind.Shapefile || k == DataStoreKind.Cog;
 
     private static string DefaultPort(DataStoreKind k) => k switch
     {
-        DataStoreKind.PostGIS => "5432",
+        DataStoreKind.PostGis => "5432",
         DataStoreKind.SqlServer => "1433",
         DataStoreKind.Oracle => "1521",
         _ => "",
@@ -997,7 +997,7 @@ public class Layers : ComponentBase
         // here are not carried over. Kinds outside these three keep their stored string.
         return s.Kind switch
         {
-            DataStoreKind.PostGIS => $"Host={host};Port={port};Database={db};Username={user};Password={pass}",
+            DataStoreKind.PostGis => $"Host={host};Port={port};Database={db};Username={user};Password={pass}",
             DataStoreKind.SqlServer => $"Server={host},{port};Database={db};User Id={user};Password={pass};TrustServerCertificate=True",
             DataStoreKind.Oracle => $"User Id={user};Password={pass};Data Source=//{host}:{port}/{db}",
             _ => s.ConnectionString,
@@ -1231,12 +1231,12 @@ public class Layers : ComponentBase
 
     /// <summary>Tipe göre gösterilecek protokoller.</summary>
     private static IEnumerable<ProtoChoice> ProtocolChoices(LayerKind kind) => kind == LayerKind.Raster
-        ? new[] { new ProtoChoice(ServiceProtocols.Tile, "Tile (OGC API)"), new ProtoChoice(ServiceProtocols.Wmts, "WMTS"),
-                  new ProtoChoice(ServiceProtocols.Maps, "OGC API Maps"), new ProtoChoice(ServiceProtocols.Wms, "WMS"),
-                  new ProtoChoice(ServiceProtocols.Coverages, "OGC API Coverages"), new ProtoChoice(ServiceProtocols.Wcs, "WCS") }
-        : new[] { new ProtoChoice(ServiceProtocols.Tile, "Vektör tile / MVT (OGC API Tiles)"), new ProtoChoice(ServiceProtocols.Features, "OGC API Features"),
+        ? new[] { new ProtoChoice(ServiceProtocols.OgcApiTiles, "Tile (OGC API)"), new ProtoChoice(ServiceProtocols.Wmts, "WMTS"),
+                  new ProtoChoice(ServiceProtocols.OgcApiMaps, "OGC API Maps"), new ProtoChoice(ServiceProtocols.Wms, "WMS"),
+                  new ProtoChoice(ServiceProtocols.OgcApiCoverages, "OGC API Coverages"), new ProtoChoice(ServiceProtocols.Wcs, "WCS") }
+        : new[] { new ProtoChoice(ServiceProtocols.OgcApiTiles, "Vektör tile / MVT (OGC API Tiles)"), new ProtoChoice(ServiceProtocols.OgcApiFeatures, "OGC API Features"),
                   new ProtoChoice(ServiceProtocols.Wfs, "WFS"), new ProtoChoice(ServiceProtocols.Wmts, "WMTS (sunucu render)"),
-                  new ProtoChoice(ServiceProtocols.Maps, "OGC API Maps"), new ProtoChoice(ServiceProtocols.Wms, "WMS") };
+                  new ProtoChoice(ServiceProtocols.OgcApiMaps, "OGC API Maps"), new ProtoChoice(ServiceProtocols.Wms, "WMS") };
 
     private sealed record ProtoChoice(ServiceProtocols Proto, string Label);
 

@@ -292,7 +292,7 @@ public partial class MapViewer : ComponentBase, IAsyncDisposable
     protected override void OnInitialized()
     {
         // Vektör katmanlarını WMS-Servis grupları altında topla
-        foreach (var r in Catalog.LayersWithProtocol(ServiceProtocols.WmsStyled))
+        foreach (var r in Catalog.LayersWithProtocol(ServiceProtocols.Wms))
         {
             var g = _groups.FirstOrDefault(x => x.WsId == r.Workspace.Id);
             if (g is null)
@@ -320,13 +320,13 @@ public partial class MapViewer : ComponentBase, IAsyncDisposable
             var g = _groups.FirstOrDefault(x => x.WsId == ws.Id);
             // Only enabled groups are listed, and within them only enabled member layers. A group
             // whose members are all disabled or missing is dropped entirely.
-            foreach (var grp in ws.LayerGroups.Where(lg => lg.Status == LayerStatus.Enabled))
+            foreach (var grp in ws.LayerGroups.Where(lg => lg.Status == LayerStatus.Published))
             {
                 var members = new List<MemberRef>();
                 foreach (var lid in grp.LayerIds)
                 {
                     LayerConfig? lc = ws.FindLayer(lid);
-                    if (lc is not null && lc.Status == LayerStatus.Enabled)
+                    if (lc is not null && lc.Status == LayerStatus.Published)
                     {
                         members.Add(new MemberRef(ws.Id + ":" + lid, lc.Kind == LayerKind.Raster));
                     }

@@ -90,7 +90,7 @@ public class MapViewer3D : ComponentBase, IAsyncDisposable
 
     protected override void OnInitialized()
     {
-        foreach (var r in Catalog.LayersWithProtocol(MapSystem.Core.Domain.ServiceProtocols.DataApi))
+        foreach (var r in Catalog.LayersWithProtocol(MapSystem.Core.Domain.ServiceProtocols.OgcApiFeatures))
         {
             // A null or empty resolved title falls back to the layer id.
             _layers.Add(new LayerVm

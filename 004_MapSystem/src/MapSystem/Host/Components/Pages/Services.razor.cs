@@ -211,18 +211,18 @@ public class Services : ComponentBase
     private static IEnumerable<(string Label, bool IsAuthoritative, string Url)> WorkspaceEndpoints(Workspace ws, string baseUrl)
     {
         // Enabling OGC API lists three addresses: the landing page, conformance and collections.
-        if (ws.IsServiceEnabled(ServiceProtocols.OgcApi))
+        if (ws.IsServiceEnabled(ServiceProtocols.OgcApiFeatures))
         {
             yield return ("OGC API", true, $"{baseUrl}/{ws.Id}/ogc");
             yield return ("Conformance", true, $"{baseUrl}/{ws.Id}/ogc/conformance");
             yield return ("Collections", true, $"{baseUrl}/{ws.Id}/ogc/collections");
         }
         // Each protocol is toggled separately, and this order sets the order of the list.
-        if (ws.IsServiceEnabled(ServiceProtocols.StylesApi))
+        if (ws.IsServiceEnabled(ServiceProtocols.OgcApiStyles))
             yield return ("Styles", true, $"{baseUrl}/{ws.Id}/ogc/styles");
-        if (ws.IsServiceEnabled(ServiceProtocols.RecordsApi))
+        if (ws.IsServiceEnabled(ServiceProtocols.OgcApiRecords))
             yield return ("Records", true, $"{baseUrl}/{ws.Id}/ogc/records");
-        if (ws.IsServiceEnabled(ServiceProtocols.ProcessesApi))
+        if (ws.IsServiceEnabled(ServiceProtocols.OgcApiProcesses))
             yield return ("Processes", true, $"{baseUrl}/{ws.Id}/ogc/processes");
         if (ws.IsServiceEnabled(ServiceProtocols.Wms))
             yield return ("WMS", true, $"{baseUrl}/{ws.Id}/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetCapabilities");
@@ -255,11 +255,11 @@ public class Services : ComponentBase
         // A layer URL appears only when the protocol is both enabled on the workspace and
         // supported by the layer. Either alone is not enough.
         bool OnL(ServiceProtocols p) => ws.IsServiceEnabled(p) && layer.HasProtocol(p);
-        if (OnL(ServiceProtocols.Features))
+        if (OnL(ServiceProtocols.OgcApiFeatures))
             yield return ("Features", true, $"{baseUrl}/{ws.Id}/ogc/collections/{layer.Id}/items?limit=50");
-        if (OnL(ServiceProtocols.VectorTiles))
+        if (OnL(ServiceProtocols.OgcApiTiles))
             yield return ("Tiles (MVT)", true, $"{baseUrl}/{ws.Id}/ogc/collections/{layer.Id}/tiles/WebMercatorQuad/{{z}}/{{x}}/{{y}}");
-        if (OnL(ServiceProtocols.VectorTiles))
+        if (OnL(ServiceProtocols.OgcApiTiles))
             yield return ("TileJSON", true, $"{baseUrl}/{ws.Id}/ogc/collections/{layer.Id}/tilejson");
         // Layers use their default style, or "default" when it is null, and request vector tiles.
         // Group WMTS uses "default" and PNG.
@@ -282,12 +282,12 @@ public class Services : ComponentBase
             yield return ("WFS (CSV)", true, $"{baseUrl}/{ws.Id}/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES={layer.Id}&COUNT=50&OUTPUTFORMAT=csv");
         // The /maps PNG, PBF and style.json addresses are listed when the layer has either Raster
         // or VectorTiles, not only Raster.
-        if (OnL(ServiceProtocols.Raster) || OnL(ServiceProtocols.VectorTiles))
+        if (OnL(ServiceProtocols.OgcApiMaps) || OnL(ServiceProtocols.OgcApiTiles))
             yield return ("Raster (PNG)", true, baseUrl + "/maps/" + id + "/{z}/{x}/{y}.png");
         // Mapbox Vector Tile + MapLibre style.json; erişim /maps üzerinden.
-        if (OnL(ServiceProtocols.Raster) || OnL(ServiceProtocols.VectorTiles))
+        if (OnL(ServiceProtocols.OgcApiMaps) || OnL(ServiceProtocols.OgcApiTiles))
             yield return (L["Vektör (PBF)"], true, baseUrl + "/maps/" + id + "/{z}/{x}/{y}.pbf");
-        if (OnL(ServiceProtocols.Raster) || OnL(ServiceProtocols.VectorTiles))
+        if (OnL(ServiceProtocols.OgcApiMaps) || OnL(ServiceProtocols.OgcApiTiles))
             yield return (L["Stil (JSON)"], true, baseUrl + "/maps/" + id + "/style.json");
     }
 

@@ -496,7 +496,7 @@ public class StyleDesigner : ComponentBase, IAsyncDisposable
         LoadFromDefinition();
         // Only layers offered over WMS are listed, because the preview draws
         // /maps/{workspace:layer} tiles. The value each option carries is "workspace:layer".
-        _previewLayers = Catalog.LayersWithProtocol(ServiceProtocols.WMS).Select(r =>
+        _previewLayers = Catalog.LayersWithProtocol(ServiceProtocols.Wms).Select(r =>
         {
             var col = r.Workspace.Id + ":" + r.Layer.Id;
             var title = r.Layer.Title.Resolve(Localizer.UiLang, r.Workspace.DefaultLanguage);

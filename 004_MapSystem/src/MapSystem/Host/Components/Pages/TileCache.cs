@@ -646,7 +646,7 @@ public class TileCache : ComponentBase, IDisposable
         {
             // Disabled layers are hidden. A workspace with no remaining layers is not rendered at
             // all.
-            var layers = ws.Layers.Where(l => l.Status != LayerStatus.Disabled).ToList();
+            var layers = ws.Layers.Where(l => l.Status != LayerStatus.Stopped).ToList();
             if (layers.Count == 0) continue;
 
             bool open = _openWorkspace == ws.Id;
