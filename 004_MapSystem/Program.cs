@@ -15,6 +15,7 @@ using MapSystem.Tiles.Cache;
 using MapSystem.Tiles.Diagnostics;
 using MapSystem.Tiles.Seeding;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Localization;
 using Microsoft.AspNetCore.DataProtection.KeyManagement;
 using Microsoft.AspNetCore.DataProtection.Repositories;
 using StackExchange.Redis;
@@ -146,6 +147,8 @@ builder.Services.AddOptions<KeyManagementOptions>()
         adminCore.RedisKeyPrefix + ":dataprotection-keys"));
 
 // ---- 004 UI ----
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddSingleton<Localizer>();
 
 var app = builder.Build();
 
@@ -157,6 +160,9 @@ app.Use((ctx, next) =>
     if (scoped.Success) (ctx.Items[OgcShared.ScopeItem], ctx.Request.Path) = (scoped.Groups[1].Value, scoped.Groups[2].Value);
     return next();
 });
+// The UI language (Localizer): tr unless the culture cookie or the browser asks for en; formats stay the machine's.
+app.UseRequestLocalization(o => o.AddSupportedUICultures("tr", "en").DefaultRequestCulture =
+    new(System.Globalization.CultureInfo.CurrentCulture, new System.Globalization.CultureInfo("tr")));
 app.UseRouting();
 app.UseAuthentication();
 app.UseAuthorization();
@@ -199,6 +205,15 @@ app.MapGet("/metrics", (MapSystemMetrics metrics) =>
     Results.Text(metrics.ToPrometheusText(), "text/plain; version=0.0.4"));
 
 // ---- endpoints: 004 UI ----
+// The language links store the culture in the cookie that request localization reads (tr, the default, or en).
+app.MapGet("/set-culture", (string culture, string? redirect, HttpContext ctx) =>
+{
+    ctx.Response.Cookies.Append(CookieRequestCultureProvider.DefaultCookieName,
+        CookieRequestCultureProvider.MakeCookieValue(new RequestCulture(culture is "en" ? "en" : "tr")));
+    return Results.LocalRedirect(redirect ?? "/");
+});
+app.MapStaticAssets();
+app.MapRazorComponents<MapSystem.Host.Components.App>().AddInteractiveServerRenderMode();
 
 app.Run();
 

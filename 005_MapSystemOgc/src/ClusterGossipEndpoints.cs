@@ -166,6 +166,9 @@ public static class ClusterGossipEndpoints
             string workspace, string layer, string gridset, string format, string style) =>
         {
             var file = transfer.LocalFile(new PyramidRef(workspace, layer, gridset, format, style));
+            // Tiles written lately can still sit in the write-ahead log beside the file; closing the
+            // pooled connections folds the log into the file before it is served.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             // A path returned by LocalFile is still checked on disk, so a pyramid that is listed
             // but deleted answers 404 rather than failing inside the file result.
             return file is null || !File.Exists(file)

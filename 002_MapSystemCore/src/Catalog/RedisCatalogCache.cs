@@ -108,7 +108,7 @@ public sealed class RedisCatalogCache : ICatalogCache
         var sub = _redis.GetSubscriber();
         // The handler is fired and not awaited, so a slow handler never stalls the subscriber;
         // errors are caught in HandleAsync.
-        await sub.SubscribeAsync(ChangeChannel, (_, value) => HandleAsync(value, handler));
+        await sub.SubscribeAsync(ChangeChannel, (channel, value) => _ = HandleAsync(value, handler));
         _logger.LogInformation("Subscribed to catalog change channel.");
     }
 

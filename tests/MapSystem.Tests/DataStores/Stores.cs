@@ -1,19 +1,16 @@
 using MapSystem.Core.Domain;
 using MapSystem.DataStores.Abstractions;
-using MapSystem.DataStores.DependencyInjection;
+using MapSystem.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MapSystem.Tests.DataStores;
 
-/// <summary>Opens data stores through the DataStoreRegistry that Program.cs registers
-/// (AddMapSystemDataStores), and collects query results.</summary>
+/// <summary>Opens data stores through the DataStoreRegistry of the started program (Program.cs
+/// registers it with AddMapSystemDataStores), and collects query results.</summary>
 internal static class Stores
 {
-    private static readonly IDataStoreFactory Factory = new ServiceCollection()
-        .AddLogging()
-        .AddMapSystemDataStores()
-        .BuildServiceProvider()
-        .GetRequiredService<IDataStoreFactory>();
+    private static readonly MapSystemFactory Host = new();
+    private static readonly IDataStoreFactory Factory = Host.Services.GetRequiredService<IDataStoreFactory>();
 
     public static IDataStore Open(DataStoreKind kind, string connection, string? schema = null)
     {

@@ -15,10 +15,12 @@ public sealed class MapSystemFactory : WebApplicationFactory<Program>
     {
         DataDirectory = dataDirectory ?? Path.Combine(Path.GetTempPath(), "mapsystem-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(DataDirectory);
-        _settings = new Dictionary<string, string?>(settings ?? new Dictionary<string, string?>())
+        _settings = new Dictionary<string, string?>
         {
             ["MapSystem:DataDirectory"] = DataDirectory,
+            ["MapSystem:Orchestrator:NodeAddress"] = "http://127.0.0.1",
         };
+        foreach (var (key, value) in settings ?? new Dictionary<string, string?>()) _settings[key] = value;
     }
 
     /// <summary>The data directory this host runs on.</summary>

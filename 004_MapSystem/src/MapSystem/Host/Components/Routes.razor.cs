@@ -24,7 +24,7 @@ namespace MapSystem.Host.Components
             {
                 router.OpenComponent<Router>(2);
                 router.AddComponentParameter(3, "AppAssembly", typeof(App).Assembly);
-                router.AddAttribute(4, "Found", (RenderFragment<RouteData>)(routeData => found =>
+                router.AddAttribute(4, "Found", (RenderFragment<Microsoft.AspNetCore.Components.RouteData>)(routeData => found =>
                 {
                     found.OpenComponent<AuthorizeRouteView>(5);
                     found.AddComponentParameter(6, "RouteData", routeData);

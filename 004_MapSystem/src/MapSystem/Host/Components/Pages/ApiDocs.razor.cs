@@ -1,4 +1,4 @@
-using MapSystem.Host.Auth;
+using MapSystem.Ogc;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

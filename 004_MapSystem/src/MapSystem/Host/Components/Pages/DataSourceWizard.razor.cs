@@ -666,7 +666,7 @@ public partial class DataSourceWizard : ComponentBase
             using var stream = e.File.OpenReadStream(20 * 1024 * 1024);
             using var reader = new StreamReader(stream);
             var sld = await reader.ReadToEndAsync();
-            var def = Styles.Sld.SldMapStyleImporter.Import(sld);
+            var def = MapSystem.Styles.Sld.SldMapStyleImporter.Import(sld);
             _styleSldRaw = sld;
             _styleSldJson = System.Text.Json.JsonSerializer.Serialize(def);
             var n = def.Rules?.Count ?? 0;

@@ -3,6 +3,7 @@ namespace MapSystem.Host.Components.Pages;
 using MapSystem.Core.Catalog;
 using MapSystem.Core.Domain;
 using MapSystem.Core.Runtime;
+using MapSystem.Ogc;
 using MapSystem.DataStores.Abstractions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;

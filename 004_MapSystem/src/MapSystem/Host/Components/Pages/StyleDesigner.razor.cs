@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using MapSystem.Core.Catalog;
 using MapSystem.Core.Domain;
 using MapSystem.Core.Runtime;
+using MapSystem.Ogc;
 using MapSystem.Styles.Gl;
 using MapSystem.Styles.Sld;
 using MapSystem.Styles.Ysld;
