@@ -17,6 +17,7 @@ namespace MapSystem.Host.Components.Layout
         {
             ("", "▦", "Genel Bakış"),
             ("map", "◍", "Harita"),
+            ("map3d", "◈", "Harita (3D)"),
             ("workspaces", "▣", "Çalışma Alanları"),
             ("layers", "▤", "Kaynaklar & Katmanlar"),
             ("styles", "◇", "Stiller"),

@@ -16,6 +16,7 @@ namespace MapSystem.Host.Components.Pages;
 /// Panel üzerindeki "Verilere odakla" ile kamera tüm veriye uçar, katman kutusunu
 /// işaretlemek o katmana uçar.
 /// </remarks>
+[Route("/map3d")]
 public class MapViewer3D : ComponentBase, IAsyncDisposable
 {
     [Inject] private ICatalog Catalog { get; set; } = null!;
