@@ -21,7 +21,7 @@ window.mapSystem3d = (() => {
                     layers: [{ id: 'base', type: 'raster', source: 'base' }],
                 },
             });
-            map.addControl(new maplibregl.NavigationControl({ visualizePitch: true }));
+            map.addControl(new maplibregl.NavigationControl({ visualizePitch: true }), 'top-left');
             const handle = 'scene' + (++count);
             scenes[handle] = { map, bounds: {}, ready: new Promise(r => map.once('load', r)) };
             return handle;

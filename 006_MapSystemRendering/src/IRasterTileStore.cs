@@ -1,3 +1,5 @@
+using MapSystem.Tiles.Cache;
+
 namespace MapSystem.Rendering;
 
 /// <summary>Persistent raster tile pyramid: tiles stored per stamp, served by exact stamp and
@@ -21,5 +23,5 @@ public interface IRasterTileStore
 
     /// <summary>One summary entry per (workspace, layer, gridset, format, style) pyramid — catalog
     /// “what is pre-cached”. workspaceId/layerId null = all.</summary>
-    IReadOnlyList<RasterCachePyramid> Describe(string? workspaceId = null, string? layerId = null);
+    IReadOnlyList<CachePyramidInfo> Describe(string? workspaceId = null, string? layerId = null);
 }

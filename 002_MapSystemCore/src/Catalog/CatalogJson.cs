@@ -48,12 +48,8 @@ public sealed class CatalogSchemaTooNewException : Exception
             $"Catalog file schema version {fileVersion} is newer than the {supportedVersion} this build supports."))
     {
         FileVersion = fileVersion;
-        SupportedVersion = supportedVersion;
     }
 
     /// <summary>Schema version found in the file.</summary>
     public int FileVersion { get; }
-
-    /// <summary>Newest schema version this build reads.</summary>
-    public int SupportedVersion { get; }
 }

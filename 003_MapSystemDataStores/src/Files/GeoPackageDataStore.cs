@@ -16,8 +16,10 @@ public sealed class GeoPackageDataStore : IDataStore, IExtentSource
 {
     private readonly string _path;
 
+    /// <summary>Creates the store over the GeoPackage file at <paramref name="path"/>.</summary>
     public GeoPackageDataStore(string path) => _path = path;
 
+    /// <inheritdoc />
     public DataStoreCapabilities Capabilities { get; } = new() { NativePaging = true };
 
     /// <summary>Readable when the file exists and holds a GeoPackage contents table.</summary>

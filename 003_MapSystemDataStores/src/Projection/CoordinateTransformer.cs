@@ -14,8 +14,7 @@ public static class CoordinateTransformer
     public const string Wgs84Wkt =
         "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]";
 
-    // WKT for EPSG:3857 (WGS 84 / Pseudo-Mercator). The projection is the spherical one: Mercator_1SP on this
-    // ellipsoid would be read as ellipsoidal Mercator, tens of kilometres off at mid latitudes
+    // WKT for EPSG:3857 (WGS 84 / Pseudo-Mercator)
     public const string WebMercatorWkt =
         "PROJCS[\"WGS 84 / Pseudo-Mercator\",GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433]],PROJECTION[\"Popular Visualisation Pseudo-Mercator\"],PARAMETER[\"central_meridian\",0],PARAMETER[\"scale_factor\",1],PARAMETER[\"false_easting\",0],PARAMETER[\"false_northing\",0],UNIT[\"metre\",1],AUTHORITY[\"EPSG\",\"3857\"]]";
 

@@ -7,6 +7,7 @@ public sealed class MbTilesArchive : ITileArchive
 {
     private readonly string _connectionString;
 
+    /// <summary>Opens the MBTiles file read-only; throws <see cref="FileNotFoundException"/> when it is missing.</summary>
     public MbTilesArchive(string path)
     {
         if (!File.Exists(path)) throw new FileNotFoundException("MBTiles archive not found.", path);
@@ -16,6 +17,7 @@ public sealed class MbTilesArchive : ITileArchive
         }.ToString();
     }
 
+    /// <inheritdoc />
     public async Task<byte[]> GetTileAsync(int z, int x, int y, CancellationToken ct = default)
     {
         await using var conn = new SqliteConnection(_connectionString);

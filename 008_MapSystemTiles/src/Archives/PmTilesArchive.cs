@@ -38,6 +38,7 @@ public sealed class PmTilesArchive : ITileArchive
     private readonly byte _internalCompression;
     private readonly Entry[] _root;
 
+    /// <summary>Opens the archive and reads its header and root directory; throws <see cref="InvalidDataException"/> for a file that is not PMTiles v3.</summary>
     public PmTilesArchive(string path)
     {
         _file = File.OpenHandle(path, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -54,6 +55,7 @@ public sealed class PmTilesArchive : ITileArchive
         _root = Directory(U64(8), U64(16));
     }
 
+    /// <inheritdoc />
     public Task<byte[]> GetTileAsync(int z, int x, int y, CancellationToken ct = default)
     {
         var id = PMTiles.ZxyToTileId(z, x, y);
@@ -72,6 +74,7 @@ public sealed class PmTilesArchive : ITileArchive
         return Task.FromResult(Array.Empty<byte>());
     }
 
+    /// <inheritdoc />
     public void Dispose() => _file.Dispose();
 
     private byte[] Read(ulong offset, int length)

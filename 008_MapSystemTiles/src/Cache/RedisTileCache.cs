@@ -16,6 +16,7 @@ public sealed class RedisTileCache : ITileCache
     private readonly string _prefix;
     private readonly ILogger<RedisTileCache>? _logger;
 
+    /// <summary>Creates the cache over the shared Redis, its keys under the configured key prefix.</summary>
     public RedisTileCache(IConnectionMultiplexer redis, IOptions<MapSystemCoreOptions> options, ILogger<RedisTileCache>? logger = null)
     {
         _redis = redis;
@@ -25,6 +26,7 @@ public sealed class RedisTileCache : ITileCache
 
     private RedisKey Key(string workspaceId, string layerId) => $"{_prefix}:tiles:{workspaceId}/{layerId}";
 
+    /// <inheritdoc />
     public async Task<byte[]?> GetAsync(TileRequest request, CancellationToken ct = default)
     {
         try
@@ -39,12 +41,14 @@ public sealed class RedisTileCache : ITileCache
         }
     }
 
+    /// <inheritdoc />
     public async Task SetAsync(TileRequest request, byte[] content, CancellationToken ct = default)
     {
         try { await _redis.GetDatabase().HashSetAsync(Key(request.WorkspaceId, request.LayerId), request.ToString(), content); }
         catch (RedisException ex) { _logger?.LogDebug(ex, "redis tile cache write failed for {Tile}", request); }
     }
 
+    /// <inheritdoc />
     public Task InvalidateLayerAsync(string workspaceId, string layerId, CancellationToken ct = default)
         => _redis.GetDatabase().KeyDeleteAsync(Key(workspaceId, layerId));
 }

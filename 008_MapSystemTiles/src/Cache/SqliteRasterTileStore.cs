@@ -298,9 +298,9 @@ ON CONFLICT(zoom_level, tile_column, tile_row) DO UPDATE SET tile_data=excluded.
         return (files, tiles);
     }
 
-    public IReadOnlyList<RasterCachePyramid> Describe(string? workspaceId = null, string? layerId = null)
+    public IReadOnlyList<CachePyramidInfo> Describe(string? workspaceId = null, string? layerId = null)
     {
-        var list = new List<RasterCachePyramid>();
+        var list = new List<CachePyramidInfo>();
         try
         {
             foreach (var file in System.IO.Directory.EnumerateFiles(_dir, "*.mbtiles"))
@@ -314,7 +314,7 @@ ON CONFLICT(zoom_level, tile_column, tile_row) DO UPDATE SET tile_data=excluded.
                 var tiles = levels.Values.Sum();
                 // Size includes the WAL and shared-memory sidecars. A missing file counts as 0.
                 var bytes = Size(file) + Size(file + "-wal") + Size(file + "-shm");
-                list.Add(new RasterCachePyramid(parts.Ws, parts.Layer, parts.GridSet, parts.Format, parts.StyleId,
+                list.Add(new CachePyramidInfo(parts.Ws, parts.Layer, parts.GridSet, parts.Format, parts.StyleId,
                     tiles, bytes, file, levels));
             }
         }

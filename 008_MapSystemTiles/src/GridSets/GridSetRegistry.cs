@@ -301,4 +301,8 @@ public static class GridSetRegistry
 /// <param name="WellKnown">True for an OGC-named grid set whose canonical
 /// tile origin matches the standard (what third-party clients expect);
 /// false for a catalogue CRS served under its own <c>EPSG:n</c> id.</param>
-public sealed record GridSetOption(string Id, string Name, int Epsg, bool WellKnown);
+public sealed record GridSetOption(string Id, string Name, int Epsg, bool WellKnown)
+{
+    /// <summary>What a picker shows for the grid set: its id, name and CRS.</summary>
+    public string Label => $"{Id} — {Name} (EPSG:{Epsg})";
+}

@@ -7,6 +7,7 @@ public sealed class InMemorySeedQueue : ISeedQueue
 {
     private readonly Channel<SeedJob> _jobs = Channel.CreateUnbounded<SeedJob>();
 
+    /// <inheritdoc />
     public Task EnqueueAsync(SeedJob job, CancellationToken ct = default) => _jobs.Writer.WriteAsync(job, ct).AsTask();
 
     /// <summary>Waits until a job is queued; null only if the queue was completed.</summary>

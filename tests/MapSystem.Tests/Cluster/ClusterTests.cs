@@ -37,33 +37,45 @@ public sealed class ClusterTests
     }
 
     /// <summary>
-    /// Two shared-Redis nodes listening on this machine's loopback, each with workspace "dist": a
-    /// PostGIS point layer "spots" on the given table with a red point style.
+    /// Runs <paramref name="test"/> on two shared-Redis nodes listening on this machine's loopback, each
+    /// with workspace "dist": a PostGIS point layer "spots" on a new table with a red point style. The
+    /// nodes, the table and the Redis keys are dropped afterwards.
     /// </summary>
-    private static async Task<(MapSystemFactory A, MapSystemFactory B)> TwoServingNodesAsync(string prefix, string table, int portA, int portB)
+    private static async Task WithTwoServingNodesAsync(int portA, int portB, Func<MapSystemFactory, MapSystemFactory, Task> test)
     {
-        var a = new MapSystemFactory(Node("node-a", portA, prefix, "join-secret"));
-        a.UseKestrel(portA);
-        a.StartServer();
-        var b = new MapSystemFactory(Node("node-b", portB, prefix, "join-secret"));
-        b.UseKestrel(portB);
-        b.StartServer();
-        foreach (var node in new[] { a, b })
+        var prefix = "mstest-" + Guid.NewGuid().ToString("N")[..10];
+        var table = "cluster_spots_" + Guid.NewGuid().ToString("N")[..10];
+        await SqlAsync(PointTable(table));
+        try
         {
-            var writer = node.Services.GetRequiredService<ICatalogWriter>();
-            await writer.UpsertWorkspaceAsync(new Workspace { Id = "dist" });
-            await writer.UpsertDataStoreAsync("dist", new DataStoreConfig { Id = "pg", Kind = DataStoreKind.PostGis, ConnectionString = TestEnv.Postgres });
-            await writer.UpsertStyleAsync("dist", new StyleConfig { Id = "red", Definition = "{\"point\":{\"color\":\"#ff0000\",\"radius\":8}}" });
-            await writer.UpsertLayerAsync("dist", new LayerConfig
+            using var a = new MapSystemFactory(Node("node-a", portA, prefix, "join-secret"));
+            a.UseKestrel(portA);
+            a.StartServer();
+            using var b = new MapSystemFactory(Node("node-b", portB, prefix, "join-secret"));
+            b.UseKestrel(portB);
+            b.StartServer();
+            foreach (var node in new[] { a, b })
             {
-                Id = "spots", DataStoreId = "pg", SourceObject = table, GeometryColumn = "geom", GeometryType = "Point", Srid = 4326,
-                Extent = new BoundingBox(28, 38, 32, 42, 4326), Status = LayerStatus.Published, Protocols = ServiceProtocols.All,
-                StyleIds = ["red"], DefaultStyleId = "red",
-            });
+                var writer = node.Services.GetRequiredService<ICatalogWriter>();
+                await writer.UpsertWorkspaceAsync(new Workspace { Id = "dist" });
+                await writer.UpsertDataStoreAsync("dist", new DataStoreConfig { Id = "pg", Kind = DataStoreKind.PostGis, ConnectionString = TestEnv.Postgres });
+                await writer.UpsertStyleAsync("dist", new StyleConfig { Id = "red", Definition = "{\"point\":{\"color\":\"#ff0000\",\"radius\":8}}" });
+                await writer.UpsertLayerAsync("dist", new LayerConfig
+                {
+                    Id = "spots", DataStoreId = "pg", SourceObject = table, GeometryColumn = "geom", GeometryType = "Point", Srid = 4326,
+                    Extent = new BoundingBox(28, 38, 32, 42, 4326), Status = LayerStatus.Published, Protocols = ServiceProtocols.All,
+                    StyleIds = ["red"], DefaultStyleId = "red",
+                });
+            }
+            foreach (var node in new[] { a, b })
+                await Until(async () => (await node.Services.GetRequiredService<INodeRegistry>().GetLiveNodesAsync()).Count == 2, "both nodes live");
+            await test(a, b);
         }
-        foreach (var node in new[] { a, b })
-            await Until(async () => (await node.Services.GetRequiredService<INodeRegistry>().GetLiveNodesAsync()).Count == 2, "both nodes live");
-        return (a, b);
+        finally
+        {
+            await SqlAsync($"DROP TABLE IF EXISTS {table}");
+            await DropKeysAsync(prefix);
+        }
     }
 
     private static string PointTable(string table) =>
@@ -189,75 +201,45 @@ public sealed class ClusterTests
     }
 
     [Fact]
-    public async Task TilePyramidCopiedToAnotherNodeArrives()
-    {
-        var prefix = "mstest-" + Guid.NewGuid().ToString("N")[..10];
-        var table = "cluster_spots_" + Guid.NewGuid().ToString("N")[..10];
-        await SqlAsync(PointTable(table));
-        try
+    public Task TilePyramidCopiedToAnotherNodeArrives() =>
+        WithTwoServingNodesAsync(47841, 47842, async (a, b) =>
         {
-            var (a, b) = await TwoServingNodesAsync(prefix, table, 47841, 47842);
-            using (a)
-            using (b)
+            var admin = a.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri("http://127.0.0.1:47841") });
+            (await admin.PostAsync("/api/auth/login-form", new FormUrlEncodedContent(new Dictionary<string, string>
             {
-                var admin = a.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri("http://127.0.0.1:47841") });
-                (await admin.PostAsync("/api/auth/login-form", new FormUrlEncodedContent(new Dictionary<string, string>
-                {
-                    ["username"] = "admin", ["password"] = "admin",
-                }))).Dispose();
-                (await admin.GetAsync("/wmts?SERVICE=WMTS&VERSION=1.0.0&REQUEST=GetTile&LAYER=dist:spots&STYLE=default&TILEMATRIXSET=WebMercatorQuad&TILEMATRIX=0&TILEROW=0&TILECOL=0&FORMAT=image/png")).EnsureSuccessStatusCode();
-                var pyramid = Assert.Single(a.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
-                Assert.Empty(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
+                ["username"] = "admin", ["password"] = "admin",
+            }))).Dispose();
+            (await admin.GetAsync("/wmts?SERVICE=WMTS&VERSION=1.0.0&REQUEST=GetTile&LAYER=dist:spots&STYLE=default&TILEMATRIXSET=WebMercatorQuad&TILEMATRIX=0&TILEROW=0&TILECOL=0&FORMAT=image/png")).EnsureSuccessStatusCode();
+            var pyramid = Assert.Single(a.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
+            Assert.Empty(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
 
-                using var copied = await admin.PostAsJsonAsync("/api/tilecache/copy", new
-                {
-                    workspace = "dist", layer = "spots", gridSet = pyramid.GridSet, format = pyramid.Format,
-                    style = pyramid.Style ?? "", targetNodeId = "node-b",
-                });
-                Assert.Equal(HttpStatusCode.OK, copied.StatusCode);
-                var arrived = Assert.Single(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
-                Assert.Equal((pyramid.GridSet, pyramid.Format, pyramid.TileCount), (arrived.GridSet, arrived.Format, arrived.TileCount));
-            }
-        }
-        finally
-        {
-            await SqlAsync($"DROP TABLE IF EXISTS {table}");
-            await DropKeysAsync(prefix);
-        }
-    }
+            using var copied = await admin.PostAsJsonAsync("/api/tilecache/copy", new
+            {
+                workspace = "dist", layer = "spots", gridSet = pyramid.GridSet, format = pyramid.Format,
+                style = pyramid.Style ?? "", targetNodeId = "node-b",
+            });
+            Assert.Equal(HttpStatusCode.OK, copied.StatusCode);
+            var arrived = Assert.Single(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
+            Assert.Equal((pyramid.GridSet, pyramid.Format, pyramid.TileCount), (arrived.GridSet, arrived.Format, arrived.TileCount));
+        });
 
     [Fact]
-    public async Task DistributedWmsRenderReturnsTheSameImageAsALocalOne()
-    {
-        var prefix = "mstest-" + Guid.NewGuid().ToString("N")[..10];
-        var table = "cluster_spots_" + Guid.NewGuid().ToString("N")[..10];
-        await SqlAsync(PointTable(table));
-        try
+    public Task DistributedWmsRenderReturnsTheSameImageAsALocalOne() =>
+        WithTwoServingNodesAsync(47851, 47852, async (a, b) =>
         {
-            var (a, b) = await TwoServingNodesAsync(prefix, table, 47851, 47852);
-            using (a)
-            using (b)
-            {
-                var client = a.CreateClient();
-                const string getMap = "/wms?SERVICE=WMS&VERSION=1.1.1&REQUEST=GetMap&LAYERS=dist:spots&STYLES=&SRS=EPSG:4326&BBOX=28,38,32,42&WIDTH=400&HEIGHT=400&FORMAT=image/png";
-                using var distributed = await client.GetAsync(getMap);
-                Assert.Equal(HttpStatusCode.OK, distributed.StatusCode);
-                Assert.Contains("remote=1", distributed.Headers.GetValues("X-MapSystem-Render").Single());
-                // A background colour keeps the render on this node.
-                using var local = await client.GetAsync(getMap + "&BGCOLOR=0xFFFFFF");
-                Assert.Equal(HttpStatusCode.OK, local.StatusCode);
-                Assert.False(local.Headers.Contains("X-MapSystem-Render"));
+            var client = a.CreateClient();
+            const string getMap = "/wms?SERVICE=WMS&VERSION=1.1.1&REQUEST=GetMap&LAYERS=dist:spots&STYLES=&SRS=EPSG:4326&BBOX=28,38,32,42&WIDTH=400&HEIGHT=400&FORMAT=image/png";
+            using var distributed = await client.GetAsync(getMap);
+            Assert.Equal(HttpStatusCode.OK, distributed.StatusCode);
+            Assert.Contains("remote=1", distributed.Headers.GetValues("X-MapSystem-Render").Single());
+            // A background colour keeps the render on this node.
+            using var local = await client.GetAsync(getMap + "&BGCOLOR=0xFFFFFF");
+            Assert.Equal(HttpStatusCode.OK, local.StatusCode);
+            Assert.False(local.Headers.Contains("X-MapSystem-Render"));
 
-                using var distributedImage = SKBitmap.Decode(await distributed.Content.ReadAsByteArrayAsync());
-                using var localImage = SKBitmap.Decode(await local.Content.ReadAsByteArrayAsync());
-                Assert.Equal(localImage.Pixels, distributedImage.Pixels);
-                Assert.Contains(distributedImage.Pixels, p => p.Red > 200 && p.Green < 80);
-            }
-        }
-        finally
-        {
-            await SqlAsync($"DROP TABLE IF EXISTS {table}");
-            await DropKeysAsync(prefix);
-        }
-    }
+            using var distributedImage = SKBitmap.Decode(await distributed.Content.ReadAsByteArrayAsync());
+            using var localImage = SKBitmap.Decode(await local.Content.ReadAsByteArrayAsync());
+            Assert.Equal(localImage.Pixels, distributedImage.Pixels);
+            Assert.Contains(distributedImage.Pixels, p => p.Red > 200 && p.Green < 80);
+        });
 }

@@ -50,7 +50,7 @@ public sealed class GeoTiffReader : IRasterReader
         };
     }
 
-    private static string? SidecarPrj(string path)
+    internal static string? SidecarPrj(string path)
     {
         var prj = Path.ChangeExtension(path, ".prj");
         return File.Exists(prj) ? File.ReadAllText(prj) : null;

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using MapSystem.Core.Catalog;
 using MapSystem.Core.Domain;
 using MapSystem.DataStores.Abstractions;
-using MapSystem.DataStores.Connections;
 using MapSystem.DataStores.Projection;
 using MapSystem.Tiles.Cache;
 using Microsoft.AspNetCore.Authorization;
