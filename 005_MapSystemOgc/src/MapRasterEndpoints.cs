@@ -49,19 +49,19 @@ public static class MapRasterEndpoints
                     return Results.NotFound();
                 if (!TileMatrix.IsValid(z, x, y)) return Results.NotFound();
 
-                // CQL (cascaded GetMap s=<b64>) bypasses the raster cache.
-                string? cql = null;
+                // An inline MapStyle (the style designer's preview, s=<b64 JSON>) bypasses the raster cache.
+                string? inlineStyle = null;
                 if (!string.IsNullOrEmpty(s))
                 {
-                    try { cql = Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
+                    try { inlineStyle = Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
                     catch { /* malformed */ }
                 }
 
                 RenderResult result;
-                if (cql is not null)
+                if (inlineStyle is not null)
                 {
                     var bounds = TileMatrix.TileBounds3857(z, x, y);
-                    result = await renderer.RenderAsync(new RenderRequest(col.Value.WorkspaceId, col.Value.LayerId, bounds, 256, 256, style, "image/png", true, AttributeFilter: cql), ct);
+                    result = await renderer.RenderAsync(new RenderRequest(col.Value.WorkspaceId, col.Value.LayerId, bounds, 256, 256, style, "image/png", true, InlineStyleJson: inlineStyle), ct);
                     ctx.Response.Headers.CacheControl = "no-store";
                 }
                 else

@@ -1,8 +1,17 @@
+using System.Net.Http.Json;
 using Bunit;
 using MapSystem.Core.Catalog;
+using MapSystem.Core.Domain;
+using MapSystem.Core.Runtime;
+using MapSystem.Core.Security;
+using MapSystem.Host.Components.Layout;
 using MapSystem.Host.Components.Pages;
 using MapSystem.Tests.Support;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using Npgsql;
 using Xunit;
 
 namespace MapSystem.Tests.Ui;
@@ -13,24 +22,47 @@ namespace MapSystem.Tests.Ui;
 /// </summary>
 public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
 {
-    private BunitContext Ui()
+    private BunitContext Ui(UiHost? on = null)
     {
         var ui = new BunitContext();
-        ui.Services.AddFallbackServiceProvider(host.Factory.Services.CreateScope().ServiceProvider);
+        var services = (on ?? host).Factory.Services.CreateScope().ServiceProvider;
+        ui.Services.AddFallbackServiceProvider(services);
+        // bUnit's own container would answer IOptions<T> with defaults: the pages read the host's.
+        ui.Services.AddSingleton(services.GetRequiredService<IOptions<MapSystem.Core.Configuration.MapSystemCoreOptions>>());
+        ui.Services.AddSingleton(services.GetRequiredService<IOptions<MapSystem.Tiles.TilesOptions>>());
+        ui.Services.AddSingleton(services.GetRequiredService<IOptions<MapSystem.Orchestrator.OrchestratorOptions>>());
+        ui.Services.AddSingleton(services.GetRequiredService<IOptions<MapSystem.Orchestrator.ClusterOptions>>());
         ui.JSInterop.Mode = JSRuntimeMode.Loose;
         ui.AddAuthorization().SetAuthorized("admin").SetRoles("Admin");
         return ui;
     }
 
     [Fact]
-    public void Workspaces_page_creates_a_workspace()
+    public async Task Workspaces_page_creates_a_workspace_and_sets_its_members_services_and_inspire_profile()
     {
+        await host.Factory.Services.GetRequiredService<IUserService>().UpsertAsync("dave", "dave-pass", "Viewer");
         using var ui = Ui();
+        var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
         var page = ui.Render<Workspaces>();
         page.Find("input[placeholder^='id']").Change("roads");
         page.Find("button.ms-btn-primary").Click();
-        page.WaitForAssertion(() => Assert.NotNull(host.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("roads")));
-        Assert.Contains("roads", page.Markup);
+        page.WaitForAssertion(() => Assert.NotNull(catalog.GetWorkspace("roads")));
+
+        // A new workspace opens for editing.
+        page.FindAll("select").First(s => s.QuerySelector("option[value=dave]") is not null).Change("dave");
+        page.FindAll(".ms-toolbar").Last().QuerySelectorAll("select")[1].Change("Editor");
+        Button(page, "Üye ekle").Click();
+        page.FindAll("label.ms-toggle").First(l => l.TextContent.Trim() == "WMS").QuerySelector("input")!.Change(false);
+        page.FindAll("label.ms-toggle").First(l => l.TextContent.Contains("INSPIRE")).QuerySelector("input")!.Change(true);
+        page.FindAll("label.ms-field").First(l => l.TextContent.Contains("irtibat kuruluşu")).QuerySelector("input")!.Change("Kurum");
+        Button(page, "Kaydet").Click();
+
+        page.WaitForAssertion(() => Assert.Contains(catalog.GetWorkspace("roads")!.Members, m => m is { Username: "dave", Role: "Editor" }));
+        var roads = catalog.GetWorkspace("roads")!;
+        Assert.False(roads.IsServiceEnabled(ServiceProtocols.Wms));
+        Assert.True(roads.IsServiceEnabled(ServiceProtocols.Wfs));
+        Assert.True(roads.Inspire!.Enabled);
+        Assert.Equal("Kurum", roads.Inspire.ContactOrganisation);
     }
 
     [Fact]
@@ -46,11 +78,11 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
     }
 
     [Fact]
-    public void Map_viewer_draws_a_layer_as_vector_tiles_filters_it_and_shows_what_a_click_hits()
+    public async Task Map_viewer_draws_a_layer_as_vector_tiles_filters_it_and_shows_what_a_click_hits()
     {
         using var ui = Ui();
         var page = ui.Render<MapViewer>();
-        page.Find(".ms-ws-head").Click();
+        page.FindAll(".ms-ws-head").First(h => h.TextContent.Contains("city")).Click();
         page.Find(".ms-layer-row input").Change(true);
         var add = ui.JSInterop.VerifyInvoke("mapSystem.addVectorLayer");
         Assert.Equal(new object[] { "city:points", "/maps/city:points/{z}/{x}/{y}.pbf", "/maps/city:points/style.json" }, add.Arguments.Skip(1));
@@ -62,8 +94,357 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         var filtered = ui.JSInterop.Invocations["mapSystem.addVectorLayer"].Last();
         Assert.Equal("/maps/city:points/{z}/{x}/{y}.pbf?cql=" + Uri.EscapeDataString("name = 'p1'"), filtered.Arguments[2]);
 
-        page.InvokeAsync(() => page.Instance.OnMapClickAsync(32.85, 39.92, 14)).Wait();
+        await page.InvokeAsync(() => page.Instance.OnMapClickAsync(32.85, 39.92, 14));
         var popup = ui.JSInterop.VerifyInvoke("mapSystem.showInfoPopup");
         Assert.Contains("<td>p1</td>", (string)popup.Arguments[3]!);
     }
+
+    [Fact]
+    public async Task Layers_page_stops_publishes_and_sets_up_a_layer_and_groups_it()
+    {
+        var fresh = new UiHost();
+        await fresh.InitializeAsync();
+        try
+        {
+            using var ui = Ui(fresh);
+            var layer = () => fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindLayer("points")!;
+            var page = ui.Render<Layers>();
+            // The page re-renders on catalogue changes, so each element is found and clicked in one step.
+            await page.InvokeAsync(() => page.FindAll("tr.ms-row-click").First(r => r.TextContent.Contains("shp")).Click());
+            await page.InvokeAsync(() => Button(page, "Durdur").Click());
+            page.WaitForAssertion(() => Assert.Equal(LayerStatus.Stopped, layer().Status));
+            await page.InvokeAsync(() => Button(page, "Yayınla").Click());
+            page.WaitForAssertion(() => Assert.Equal(LayerStatus.Published, layer().Status));
+            await page.InvokeAsync(() => Button(page, "Cache temizle").Click());
+            page.WaitForAssertion(() => Assert.Contains("city:points önbelleği temizlendi.", page.Markup));
+
+            // Layer settings: title, native CRS through CrsSelect, extent computed from the data.
+            AngleSharp.Dom.IElement Field(string label) => page.FindAll(".ms-field").First(f => f.TextContent.StartsWith(label));
+            await page.InvokeAsync(() => Button(page, "Ayarlar").Click());
+            await page.InvokeAsync(() => Field("Başlık (görünen ad)").QuerySelector("input")!.Change("Noktalar"));
+            await page.InvokeAsync(() => Field("Yerel SRID").QuerySelector("button")!.Click());
+            await page.InvokeAsync(() => page.Find(".ms-crs-pop input").Input("4326"));
+            await page.InvokeAsync(() => page.FindAll(".ms-crs-opt").First(o => o.TextContent.Contains("EPSG:4326")).Click());
+            await page.InvokeAsync(() => Button(page, "Veriden hesapla").Click());
+            page.WaitForAssertion(() => Assert.NotEmpty(Field("min X").QuerySelector("input")!.GetAttribute("value")!));
+            await page.InvokeAsync(() => page.FindAll("button.ms-btn-primary").Last(b => b.TextContent == "Kaydet").Click());
+            page.WaitForAssertion(() => Assert.Equal("Noktalar", layer().Title["tr"]));
+            Assert.Equal(4326, layer().Srid);
+            Assert.Equal(32.8, layer().Extent!.Value.MinX, 3);
+            Assert.Equal(39.95, layer().Extent!.Value.MaxY, 3);
+
+            // A group of the layer.
+            await page.InvokeAsync(() => Button(page, "+ Grup oluştur").Click());
+            await page.InvokeAsync(() => Field("Grup adı (servis)").QuerySelector("input")!.Change("all"));
+            await page.InvokeAsync(() => page.FindAll("select").First(x => x.QuerySelector("option[value=points]") is not null).Change("points"));
+            await page.InvokeAsync(() => Button(page, "Ekle").Click());
+            await page.InvokeAsync(() => page.FindAll("button.ms-btn-primary").Last(b => b.TextContent == "Kaydet").Click());
+            page.WaitForAssertion(() => Assert.Equal(["points"], fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindLayerGroup("all")!.LayerIds));
+        }
+        finally { await fresh.DisposeAsync(); }
+    }
+
+    [Fact]
+    public async Task Style_designer_previews_the_edited_style_and_saves_it()
+    {
+        using var ui = Ui();
+        var page = ui.Render<StyleDesigner>(p => p.Add(x => x.Ws, "city").Add(x => x.StyleId, "red"));
+        page.FindAll("select").First(s => s.InnerHtml.Contains("city:points")).Change("city:points");
+        page.FindAll("input[type=color]")[2].Change("#ff0000");
+        var url = (string)ui.JSInterop.Invocations["mapSystem.setPreviewUrl"].Last().Arguments[1]!;
+        Assert.StartsWith("/maps/city:points/{z}/{x}/{y}.png?s=", url);
+        var previewed = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Uri.UnescapeDataString(url[(url.IndexOf("?s=") + 3)..])));
+        Assert.Contains("#ff0000", previewed);
+        // The preview tile over a point is drawn in the edited colour.
+        var (tx, ty) = TileOf(32.85, 39.92, 10);
+        using var tile = SkiaSharp.SKBitmap.Decode(await host.Admin.GetByteArrayAsync(url.Replace("{z}", "10").Replace("{x}", tx.ToString()).Replace("{y}", ty.ToString())));
+        Assert.Contains(tile.Pixels, p => p.Red > 200 && p.Green < 60 && p.Blue < 60 && p.Alpha > 200);
+
+        Button(page, "Kaydet").Click();
+        page.WaitForAssertion(() => Assert.Contains("#ff0000", host.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindStyle("red")!.Definition));
+        Assert.EndsWith("/styles", ui.Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public async Task Style_designer_imports_sld_adds_a_rule_and_uploads_an_icon()
+    {
+        (await host.Admin.PostAsJsonAsync("/api/workspaces/city/styles", new { id = "imported" })).EnsureSuccessStatusCode();
+        using var ui = Ui();
+        var page = ui.Render<StyleDesigner>(p => p.Add(x => x.Ws, "city").Add(x => x.StyleId, "imported"));
+        Button(page, "Stil içe aktar").Click();
+        await page.InvokeAsync(() => page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromText(Sld, "red.sld")));
+        // The SLD's rule lands in the rules; the page opens the base style.
+        page.WaitForAssertion(() => Assert.Contains("Koşullu kurallar (1)", page.Find(".ms-sd-tabs").TextContent));
+
+        // An uploaded icon goes to the base point symbol once that is on.
+        page.FindAll(".ms-panel input[type=checkbox]")[2].Change(true);
+        using (var bitmap = new SkiaSharp.SKBitmap(4, 4))
+        using (var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+            await page.InvokeAsync(() => page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(png.ToArray(), "pin.png", contentType: "image/png")));
+        page.WaitForAssertion(() => Assert.Contains("Yüklendi:", page.Markup));
+
+        page.FindAll("button.ms-sd-tab").First(b => b.TextContent.StartsWith("Koşullu kurallar")).Click();
+        Button(page, "+ Kural ekle").Click();
+        page.FindAll("input[placeholder^='max_speed']").Last().Change("name = 'p1'");
+        Button(page, "Kaydet").Click();
+
+        var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
+        page.WaitForAssertion(() => Assert.Contains("name = 'p1'", catalog.GetWorkspace("city")!.FindStyle("imported")!.Definition));
+        var saved = System.Text.Json.JsonDocument.Parse(catalog.GetWorkspace("city")!.FindStyle("imported")!.Definition!).RootElement;
+        Assert.Equal("#ff0000", saved.GetProperty("rules")[0].GetProperty("point").GetProperty("color").GetString(), ignoreCase: true);
+        Assert.Equal("name = 'p1'", saved.GetProperty("rules")[1].GetProperty("filter").GetString());
+        Assert.False(string.IsNullOrEmpty(saved.GetProperty("point").GetProperty("iconId").GetString()));
+    }
+
+    private const string Sld = """
+        <StyledLayerDescriptor version="1.0.0" xmlns="http://www.opengis.net/sld" xmlns:ogc="http://www.opengis.net/ogc">
+          <NamedLayer><Name>points</Name><UserStyle><FeatureTypeStyle><Rule>
+            <PointSymbolizer><Graphic><Mark><WellKnownName>circle</WellKnownName>
+              <Fill><CssParameter name="fill">#ff0000</CssParameter></Fill></Mark><Size>8</Size></Graphic></PointSymbolizer>
+          </Rule></FeatureTypeStyle></UserStyle></NamedLayer>
+        </StyledLayerDescriptor>
+        """;
+
+    [Fact]
+    public async Task Settings_page_saves_the_budget_stages_a_backup_adds_a_user_and_shows_the_audit()
+    {
+        // A staged restore sits beside the data directory, where every host looks at start: this one has its own parent.
+        var parent = Path.Combine(Path.GetTempPath(), "ui-settings-" + Guid.NewGuid().ToString("N"));
+        var fresh = new UiHost(new MapSystemFactory(dataDirectory: Path.Combine(parent, "data")));
+        await fresh.InitializeAsync();
+        try
+        {
+            using var ui = Ui(fresh);
+            var page = ui.Render<Settings>();
+            page.FindAll(".ms-tab")[1].Click();
+            page.Find("input[type=range]").Change(55);
+            Button(page, "Kaydet").Click();
+            page.WaitForAssertion(() => Assert.Equal(55, fresh.Factory.Services.GetRequiredService<ISystemSettingsService>().Current.MaxCpuPercent));
+
+            // A backup downloaded through the page's link is read back and staged for the next start.
+            page.FindAll(".ms-tab")[2].Click();
+            var backup = await fresh.Admin.GetByteArrayAsync("/" + page.Find("a[href='api/backup']").GetAttribute("href"));
+            page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(backup, "backup.zip"));
+            page.WaitForAssertion(() => Button(page, "Geri yüklemeyi hazırla").Click());
+            page.WaitForAssertion(() => Assert.Contains("Hazırlandı.", page.Markup));
+            Assert.True(File.Exists(MapSystem.Ogc.BackupApiEndpoints.MarkerPath(fresh.Factory.DataDirectory)));
+
+            page.FindAll(".ms-tab")[3].Click();
+            page.Find("input[placeholder='kullanıcı adı']").Change("carol");
+            page.Find("input[placeholder='şifre (≥6)']").Change("carol-pass");
+            page.Find(".ms-users-form button").Click();
+            page.WaitForAssertion(() => Assert.Contains(fresh.Factory.Services.GetRequiredService<IUserService>().ListAsync().Result, u => u.Username == "carol"));
+
+            page.FindAll(".ms-tab")[4].Click();
+            page.WaitForAssertion(() => Assert.Contains("UI backup.stage backup.zip", page.Markup));
+        }
+        finally
+        {
+            await fresh.DisposeAsync();
+            Directory.Delete(parent, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void Layout_switches_the_theme_and_links_both_languages_to_the_current_page()
+    {
+        using var ui = Ui();
+        var layout = ui.Render<MainLayout>(p => p.Add(x => x.Body, b => b.AddContent(0, "body")));
+        Assert.Equal("set-culture?culture=en&redirect=/", layout.Find("a[lang=en]").GetAttribute("href"));
+        Assert.Equal("set-culture?culture=tr&redirect=/", layout.Find("a[lang=tr]").GetAttribute("href"));
+        layout.Find("button[aria-label=Tema]").Click();
+        Assert.Equal("dark", ui.JSInterop.Invocations["msSetTheme"].Last().Arguments[0]);
+        Assert.Equal("dark", layout.Find(".ms-shell").GetAttribute("data-theme"));
+    }
+
+    [Fact]
+    public async Task Connect_wizard_discovers_a_postgis_table_and_publishes_it()
+    {
+        var table = "ui_wizard_" + Guid.NewGuid().ToString("N")[..8];
+        var pg = new NpgsqlConnectionStringBuilder(TestEnv.Postgres);
+        await using var db = new NpgsqlConnection(pg.ConnectionString);
+        await db.OpenAsync();
+        await new NpgsqlCommand($"CREATE TABLE public.{table} (id serial PRIMARY KEY, name text, geom geometry(Point, 4326)); " +
+            $"INSERT INTO public.{table} (name, geom) VALUES ('a', ST_SetSRID(ST_MakePoint(32.8, 39.9), 4326))", db).ExecuteNonQueryAsync();
+        var fresh = new UiHost();
+        await fresh.InitializeAsync();
+        try
+        {
+            using var ui = Ui(fresh);
+            var page = ui.Render<DataSourceWizard>();
+            page.FindAll("button.ms-kind-card").First(b => b.TextContent.Contains("PostGIS")).Click();
+            page.Find("input[placeholder='örn. kurum-pg']").Change("wizard-pg");
+            page.Find("input[placeholder='localhost']").Change(pg.Host!);
+            page.Find("input[placeholder='5432']").Change(pg.Port.ToString());
+            page.Find("input[placeholder='gis']").Change(pg.Database!);
+            page.FindAll(".ms-field-grid .ms-field input")[3].Change(pg.Username!);
+            page.Find("input[type=password]").Change(pg.Password!);
+            Button(page, "Devam: katmanları bul").Click();
+            page.WaitForAssertion(() => page.FindAll("tr").First(r => r.TextContent.Contains(table)), TimeSpan.FromSeconds(10));
+            page.FindAll("tr").First(r => r.TextContent.Contains(table)).QuerySelector("input[type=checkbox]")!.Change(true);
+            page.Find(".ms-panel .ms-btn-primary").Click();
+            page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent.Contains("Kaydet ve yayınla")).Click());
+            page.WaitForAssertion(() => Assert.EndsWith("/layers", ui.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(10));
+            var ws = fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!;
+            var layer = Assert.Single(ws.Layers, l => l.DataStoreId == "wizard-pg");
+            Assert.Equal(LayerStatus.Published, layer.Status);
+            Assert.Contains(table, layer.SourceObject);
+        }
+        finally
+        {
+            await new NpgsqlCommand($"DROP TABLE IF EXISTS public.{table}", db).ExecuteNonQueryAsync();
+            await fresh.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Tile_cache_page_adds_a_grid_set_seeds_with_progress_and_truncates()
+    {
+        using var ui = Ui();
+        var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
+        var page = ui.Render<TileCache>();
+        // The page re-renders while a seed runs, so each element is found and used in one step.
+        Task Tap(Func<AngleSharp.Dom.IElement> find) => page.InvokeAsync(() => find().Click());
+        AngleSharp.Dom.IElement Row() => page.FindAll(".ms-cache-table > tbody > tr").First(r => r.QuerySelector("td > .ms-mono")?.TextContent == "points");
+        AngleSharp.Dom.IElement RowButton(string text) => Row().QuerySelectorAll("button").First(b => b.TextContent == text);
+        await Tap(() => page.FindAll(".ms-ws-head").First(h => h.TextContent.Contains("city")));
+
+        await Tap(() => RowButton("+ Grid set"));
+        await Tap(() => Row().QuerySelectorAll(".ms-crs-opt").First(o => o.TextContent.Contains("WorldCRS84Quad")));
+        page.WaitForAssertion(() => Assert.Contains("WorldCRS84Quad", catalog.GetWorkspace("city")!.FindLayer("points")!.GridSetIds));
+
+        await Tap(() => RowButton("Seed…"));
+        await page.InvokeAsync(() => page.FindAll("label.ms-field").First(l => l.TextContent.Contains("Max zoom")).QuerySelector("input")!.Input("1"));
+        await Tap(() => Button(page, "Seed başlat"));
+        Assert.Contains("Seed başlatıldı.", page.Markup);
+        page.WaitForAssertion(() => Assert.Contains("(%100", page.Markup), TimeSpan.FromSeconds(20));
+        page.WaitForAssertion(() => { Tap(() => Button(page, "Yenile")).Wait(); Assert.Contains("z1:", Row().TextContent); }, TimeSpan.FromSeconds(5));
+
+        await Tap(() => RowButton("Tümünü temizle"));
+        page.WaitForAssertion(() => Assert.Contains("city:points önbelleği tamamen temizlendi.", page.Markup));
+        Assert.DoesNotContain("z1:", Row().TextContent);
+    }
+
+    [Fact]
+    public async Task Tile_cache_page_exports_a_layer_to_pmtiles_for_download()
+    {
+        using var ui = Ui();
+        var page = ui.Render<TileCache>();
+        var pm = () => page.FindAll(".ms-panel").First(p => p.TextContent.Contains("PMTiles dışa aktarma"));
+        await page.InvokeAsync(() => pm().QuerySelector("select")!.Change("city:points"));
+        await page.InvokeAsync(() => pm().QuerySelectorAll("input[type=number]")[1].Change("3"));
+        await page.InvokeAsync(() => Button(page, "Dışa aktar").Click());
+        Assert.Contains("Başladı:", pm().TextContent);
+        var download = page.WaitForElement("a[href^='/api/tilecache/pmtiles/']", TimeSpan.FromSeconds(20)).GetAttribute("href")!;
+        var archive = await host.Admin.GetByteArrayAsync(download);
+        Assert.Equal("PMTiles", System.Text.Encoding.ASCII.GetString(archive, 0, 7));
+    }
+
+    [Fact]
+    public async Task Dashboard_counts_layers_sources_styles_and_workspaces()
+    {
+        var fresh = new UiHost();
+        await fresh.InitializeAsync();
+        try
+        {
+            (await fresh.Admin.PostAsJsonAsync("/api/workspaces/city/layers",
+                new { id = "draft", dataStoreId = "shp", sourceObject = "points", status = 0 })).EnsureSuccessStatusCode();
+            using var ui = Ui(fresh);
+            var values = ui.Render<Dashboard>().FindAll(".ms-metric-value").Select(v => v.TextContent).Take(5);
+            // Layers, published, sources, styles, workspaces.
+            Assert.Equal(new[] { "2", "1", "1", "1", "1" }, values);
+        }
+        finally { await fresh.DisposeAsync(); }
+    }
+
+    [Fact]
+    public async Task Catalog_services_page_previews_a_template_and_saves_it()
+    {
+        using var ui = Ui();
+        var page = ui.Render<CatalogServices>();
+        page.Find(".ms-cat-ws select").Change("city");
+        Button(page, "+ Yeni şablon").Click();
+        page.Find("input[placeholder='ör. projeler']").Change("points-tpl");
+        page.FindAll("select").First(s => s.QuerySelector("option[value=points]") is not null).Change("points");
+        page.Find(".ms-cat-fieldrow").QuerySelectorAll("select")[1].Change("name");
+        Button(page, "Önizle").Click();
+        page.WaitForAssertion(() => Assert.Contains("3 kayıt üretilecek", page.Markup));
+        Assert.Contains("p1", page.Markup);
+        Button(page, "Kaydet").Click();
+        page.WaitForAssertion(() => Assert.NotNull(host.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindCatalogTemplate("points-tpl")));
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await host.Admin.GetAsync("/city/csw?SERVICE=CSW&REQUEST=GetRecords&Q=tpl:points-tpl")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Map_viewer_3d_loads_each_layer_from_ogc_api_features_and_focuses_on_it()
+    {
+        using var ui = Ui();
+        ui.JSInterop.Setup<string>("mapSystem3d.initScene", _ => true).SetResult("scene1");
+        ui.JSInterop.Setup<int>("mapSystem3d.loadLayer", _ => true).SetResult(3);
+        var page = ui.Render<MapViewer3D>();
+        page.WaitForAssertion(() => ui.JSInterop.VerifyInvoke("mapSystem3d.focusData"));
+        var load = ui.JSInterop.Invocations["mapSystem3d.loadLayer"].Single(i => Equals(i.Arguments[1], "city:points"));
+        Assert.Equal(new object[] { "scene1", "city:points", "/ogc/collections/city:points/items?limit=20000", "#0052cc" }, load.Arguments);
+        AngleSharp.Dom.IElement Row() => page.FindAll(".ms-layer-row").First(r => r.TextContent.Trim().StartsWith("points ("));
+        Assert.Contains("(3)", Row().TextContent);
+        // The URL the scene loads answers GeoJSON with the layer's features.
+        Assert.Contains("\"FeatureCollection\"", await host.Admin.GetStringAsync((string)load.Arguments[2]!));
+
+        Row().QuerySelector("input")!.Change(false);
+        Assert.Equal(new object[] { "scene1", "city:points", false }, ui.JSInterop.VerifyInvoke("mapSystem3d.setLayerVisible").Arguments);
+        Row().QuerySelector("input")!.Change(true);
+        Assert.Equal(new object[] { "scene1", "city:points" }, ui.JSInterop.VerifyInvoke("mapSystem3d.focusLayer").Arguments);
+    }
+
+    [Fact]
+    public void Services_page_lists_a_workspaces_endpoints_and_copies_them()
+    {
+        using var ui = Ui();
+        var page = ui.Render<Services>();
+        var wms = page.FindAll("li").First(li => li.TextContent.Contains("/city/wms?"));
+        wms.QuerySelector("button")!.Click();
+        Assert.Equal("http://localhost/city/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetCapabilities", ui.JSInterop.VerifyInvoke("msCopyText").Arguments[0]);
+    }
+
+    [Fact]
+    public void Cluster_page_shows_this_node_and_pins_a_layer_to_it()
+    {
+        using var ui = Ui();
+        var page = ui.Render<MapSystem.Host.Components.Pages.Cluster>();
+        page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".ms-matrix-cell")), TimeSpan.FromSeconds(15));
+        Assert.Contains("bu node", page.Markup);
+        page.Find(".ms-matrix-cell").Click();
+        page.WaitForAssertion(() => Assert.Contains("pinned", page.Find(".ms-matrix-cell").ClassName));
+        Assert.True(host.Factory.Services.GetRequiredService<MapSystem.Orchestrator.PlacementEngine>().ManualPins.ContainsKey("city:points"));
+    }
+
+    [Fact]
+    public async Task Performance_page_shows_the_tile_timings_of_a_layer()
+    {
+        var (x, y) = TileOf(32.85, 39.92, 10);
+        (await host.Admin.GetAsync($"/maps/city:points/10/{x}/{y}.pbf")).EnsureSuccessStatusCode();
+        using var ui = Ui();
+        Assert.Contains("points", ui.Render<Performance>().Find(".ms-table tbody").TextContent);
+    }
+
+    [Fact]
+    public void Api_docs_page_switches_language_and_copies_an_example()
+    {
+        using var ui = Ui();
+        var page = ui.Render<ApiDocs>();
+        Button(page, "English").Click();
+        Assert.Equal("API & Service Documentation", page.Find("h1").TextContent);
+        page.Find("button[title=Copy]").Click();
+        Assert.StartsWith("http://localhost/", (string)ui.JSInterop.VerifyInvoke("msCopyText").Arguments[0]!);
+    }
+
+    private static (int X, int Y) TileOf(double lon, double lat, int z)
+    {
+        var n = 1 << z;
+        var rad = lat * Math.PI / 180;
+        return ((int)((lon + 180) / 360 * n), (int)((1 - Math.Log(Math.Tan(rad) + 1 / Math.Cos(rad)) / Math.PI) / 2 * n));
+    }
+
+    private static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.FindAll("button").First(b => b.TextContent.Trim() == text);
 }

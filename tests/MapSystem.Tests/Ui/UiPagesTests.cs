@@ -10,7 +10,11 @@ namespace MapSystem.Tests.Ui;
 /// <summary>One host with a published point layer ("city:points") and a style ("red"), signed in as admin.</summary>
 public sealed class UiHost : IAsyncLifetime
 {
-    public MapSystemFactory Factory { get; } = new();
+    public UiHost() : this(new MapSystemFactory()) { }
+
+    internal UiHost(MapSystemFactory factory) => Factory = factory;
+
+    public MapSystemFactory Factory { get; }
     public HttpClient Admin { get; private set; } = null!;
 
     public async Task InitializeAsync()

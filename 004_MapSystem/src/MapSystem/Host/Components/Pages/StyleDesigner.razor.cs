@@ -1029,11 +1029,10 @@ public class StyleDesigner : ComponentBase, IAsyncDisposable
     {
         if (_map is not null)
         {
-            // The JS dispose call is skipped without error if the circuit has already
-            // disconnected, so that the .NET reference is still released when the page is
-            // disposed.
-            try { await JS.InvokeVoidAsync("mapSystem.disposeRaster", _map); } catch (JSDisconnectedException) { }
-            await _map.DisposeAsync(); _map = null;
+            // Both JS calls are skipped without error if the circuit has already disconnected, so
+            // that the .NET reference is still released when the page is disposed.
+            try { await JS.InvokeVoidAsync("mapSystem.disposeRaster", _map); await _map.DisposeAsync(); } catch (JSDisconnectedException) { }
+            _map = null;
         }
     }
 
