@@ -6,6 +6,7 @@ using MapSystem.Core.Runtime;
 using MapSystem.Core.Security;
 using MapSystem.Host.Components.Layout;
 using MapSystem.Host.Components.Pages;
+using MapSystem.Tests.Admin;
 using MapSystem.Tests.Support;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -22,6 +23,8 @@ namespace MapSystem.Tests.Ui;
 /// </summary>
 public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
 {
+    private const int Limit = UiHost.Limit;
+
     private BunitContext Ui(UiHost? on = null)
     {
         var ui = new BunitContext();
@@ -37,7 +40,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         return ui;
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Workspaces_page_creates_a_workspace_and_sets_its_members_services_and_inspire_profile()
     {
         await host.Factory.Services.GetRequiredService<IUserService>().UpsertAsync("dave", "dave-pass", "Viewer");
@@ -65,19 +68,19 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.Equal("Kurum", roads.Inspire.ContactOrganisation);
     }
 
-    [Fact]
-    public void Processes_page_runs_a_buffer()
+    [Fact(Timeout = Limit)]
+    public async Task Processes_page_runs_a_buffer()
     {
         using var ui = Ui();
         var page = ui.Render<Processes>();
         page.FindAll("button.ms-proc-item").First(b => b.QuerySelector(".ms-mono")!.TextContent == "buffer").Click();
         page.Find("textarea").Change("{\"type\":\"Point\",\"coordinates\":[29,41]}");
         page.FindAll("textarea")[1].Change("1");
-        page.Find("button.ms-btn-primary").Click();
+        await page.InvokeAsync(() => page.Find("button.ms-btn-primary").Click());
         page.WaitForAssertion(() => Assert.Contains("Polygon", page.Find("pre.ms-proc-result").TextContent));
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Map_viewer_draws_a_layer_as_vector_tiles_filters_it_and_shows_what_a_click_hits()
     {
         using var ui = Ui();
@@ -99,7 +102,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.Contains("<td>p1</td>", (string)popup.Arguments[3]!);
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Layers_page_stops_publishes_and_sets_up_a_layer_and_groups_it()
     {
         var fresh = new UiHost();
@@ -144,7 +147,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         finally { await fresh.DisposeAsync(); }
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Style_designer_previews_the_edited_style_and_saves_it()
     {
         using var ui = Ui();
@@ -165,14 +168,14 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.EndsWith("/styles", ui.Services.GetRequiredService<NavigationManager>().Uri);
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Style_designer_imports_sld_adds_a_rule_and_uploads_an_icon()
     {
         (await host.Admin.PostAsJsonAsync("/api/workspaces/city/styles", new { id = "imported" })).EnsureSuccessStatusCode();
         using var ui = Ui();
         var page = ui.Render<StyleDesigner>(p => p.Add(x => x.Ws, "city").Add(x => x.StyleId, "imported"));
         Button(page, "Stil içe aktar").Click();
-        await page.InvokeAsync(() => page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromText(Sld, "red.sld")));
+        page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromText(Sld, "red.sld"));
         // The SLD's rule lands in the rules; the page opens the base style.
         page.WaitForAssertion(() => Assert.Contains("Koşullu kurallar (1)", page.Find(".ms-sd-tabs").TextContent));
 
@@ -180,7 +183,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         page.FindAll(".ms-panel input[type=checkbox]")[2].Change(true);
         using (var bitmap = new SkiaSharp.SKBitmap(4, 4))
         using (var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
-            await page.InvokeAsync(() => page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(png.ToArray(), "pin.png", contentType: "image/png")));
+            page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(png.ToArray(), "pin.png", contentType: "image/png"));
         page.WaitForAssertion(() => Assert.Contains("Yüklendi:", page.Markup));
 
         page.FindAll("button.ms-sd-tab").First(b => b.TextContent.StartsWith("Koşullu kurallar")).Click();
@@ -189,7 +192,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Button(page, "Kaydet").Click();
 
         var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
-        page.WaitForAssertion(() => Assert.Contains("name = 'p1'", catalog.GetWorkspace("city")!.FindStyle("imported")!.Definition));
+        page.WaitForAssertion(() => Assert.EndsWith("/styles", ui.Services.GetRequiredService<NavigationManager>().Uri));
         var saved = System.Text.Json.JsonDocument.Parse(catalog.GetWorkspace("city")!.FindStyle("imported")!.Definition!).RootElement;
         Assert.Equal("#ff0000", saved.GetProperty("rules")[0].GetProperty("point").GetProperty("color").GetString(), ignoreCase: true);
         Assert.Equal("name = 'p1'", saved.GetProperty("rules")[1].GetProperty("filter").GetString());
@@ -205,7 +208,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         </StyledLayerDescriptor>
         """;
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Settings_page_saves_the_budget_stages_a_backup_adds_a_user_and_shows_the_audit()
     {
         // A staged restore sits beside the data directory, where every host looks at start: this one has its own parent.
@@ -245,19 +248,19 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         }
     }
 
-    [Fact]
-    public void Layout_switches_the_theme_and_links_both_languages_to_the_current_page()
+    [Fact(Timeout = Limit)]
+    public async Task Layout_switches_the_theme_and_links_both_languages_to_the_current_page()
     {
         using var ui = Ui();
         var layout = ui.Render<MainLayout>(p => p.Add(x => x.Body, b => b.AddContent(0, "body")));
         Assert.Equal("set-culture?culture=en&redirect=/", layout.Find("a[lang=en]").GetAttribute("href"));
         Assert.Equal("set-culture?culture=tr&redirect=/", layout.Find("a[lang=tr]").GetAttribute("href"));
-        layout.Find("button[aria-label=Tema]").Click();
+        await layout.InvokeAsync(() => layout.Find("button[aria-label=Tema]").Click());
         Assert.Equal("dark", ui.JSInterop.Invocations["msSetTheme"].Last().Arguments[0]);
         Assert.Equal("dark", layout.Find(".ms-shell").GetAttribute("data-theme"));
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Connect_wizard_discovers_a_postgis_table_and_publishes_it()
     {
         var table = "ui_wizard_" + Guid.NewGuid().ToString("N")[..8];
@@ -297,7 +300,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         }
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Tile_cache_page_adds_a_grid_set_seeds_with_progress_and_truncates()
     {
         using var ui = Ui();
@@ -325,7 +328,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.DoesNotContain("z1:", Row().TextContent);
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Tile_cache_page_exports_a_layer_to_pmtiles_for_download()
     {
         using var ui = Ui();
@@ -340,7 +343,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.Equal("PMTiles", System.Text.Encoding.ASCII.GetString(archive, 0, 7));
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Dashboard_counts_layers_sources_styles_and_workspaces()
     {
         var fresh = new UiHost();
@@ -357,7 +360,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         finally { await fresh.DisposeAsync(); }
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Catalog_services_page_previews_a_template_and_saves_it()
     {
         using var ui = Ui();
@@ -375,7 +378,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.Equal(System.Net.HttpStatusCode.OK, (await host.Admin.GetAsync("/city/csw?SERVICE=CSW&REQUEST=GetRecords&Q=tpl:points-tpl")).StatusCode);
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Map_viewer_3d_loads_each_layer_from_ogc_api_features_and_focuses_on_it()
     {
         using var ui = Ui();
@@ -396,29 +399,29 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.Equal(new object[] { "scene1", "city:points" }, ui.JSInterop.VerifyInvoke("mapSystem3d.focusLayer").Arguments);
     }
 
-    [Fact]
-    public void Services_page_lists_a_workspaces_endpoints_and_copies_them()
+    [Fact(Timeout = Limit)]
+    public async Task Services_page_lists_a_workspaces_endpoints_and_copies_them()
     {
         using var ui = Ui();
         var page = ui.Render<Services>();
         var wms = page.FindAll("li").First(li => li.TextContent.Contains("/city/wms?"));
-        wms.QuerySelector("button")!.Click();
+        await page.InvokeAsync(() => wms.QuerySelector("button")!.Click());
         Assert.Equal("http://localhost/city/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetCapabilities", ui.JSInterop.VerifyInvoke("msCopyText").Arguments[0]);
     }
 
-    [Fact]
-    public void Cluster_page_shows_this_node_and_pins_a_layer_to_it()
+    [Fact(Timeout = Limit)]
+    public async Task Cluster_page_shows_this_node_and_pins_a_layer_to_it()
     {
         using var ui = Ui();
         var page = ui.Render<MapSystem.Host.Components.Pages.Cluster>();
         page.WaitForAssertion(() => Assert.NotEmpty(page.FindAll(".ms-matrix-cell")), TimeSpan.FromSeconds(15));
         Assert.Contains("bu node", page.Markup);
-        page.Find(".ms-matrix-cell").Click();
+        await page.InvokeAsync(() => page.Find(".ms-matrix-cell").Click());
         page.WaitForAssertion(() => Assert.Contains("pinned", page.Find(".ms-matrix-cell").ClassName));
         Assert.True(host.Factory.Services.GetRequiredService<MapSystem.Orchestrator.PlacementEngine>().ManualPins.ContainsKey("city:points"));
     }
 
-    [Fact]
+    [Fact(Timeout = Limit)]
     public async Task Performance_page_shows_the_tile_timings_of_a_layer()
     {
         var (x, y) = TileOf(32.85, 39.92, 10);
@@ -427,12 +430,12 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.Contains("points", ui.Render<Performance>().Find(".ms-table tbody").TextContent);
     }
 
-    [Fact]
-    public void Api_docs_page_switches_language_and_copies_an_example()
+    [Fact(Timeout = Limit)]
+    public async Task Api_docs_page_switches_language_and_copies_an_example()
     {
         using var ui = Ui();
         var page = ui.Render<ApiDocs>();
-        Button(page, "English").Click();
+        await page.InvokeAsync(() => Button(page, "English").Click());
         Assert.Equal("API & Service Documentation", page.Find("h1").TextContent);
         page.Find("button[title=Copy]").Click();
         Assert.StartsWith("http://localhost/", (string)ui.JSInterop.VerifyInvoke("msCopyText").Arguments[0]!);
@@ -443,6 +446,34 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         var n = 1 << z;
         var rad = lat * Math.PI / 180;
         return ((int)((lon + 180) / 360 * n), (int)((1 - Math.Log(Math.Tan(rad) + 1 / Math.Cos(rad)) / Math.PI) / 2 * n));
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Connect_wizard_uploads_a_shapefile_and_publishes_it()
+    {
+        var fresh = new UiHost();
+        await fresh.InitializeAsync();
+        try
+        {
+            var shp = AdminClient.WritePointShapefile(Path.Combine(fresh.Factory.DataDirectory, "local"), "upl");
+            using var ui = Ui(fresh);
+            var page = ui.Render<DataSourceWizard>();
+            await page.InvokeAsync(() => page.FindAll("button.ms-kind-card").First(b => b.TextContent.Contains("Shapefile")).Click());
+            page.FindComponent<InputFile>().UploadFiles(new[] { ".shp", ".shx", ".dbf" }
+                .Select(ext => InputFileContent.CreateFromBinary(File.ReadAllBytes(Path.ChangeExtension(shp, ext)), "upl" + ext)).ToArray());
+            page.WaitForAssertion(() => Assert.Contains("3 dosya yüklendi", page.Markup));
+            page.Find("input[placeholder='örn. kurum-pg']").Change("uploaded");
+            await page.InvokeAsync(() => Button(page, "Devam: katmanları bul").Click());
+            page.WaitForAssertion(() => page.FindAll("tr").First(r => r.TextContent.Contains("upl")).QuerySelector("input[type=checkbox]")!.Change(true));
+            await page.InvokeAsync(() => page.Find(".ms-panel .ms-btn-primary").Click());
+            page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent.Contains("Kaydet ve yayınla")).Click());
+            page.WaitForAssertion(() => Assert.EndsWith("/layers", ui.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(10));
+
+            var layer = Assert.Single(fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.Layers, l => l.DataStoreId == "uploaded");
+            var items = await fresh.Admin.GetStringAsync($"/ogc/collections/city:{layer.Id}/items");
+            Assert.Contains("\"numberReturned\":3", items);
+        }
+        finally { await fresh.DisposeAsync(); }
     }
 
     private static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> page, string text) where T : IComponent =>

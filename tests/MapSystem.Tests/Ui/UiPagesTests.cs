@@ -15,6 +15,9 @@ public sealed class UiHost : IAsyncLifetime
     internal UiHost(MapSystemFactory factory) => Factory = factory;
 
     public MapSystemFactory Factory { get; }
+
+    /// <summary>A page that hangs fails its test after this long (ms) instead of holding up the run.</summary>
+    public const int Limit = 60_000;
     public HttpClient Admin { get; private set; } = null!;
 
     public async Task InitializeAsync()
@@ -34,7 +37,7 @@ public sealed class UiHost : IAsyncLifetime
 /// <summary>The admin UI's pages through the program's own start: sign-in, every page, language and assets.</summary>
 public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
 {
-    [Fact]
+    [Fact(Timeout = UiHost.Limit)]
     public async Task Signed_out_pages_redirect_to_login_and_the_login_form_signs_in_and_out()
     {
         var client = AdminClient.Create(host.Factory);
@@ -56,7 +59,7 @@ public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
         Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/")).StatusCode);
     }
 
-    [Theory]
+    [Theory(Timeout = UiHost.Limit)]
     [InlineData("/", "Genel Bakış")]
     [InlineData("/map", "city")]
     [InlineData("/map3d", "3D Katmanlar")]
@@ -82,7 +85,7 @@ public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
         Assert.Contains("class=\"ms-shell\"", text);
     }
 
-    [Fact]
+    [Fact(Timeout = UiHost.Limit)]
     public async Task Style_editor_gives_the_layer_a_style_and_opens_it_in_the_designer()
     {
         var edit = await host.Admin.GetAsync("/styles/edit/city/points");
@@ -94,7 +97,7 @@ public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
         Assert.Equal(designer, (await host.Admin.GetAsync("/styles/edit/city/points")).Headers.Location!.OriginalString);
     }
 
-    [Fact]
+    [Fact(Timeout = UiHost.Limit)]
     public async Task Language_links_switch_the_interface_between_turkish_and_english()
     {
         var client = await AdminClient.SignedInAdminAsync(host.Factory);
@@ -109,7 +112,7 @@ public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
         Assert.Contains(">Stiller<", await UiHost.TextAsync(await client.GetAsync("/styles")));
     }
 
-    [Fact]
+    [Fact(Timeout = UiHost.Limit)]
     public async Task The_shell_serves_every_stylesheet_script_and_image_it_names()
     {
         var client = AdminClient.Create(host.Factory);
