@@ -54,9 +54,9 @@ public sealed class ClusterTests
             using var b = new MapSystemFactory(Node("node-b", portB, prefix, "join-secret"));
             b.UseKestrel(portB);
             b.StartServer();
-            foreach (var node in new[] { a, b })
+            // Written on node A; node B takes it from the shared Redis copy (two writers would race on B's files).
             {
-                var writer = node.Services.GetRequiredService<ICatalogWriter>();
+                var writer = a.Services.GetRequiredService<ICatalogWriter>();
                 await writer.UpsertWorkspaceAsync(new Workspace { Id = "dist" });
                 await writer.UpsertDataStoreAsync("dist", new DataStoreConfig { Id = "pg", Kind = DataStoreKind.PostGis, ConnectionString = TestEnv.Postgres });
                 await writer.UpsertStyleAsync("dist", new StyleConfig { Id = "red", Definition = "{\"point\":{\"color\":\"#ff0000\",\"radius\":8}}" });
@@ -67,6 +67,7 @@ public sealed class ClusterTests
                     StyleIds = ["red"], DefaultStyleId = "red",
                 });
             }
+            await Until(() => Task.FromResult(b.Services.GetRequiredService<ICatalog>().GetWorkspace("dist")?.FindLayer("spots") is not null), "the layer on node B");
             foreach (var node in new[] { a, b })
                 await Until(async () => (await node.Services.GetRequiredService<INodeRegistry>().GetLiveNodesAsync()).Count == 2, "both nodes live");
             await test(a, b);
