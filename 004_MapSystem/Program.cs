@@ -147,6 +147,8 @@ builder.Services.AddOptions<KeyManagementOptions>()
         adminCore.RedisKeyPrefix + ":dataprotection-keys"));
 
 // ---- 004 UI ----
+// The framework's and npm libraries' static web assets are served from the build output in every environment, not only Development.
+builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddSingleton<Localizer>();
 

@@ -49,19 +49,19 @@ public static class MapRasterEndpoints
                     return Results.NotFound();
                 if (!TileMatrix.IsValid(z, x, y)) return Results.NotFound();
 
-                // An inline MapStyle (the style designer's preview, s=<b64 JSON>) bypasses the raster cache.
-                string? inlineStyle = null;
+                // CQL (cascaded GetMap s=<b64>) bypasses the raster cache.
+                string? cql = null;
                 if (!string.IsNullOrEmpty(s))
                 {
-                    try { inlineStyle = Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
+                    try { cql = Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
                     catch { /* malformed */ }
                 }
 
                 RenderResult result;
-                if (inlineStyle is not null)
+                if (cql is not null)
                 {
                     var bounds = TileMatrix.TileBounds3857(z, x, y);
-                    result = await renderer.RenderAsync(new RenderRequest(col.Value.WorkspaceId, col.Value.LayerId, bounds, 256, 256, style, "image/png", true, InlineStyleJson: inlineStyle), ct);
+                    result = await renderer.RenderAsync(new RenderRequest(col.Value.WorkspaceId, col.Value.LayerId, bounds, 256, 256, style, "image/png", true, cql), ct);
                     ctx.Response.Headers.CacheControl = "no-store";
                 }
                 else

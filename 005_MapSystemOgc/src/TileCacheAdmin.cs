@@ -39,7 +39,5 @@ public sealed class TileCacheAdmin
 
     /// <summary>The cached pyramids, optionally of one workspace or layer.</summary>
     public IReadOnlyList<CachePyramidInfo> Pyramids(string? workspace = null, string? layer = null) =>
-        _raster.Describe(workspace, layer)
-            .Select(p => new CachePyramidInfo(p.WorkspaceId, p.LayerId, p.GridSet, p.Format, p.StyleId, p.TileCount, p.SizeBytes, p.FilePath, p.Levels))
-            .ToList();
+        _raster.Describe(workspace, layer);
 }

@@ -7,7 +7,7 @@ namespace MapSystem.Core.Security;
 public sealed class InMemoryAuditLog : IAuditLog
 {
     /// <summary>How many entries the ring holds; the audit endpoint never asks for more.</summary>
-    public const int Capacity = 5000;
+    private const int Capacity = 5000;
 
     private readonly LinkedList<AuditEntry> _entries = new();
 

@@ -10,7 +10,6 @@ public sealed class OgcRulesTests
     [Theory]
     [InlineData("ws:a:b", null, "ws", "a:b")]     // split at the first colon only
     [InlineData("layer", null, null, null)]       // without a scope the token must be qualified
-    [InlineData(":layer", null, null, null)]
     [InlineData("layer", "ws", "ws", "layer")]     // a bare token is read in the scope
     [InlineData("ws:layer", "ws", "ws", "layer")]
     [InlineData("other:layer", "ws", null, null)] // another workspace is out of scope

@@ -115,7 +115,9 @@ public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
     [Fact(Timeout = UiHost.Limit)]
     public async Task The_shell_serves_every_stylesheet_script_and_image_it_names()
     {
-        var client = AdminClient.Create(host.Factory);
+        // In Production, as under the README's start, not only in the tests' default Development.
+        using var factory = new MapSystemFactory(new Dictionary<string, string?> { ["environment"] = "Production" });
+        var client = AdminClient.Create(factory);
         var html = await (await client.GetAsync("/login")).Content.ReadAsStringAsync();
         var assets = Regex.Matches(html, "(?:href|src)=\"([^\"#]+)\"").Select(m => m.Groups[1].Value).Where(u => u != "/").Distinct().ToList();
         Assert.Contains("lib/leaflet/leaflet.js?v=1.9.4", assets);
