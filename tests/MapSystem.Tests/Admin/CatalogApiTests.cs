@@ -11,7 +11,7 @@ namespace MapSystem.Tests.Admin;
 /// <summary>The REST configuration, styles and metadata APIs over a published layer.</summary>
 public sealed class CatalogApiTests
 {
-    private const string Sld = """
+    internal const string Sld = """
         <StyledLayerDescriptor version="1.0.0" xmlns="http://www.opengis.net/sld" xmlns:ogc="http://www.opengis.net/ogc">
           <NamedLayer><Name>points</Name><UserStyle><FeatureTypeStyle><Rule>
             <PointSymbolizer><Graphic><Mark><WellKnownName>circle</WellKnownName>

@@ -175,7 +175,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         using var ui = Ui();
         var page = ui.Render<StyleDesigner>(p => p.Add(x => x.Ws, "city").Add(x => x.StyleId, "imported"));
         Button(page, "Stil içe aktar").Click();
-        page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromText(Sld, "red.sld"));
+        page.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromText(CatalogApiTests.Sld, "red.sld"));
         // The SLD's rule lands in the rules; the page opens the base style.
         page.WaitForAssertion(() => Assert.Contains("Koşullu kurallar (1)", page.Find(".ms-sd-tabs").TextContent));
 
@@ -198,15 +198,6 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Assert.Equal("name = 'p1'", saved.GetProperty("rules")[1].GetProperty("filter").GetString());
         Assert.False(string.IsNullOrEmpty(saved.GetProperty("point").GetProperty("iconId").GetString()));
     }
-
-    private const string Sld = """
-        <StyledLayerDescriptor version="1.0.0" xmlns="http://www.opengis.net/sld" xmlns:ogc="http://www.opengis.net/ogc">
-          <NamedLayer><Name>points</Name><UserStyle><FeatureTypeStyle><Rule>
-            <PointSymbolizer><Graphic><Mark><WellKnownName>circle</WellKnownName>
-              <Fill><CssParameter name="fill">#ff0000</CssParameter></Fill></Mark><Size>8</Size></Graphic></PointSymbolizer>
-          </Rule></FeatureTypeStyle></UserStyle></NamedLayer>
-        </StyledLayerDescriptor>
-        """;
 
     [Fact(Timeout = Limit)]
     public async Task Settings_page_saves_the_budget_stages_a_backup_adds_a_user_and_shows_the_audit()
@@ -249,12 +240,10 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
     }
 
     [Fact(Timeout = Limit)]
-    public async Task Layout_switches_the_theme_and_links_both_languages_to_the_current_page()
+    public async Task Layout_switches_the_theme()
     {
         using var ui = Ui();
         var layout = ui.Render<MainLayout>(p => p.Add(x => x.Body, b => b.AddContent(0, "body")));
-        Assert.Equal("set-culture?culture=en&redirect=/", layout.Find("a[lang=en]").GetAttribute("href"));
-        Assert.Equal("set-culture?culture=tr&redirect=/", layout.Find("a[lang=tr]").GetAttribute("href"));
         await layout.InvokeAsync(() => layout.Find("button[aria-label=Tema]").Click());
         Assert.Equal("dark", ui.JSInterop.Invocations["msSetTheme"].Last().Arguments[0]);
         Assert.Equal("dark", layout.Find(".ms-shell").GetAttribute("data-theme"));

@@ -14,10 +14,12 @@ public sealed class UiHost : IAsyncLifetime
 
     internal UiHost(MapSystemFactory factory) => Factory = factory;
 
+    /// <summary>The hosted program.</summary>
     public MapSystemFactory Factory { get; }
 
     /// <summary>A page that hangs fails its test after this long (ms) instead of holding up the run.</summary>
     public const int Limit = 60_000;
+    /// <summary>A client signed in as admin.</summary>
     public HttpClient Admin { get; private set; } = null!;
 
     public async Task InitializeAsync()
