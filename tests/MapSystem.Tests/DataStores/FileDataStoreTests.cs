@@ -21,9 +21,9 @@ public sealed class FileDataStoreTests : IDisposable
         Wgs84.CreateLineString(Enumerable.Range(0, xy.Length / 2).Select(i => new Coordinate(xy[2 * i], xy[2 * i + 1])).ToArray());
 
     /// <summary>A GeoPackage with one feature table "roads" and its R-tree index, as GDAL writes them.</summary>
-    private string WriteGeoPackage()
+    internal static string WriteGeoPackage(string dir)
     {
-        var path = Path.Combine(_dir, "roads.gpkg");
+        var path = Path.Combine(dir, "roads.gpkg");
         using var conn = new SqliteConnection($"Data Source={path};Pooling=False");
         conn.Open();
         using var cmd = conn.CreateCommand();
@@ -57,7 +57,7 @@ INSERT INTO gpkg_geometry_columns VALUES ('roads', 'geom', 'LINESTRING', 4326, 0
     [Fact]
     public async Task GeoPackageDiscoversQueriesByBboxAndMeasuresItsTable()
     {
-        var store = Stores.Open(DataStoreKind.GeoPackage, WriteGeoPackage());
+        var store = Stores.Open(DataStoreKind.GeoPackage, WriteGeoPackage(_dir));
         Assert.True(await store.TestConnectionAsync());
         var found = Assert.Single(await store.DiscoverLayersAsync());
         Assert.Equal(("roads", "geom", "LINESTRING", (int?)4326), (found.Name, found.GeometryColumn, found.GeometryType, found.Srid));

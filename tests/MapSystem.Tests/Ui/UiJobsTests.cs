@@ -4,12 +4,16 @@ using MapSystem.Core.Catalog;
 using MapSystem.Core.Domain;
 using MapSystem.Core.Runtime;
 using MapSystem.Core.Security;
+using MapSystem.DataStores.Files.Raster;
 using MapSystem.Host.Components.Layout;
 using MapSystem.Host.Components.Pages;
 using MapSystem.Tests.Admin;
+using MapSystem.Tests.DataStores;
+using MapSystem.Tests.Orchestrator;
 using MapSystem.Tests.Support;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Npgsql;
@@ -25,10 +29,12 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
 {
     private const int Limit = UiHost.Limit;
 
-    private BunitContext Ui(UiHost? on = null)
+    private BunitContext Ui(UiHost? on = null) => Ui((on ?? host).Factory.Services);
+
+    private static BunitContext Ui(IServiceProvider root)
     {
         var ui = new BunitContext();
-        var services = (on ?? host).Factory.Services.CreateScope().ServiceProvider;
+        var services = root.CreateScope().ServiceProvider;
         ui.Services.AddFallbackServiceProvider(services);
         // bUnit's own container would answer IOptions<T> with defaults: the pages read the host's.
         ui.Services.AddSingleton(services.GetRequiredService<IOptions<MapSystem.Core.Configuration.MapSystemCoreOptions>>());
@@ -145,6 +151,28 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
             page.WaitForAssertion(() => Assert.Equal(["points"], fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindLayerGroup("all")!.LayerIds));
         }
         finally { await fresh.DisposeAsync(); }
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Layers_page_edits_a_data_stores_connection_and_keeps_its_password()
+    {
+        var pg = new NpgsqlConnectionStringBuilder(TestEnv.Postgres);
+        var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
+        await host.Factory.Services.GetRequiredService<ICatalogWriter>().UpsertDataStoreAsync("city",
+            new DataStoreConfig { Id = "edit-pg", Kind = DataStoreKind.PostGis, ConnectionString = pg.ConnectionString });
+        using var ui = Ui();
+        var page = ui.Render<Layers>();
+        AngleSharp.Dom.IElement Input(string label) => page.FindAll(".ms-field").First(f => f.TextContent.StartsWith(label)).QuerySelector("input")!;
+        await page.InvokeAsync(() => page.FindAll("tr.ms-row-click").First(r => r.TextContent.Contains("edit-pg")).QuerySelectorAll("button").First(b => b.TextContent == "Düzenle").Click());
+        Assert.Equal(pg.Host, Input("Sunucu").GetAttribute("value"));
+        await page.InvokeAsync(() => Input("Görünen ad").Change("Kurum PG"));
+        await page.InvokeAsync(() => Input("Sunucu").Change("localhost"));
+        await page.InvokeAsync(() => Input("Şema").Change("public"));
+        await page.InvokeAsync(() => Button(page, "Kaydet").Click());
+        page.WaitForAssertion(() => Assert.Equal("Kurum PG", catalog.GetWorkspace("city")!.FindDataStore("edit-pg")!.Title["tr"]));
+        var store = catalog.GetWorkspace("city")!.FindDataStore("edit-pg")!;
+        Assert.Equal($"Host=localhost;Port={pg.Port};Database={pg.Database};Username={pg.Username};Password={pg.Password}", store.ConnectionString);
+        Assert.Equal("public", store.Options["schema"]);
     }
 
     [Fact(Timeout = Limit)]
@@ -411,6 +439,30 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
     }
 
     [Fact(Timeout = Limit)]
+    public async Task Cluster_page_lists_revokes_and_forgets_node_credentials()
+    {
+        var prefix = "mstest-" + Guid.NewGuid().ToString("N")[..10];
+        try
+        {
+            using var node = new MapSystemFactory(OrchestratorTests.Node("ui-node", 5441, prefix, "join-secret"));
+            var authority = node.Services.GetRequiredService<MapSystem.Orchestrator.IClusterAuthority>();
+            await authority.JoinAsync("other", "join-secret", "http://127.0.0.1:5442", "test");
+            using var ui = Ui(node.Services);
+            var page = ui.Render<MapSystem.Host.Components.Pages.Cluster>();
+            var panel = () => page.FindAll(".ms-panel").First(p => p.TextContent.Contains("Node Kimlikleri"));
+            AngleSharp.Dom.IElement? Row(string id) => panel().QuerySelectorAll("tbody tr").FirstOrDefault(r => r.QuerySelector("td")!.TextContent.StartsWith(id + " "));
+            page.WaitForAssertion(() => Assert.Contains("(bu node)", Row("ui-node")!.TextContent), TimeSpan.FromSeconds(10));
+            Assert.Empty(Row("ui-node")!.QuerySelectorAll("button"));
+            await page.InvokeAsync(() => Row("other")!.QuerySelector("button")!.Click());
+            page.WaitForAssertion(() => Assert.Contains("iptal", Row("other")!.TextContent));
+            await page.InvokeAsync(() => Row("other")!.QuerySelector("button")!.Click());
+            page.WaitForAssertion(() => Assert.Null(Row("other")));
+            Assert.Equal(["ui-node"], (await authority.ListAsync()).Select(c => c.NodeId));
+        }
+        finally { await OrchestratorTests.DropKeysAsync(prefix); }
+    }
+
+    [Fact(Timeout = Limit)]
     public async Task Performance_page_shows_the_tile_timings_of_a_layer()
     {
         var (x, y) = TileOf(32.85, 39.92, 10);
@@ -463,6 +515,82 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
             Assert.Contains("\"numberReturned\":3", items);
         }
         finally { await fresh.DisposeAsync(); }
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Connect_wizard_publishes_a_geopackage_table()
+    {
+        var fresh = new UiHost();
+        await fresh.InitializeAsync();
+        try
+        {
+            using var ui = Ui(fresh);
+            await PublishThroughWizardAsync(ui, "GeoPackage", "gpkg", FileDataStoreTests.WriteGeoPackage(fresh.Factory.DataDirectory), "roads", "roads");
+            Assert.Equal("gpkg", fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindLayer("roads")!.DataStoreId);
+            Assert.Contains("\"numberReturned\":3", await fresh.Admin.GetStringAsync("/ogc/collections/city:roads/items"));
+        }
+        finally { await fresh.DisposeAsync(); }
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Connect_wizard_publishes_a_geotiff_as_a_raster_layer()
+    {
+        var fresh = new UiHost();
+        await fresh.InitializeAsync();
+        try
+        {
+            var tif = Path.Combine(fresh.Factory.DataDirectory, "dem.tif");
+            await File.WriteAllBytesAsync(tif, GeoTiffWriter.Write(Enumerable.Repeat((byte)200, 16 * 16 * 4).ToArray(), 16, 16, new BoundingBox(28, 38, 32, 42, 4326), 4326));
+            using var ui = Ui(fresh);
+            await PublishThroughWizardAsync(ui, "Raster", "tif", tif, "dem", "dem");
+            var layer = fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindLayer("dem")!;
+            Assert.Equal(LayerKind.Raster, layer.Kind);
+            Assert.Equal(28, layer.Extent!.Value.MinX, 3);
+            using var map = SkiaSharp.SKBitmap.Decode(await fresh.Admin.GetByteArrayAsync("/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&LAYERS=city:dem&STYLES=&CRS=EPSG:4326&BBOX=39,29,41,31&WIDTH=8&HEIGHT=8&FORMAT=image/png"));
+            Assert.All(map.Pixels, p => Assert.True(p.Alpha == 255 && p.Red > 150 && p.Red == p.Blue, p.ToString()));
+        }
+        finally { await fresh.DisposeAsync(); }
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Connect_wizard_publishes_cascaded_wfs_and_wms_layers()
+    {
+        // A new node whose "cascade" client reaches the shared host, which serves city:points on /wfs and /wms.
+        using var factory = new MapSystemFactory();
+        var node = factory.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddHttpClient("cascade").ConfigurePrimaryHttpMessageHandler(() => host.Factory.Server.CreateHandler())));
+        var remote = host.Factory.Server.BaseAddress.ToString();
+        using var ui = Ui(node.Services);
+        await PublishThroughWizardAsync(ui, "Cascading WFS", "cwfs", remote + "wfs", "city:points", "cplaces");
+        await PublishThroughWizardAsync(ui, "Cascading WMS", "cwms", remote + "wms", "city:points", "cmap");
+        var ws = Assert.Single(node.Services.GetRequiredService<ICatalog>().Workspaces);
+        Assert.Equal(LayerKind.Raster, ws.FindLayer("cmap")!.Kind);
+        using var client = node.CreateClient();
+        Assert.Contains("\"numberReturned\":3", await client.GetStringAsync($"/ogc/collections/{ws.Id}:cplaces/items"));
+        // The cascaded map shows the remote points.
+        using var map = SkiaSharp.SKBitmap.Decode(await client.GetByteArrayAsync($"/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&LAYERS={ws.Id}:cmap&STYLES=&CRS=EPSG:4326&BBOX=39.5,32.5,40.5,33.5&WIDTH=64&HEIGHT=64&FORMAT=image/png&TRANSPARENT=true"));
+        Assert.Contains(map.Pixels, p => p.Alpha > 200);
+    }
+
+    /// <summary>
+    /// Runs the connect wizard on a source of <paramref name="kind"/> typed in as a path or URL, and publishes its
+    /// <paramref name="layer"/> under the service name <paramref name="id"/>.
+    /// </summary>
+    private static async Task PublishThroughWizardAsync(BunitContext ui, string kind, string store, string location, string layer, string id)
+    {
+        var nav = ui.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/connect");
+        var page = ui.Render<DataSourceWizard>();
+        await page.InvokeAsync(() => page.FindAll("button.ms-kind-card").First(b => b.TextContent.Contains(kind)).Click());
+        page.Find("input[placeholder='örn. kurum-pg']").Change(store);
+        page.Find("input.ms-input-wide").Change(location);
+        await page.InvokeAsync(() => page.Find(".ms-actions-row .ms-btn-primary").Click());
+        AngleSharp.Dom.IElement Row() => page.FindAll("tbody tr").First(r => r.QuerySelector("td.ms-mono")!.TextContent == layer);
+        page.WaitForAssertion(() => Row().QuerySelector("input[type=checkbox]")!.Change(true), TimeSpan.FromSeconds(10));
+        Row().QuerySelector("input.ms-mono")!.Change(id);
+        await page.InvokeAsync(() => page.Find(".ms-panel .ms-btn-primary").Click());
+        page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent.Contains("Kaydet ve yayınla")).Click());
+        page.WaitForAssertion(() => Assert.EndsWith("/layers", nav.Uri), TimeSpan.FromSeconds(10));
     }
 
     private static AngleSharp.Dom.IElement Button<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
