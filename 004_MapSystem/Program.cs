@@ -155,10 +155,10 @@ builder.Services.AddSingleton<Localizer>();
 var app = builder.Build();
 
 // ---- middleware ----
-// /{ws}/ogc/... and /{ws}/csw serve /ogc/... and /csw scoped to workspace {ws}; routing runs after the rewrite.
+// /{ws}/ogc/..., /{ws}/csw and /{ws}/wps serve /ogc/..., /csw and /wps scoped to workspace {ws}; routing runs after the rewrite.
 app.Use((ctx, next) =>
 {
-    var scoped = System.Text.RegularExpressions.Regex.Match(ctx.Request.Path.Value ?? "", "^/([^/]+)(/ogc(?:/.*)?|/csw)$");
+    var scoped = System.Text.RegularExpressions.Regex.Match(ctx.Request.Path.Value ?? "", "^/([^/]+)(/ogc(?:/.*)?|/csw|/wps)$");
     if (scoped.Success) (ctx.Items[OgcShared.ScopeItem], ctx.Request.Path) = (scoped.Groups[1].Value, scoped.Groups[2].Value);
     return next();
 });
@@ -170,16 +170,24 @@ app.UseAuthentication();
 app.UseAuthorization();
 app.UseRateLimiter();
 app.UseAntiforgery();
-// Every administrative call that changes something (not GET/HEAD) lands in the audit ring, and so does every refused one (403).
+// Every administrative call that changes something (not GET/HEAD) lands in the audit ring, and so does every refused one (403);
+// node-to-node gossip (heartbeats, leader announcements) stays out so it cannot push the administrative entries out.
 app.Use(async (ctx, next) =>
 {
     await next();
-    if (ctx.Request.Path.StartsWithSegments("/api") && (ctx.Response.StatusCode == StatusCodes.Status403Forbidden
+    if (ctx.Request.Path.StartsWithSegments("/api") && !ctx.Request.Path.StartsWithSegments("/api/cluster/gossip")
+        && (ctx.Response.StatusCode == StatusCodes.Status403Forbidden
         || !HttpMethods.IsGet(ctx.Request.Method) && !HttpMethods.IsHead(ctx.Request.Method)))
         ctx.RequestServices.GetRequiredService<IAuditLog>().Record(new AuditEntry(
             DateTimeOffset.UtcNow.ToString("O"), ctx.User.Identity?.Name ?? "-", ctx.Connection.RemoteIpAddress?.ToString() ?? "-",
             ctx.Request.Method + " " + ctx.Request.Path, ctx.Response.StatusCode, Environment.MachineName));
 });
+// Management endpoints (/api/...) need a session, as the API docs say (403, as the handlers refuse); sign-in and the node-to-node routes
+// (join, gossip), which carry their own cluster credential, are reached without one.
+string[] anonymousApi = ["/api/auth/login-form", "/api/auth/logout", "/api/auth/me", "/api/cluster/join", "/api/cluster/gossip"];
+app.Use((ctx, next) => ctx.Request.Path.StartsWithSegments("/api") && ctx.User.Identity?.IsAuthenticated != true
+    && !anonymousApi.Any(p => ctx.Request.Path.StartsWithSegments(p))
+        ? Results.Forbid().ExecuteAsync(ctx) : next());
 
 // ---- endpoints: 005 Ogc services ----
 app.MapMapSystemOgc();

@@ -56,8 +56,10 @@ public sealed class WfsCascadeDataStore : IDataStore, IAsyncDisposable
     // sent as COUNT.
     var count = Math.Clamp(query.Limit <= 0 ? 50000 : query.Limit, 1, 1_000_000);
     var url = $"SERVICE=WFS&VERSION={_version}&REQUEST=GetFeature&TYPENAMES={Uri.EscapeDataString(typeName)}&COUNT={count}&SRSNAME=EPSG:4326&OUTPUTFORMAT={Uri.EscapeDataString("application/json")}";
+    // The box is lon/lat, so it is sent as CRS84: a WFS 2.0 server reads an explicit EPSG:4326
+    // box latitude first.
     if (query.Bbox is { } b)
-      url += $"&BBOX={Inv(b.MinX)},{Inv(b.MinY)},{Inv(b.MaxX)},{Inv(b.MaxY)},EPSG:4326";
+      url += $"&BBOX={Inv(b.MinX)},{Inv(b.MinY)},{Inv(b.MaxX)},{Inv(b.MaxY)},urn:ogc:def:crs:OGC:1.3:CRS84";
 
     using var response = await Client().GetAsync(Url(url), HttpCompletionOption.ResponseHeadersRead, ct);
     response.EnsureSuccessStatusCode();

@@ -41,11 +41,12 @@ public static class WfsTransaction
             {
                 case "Insert":
                     // Each child of an Insert is one feature, and its element name is the type
-                    // name.
+                    // name, qualified as ws:layer when the element is in a workspace's namespace.
                     foreach (var feature in el.Elements())
                     {
                         var (attrs, geom) = ParseFeature(feature);
-                        ops.Add(new WfsTxInsert(feature.Name.LocalName, attrs, geom));
+                        var ws = WfsNamespaces.WorkspaceOf(feature.Name.NamespaceName);
+                        ops.Add(new WfsTxInsert(ws is { Length: > 0 } ? ws + ":" + feature.Name.LocalName : feature.Name.LocalName, attrs, geom));
                     }
                     break;
                 case "Update":
@@ -54,7 +55,7 @@ public static class WfsTransaction
                     // missing the name is empty, which fails layer resolution later.
                     var type = el.Attribute("typeName")?.Value
                                ?? el.Attribute("typeNames")?.Value ?? "";
-                    var name = StripPrefix(type);
+                    var name = WfsNamespaces.ResolveTypeName(type, el);
                     // 1.1 nests Property/Name/Value; 2.0 uses Property/ValueReference/Value.
                     var attrs = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
                     Geometry? geom = null;
@@ -86,7 +87,7 @@ public static class WfsTransaction
                     var type = el.Attribute("typeName")?.Value
                                ?? el.Attribute("typeNames")?.Value ?? "";
                     if (ExtractFid(el) is { } fid)
-                        ops.Add(new WfsTxDelete(StripPrefix(type), fid));
+                        ops.Add(new WfsTxDelete(WfsNamespaces.ResolveTypeName(type, el), fid));
                 }
                     break;
             }
@@ -351,9 +352,9 @@ public static class WfsTransaction
                         foreach (var (k, v) in ins.Attributes) rec.Attributes[k] = v;
                         var newFid = await writable.InsertAsync(resolved.Layer, rec, ct);
                         inserted++;
-                        // Collection-qualified id so the client can correlate to
+                        // Layer-qualified id, as gml:id writes it, so the client can correlate to
                         // the collection it inserted into.
-                        insertedIds.Add(op.TypeName + "." + (newFid ?? "new"));
+                        insertedIds.Add(hit!.Value.LayerId + "." + (newFid ?? "new"));
                         break;
                     case WfsTxUpdate upd:
                         // Update and delete add the store's affected-row count, so an id that

@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using MapSystem.Core.Catalog;
+using MapSystem.Core.Domain;
 using MapSystem.Tests.Support;
+using Microsoft.Extensions.DependencyInjection;
 using StackExchange.Redis;
 using Xunit;
 
@@ -63,6 +66,28 @@ public sealed class AuthApiTests
         Assert.Equal(HttpStatusCode.Forbidden,
             (await viewer.PostAsJsonAsync("/api/auth/users", new { username = "x", password = "xxxxxx", role = "Admin" })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await AdminClient.Create(factory).GetAsync("/api/auth/users")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Api_writes_need_a_session_and_change_nothing_without_one()
+    {
+        using var factory = new MapSystemFactory();
+        await factory.Services.GetRequiredService<ICatalogWriter>().UpsertWorkspaceAsync(new Workspace { Id = "sec" });
+        var anonymous = AdminClient.Create(factory);
+        var admin = await AdminClient.SignedInAdminAsync(factory);
+        var settings = new { maxCpuPercent = 55, maxMemoryPercent = 80, maxGpuPercent = 80 };
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PutAsJsonAsync("/api/settings/resources", settings)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PostAsJsonAsync("/api/workspaces/sec/styles", new { id = "s1" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PostAsJsonAsync("/api/seed", new { workspace = "sec", layer = "x", minZoom = 0, maxZoom = 1 })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PostAsJsonAsync("/api/cluster/pins", new { layer = "sec:x", nodes = new[] { "n" } })).StatusCode);
+        Assert.NotEqual(55, (await admin.GetFromJsonAsync<JsonElement>("/api/settings/resources")).GetProperty("maxCpuPercent").GetInt32());
+        Assert.Null(factory.Services.GetRequiredService<ICatalog>().GetWorkspace("sec")!.FindStyle("s1"));
+
+        Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync("/api/settings/resources", settings)).StatusCode);
+        Assert.Equal(55, (await admin.GetFromJsonAsync<JsonElement>("/api/settings/resources")).GetProperty("maxCpuPercent").GetInt32());
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync("/api/workspaces/sec/styles", new { id = "s1" })).StatusCode);
+        Assert.False((await anonymous.GetFromJsonAsync<JsonElement>("/api/auth/me")).GetProperty("authenticated").GetBoolean());
     }
 
     [Fact]

@@ -130,39 +130,44 @@ public sealed class OgcServicesTests(OgcFixture fx) : IClassFixture<OgcFixture>
     [Fact]
     public async Task WfsTransactionEditsPostgisOnlyForEditors()
     {
-        const string ns = "xmlns:wfs=\"http://www.opengis.net/wfs/2.0\" xmlns:fes=\"http://www.opengis.net/fes/2.0\" xmlns:gml=\"http://www.opengis.net/gml/3.2\"";
-        var insert = $"<wfs:Transaction {ns} service=\"WFS\" version=\"2.0.0\"><wfs:Insert><places><name>D</name><pop>40</pop>" +
-                     "<geom><gml:Point srsName=\"EPSG:4326\"><gml:pos>29.5 39.5</gml:pos></gml:Point></geom></places></wfs:Insert></wfs:Transaction>";
-        async Task<HttpResponseMessage> Send(string xml, string? user)
+        const string ns = "xmlns:wfs=\"http://www.opengis.net/wfs/2.0\" xmlns:fes=\"http://www.opengis.net/fes/2.0\" xmlns:gml=\"http://www.opengis.net/gml/3.2\" xmlns:ows=\"https://maps.example/features/ows\"";
+        static string Insert(string element) => $"<wfs:Transaction {ns} service=\"WFS\" version=\"2.0.0\"><wfs:Insert><{element}><name>D</name><pop>40</pop>" +
+                     $"<geom><gml:Point srsName=\"EPSG:4326\"><gml:pos>29.5 39.5</gml:pos></gml:Point></geom></{element}></wfs:Insert></wfs:Transaction>";
+        async Task<HttpResponseMessage> Send(string path, string xml, string? user)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, "/ows/wfs") { Content = new StringContent(xml, Encoding.UTF8, "application/xml") };
+            using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(xml, Encoding.UTF8, "application/xml") };
             if (user is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":pw")));
             return await Client.SendAsync(request);
         }
 
         // Anonymous callers and signed-in users below Editor are refused.
         foreach (var user in new[] { null, "viewer" })
-            using (var refused = await Send(insert, user))
+            using (var refused = await Send("/ows/wfs", Insert("places"), user))
                 Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 
-        async Task<string> Post(string xml)
+        async Task<string> Post(string path, string xml)
         {
-            using var response = await Send(xml, "editor");
+            using var response = await Send(path, xml, "editor");
             var body = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, body);
             return body;
         }
 
-        var inserted = await Post(insert);
-        Assert.Contains("<wfs:totalInserted>1</wfs:totalInserted>", inserted);
-        var rid = System.Text.RegularExpressions.Regex.Match(inserted, "rid=\"places\\.(\\d+)\"").Groups[1].Value;
-        var filter = $"<fes:Filter><fes:ResourceId rid=\"places.{rid}\"/></fes:Filter>";
-        Assert.Contains("<wfs:totalUpdated>1</wfs:totalUpdated>", await Post(
-            $"<wfs:Transaction {ns} service=\"WFS\" version=\"2.0.0\"><wfs:Update typeNames=\"{Places}\"><wfs:Property><wfs:ValueReference>pop</wfs:ValueReference><wfs:Value>50</wfs:Value></wfs:Property>{filter}</wfs:Update></wfs:Transaction>"));
-        Assert.Equal(["D"], Names(await Text($"/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES={Places}&CQL_FILTER=pop=50&OUTPUTFORMAT=application/json")));
-        Assert.Contains("<wfs:totalDeleted>1</wfs:totalDeleted>", await Post(
-            $"<wfs:Transaction {ns} service=\"WFS\" version=\"2.0.0\"><wfs:Delete typeNames=\"{Places}\">{filter}</wfs:Delete></wfs:Transaction>"));
-        Assert.Equal(["A", "B", "C"], Names(await Text($"/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES={Places}&OUTPUTFORMAT=application/json")));
+        // The workspace route takes the bare type name; /wfs takes the feature element in the
+        // workspace's namespace and the type name as ws:layer.
+        foreach (var (path, element) in new[] { ("/ows/wfs", "places"), ("/wfs", Places) })
+        {
+            var inserted = await Post(path, Insert(element));
+            Assert.Contains("<wfs:totalInserted>1</wfs:totalInserted>", inserted);
+            var rid = System.Text.RegularExpressions.Regex.Match(inserted, "rid=\"places\\.(\\d+)\"").Groups[1].Value;
+            var filter = $"<fes:Filter><fes:ResourceId rid=\"places.{rid}\"/></fes:Filter>";
+            Assert.Contains("<wfs:totalUpdated>1</wfs:totalUpdated>", await Post(path,
+                $"<wfs:Transaction {ns} service=\"WFS\" version=\"2.0.0\"><wfs:Update typeNames=\"{Places}\"><wfs:Property><wfs:ValueReference>pop</wfs:ValueReference><wfs:Value>50</wfs:Value></wfs:Property>{filter}</wfs:Update></wfs:Transaction>"));
+            Assert.Equal(["D"], Names(await Text($"/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES={Places}&CQL_FILTER=pop=50&OUTPUTFORMAT=application/json")));
+            Assert.Contains("<wfs:totalDeleted>1</wfs:totalDeleted>", await Post(path,
+                $"<wfs:Transaction {ns} service=\"WFS\" version=\"2.0.0\"><wfs:Delete typeNames=\"{Places}\">{filter}</wfs:Delete></wfs:Transaction>"));
+            Assert.Equal(["A", "B", "C"], Names(await Text($"/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES={Places}&OUTPUTFORMAT=application/json")));
+        }
     }
 
     [Fact]
@@ -196,12 +201,15 @@ public sealed class OgcServicesTests(OgcFixture fx) : IClassFixture<OgcFixture>
         var wps = await Text("/wps?SERVICE=WPS&REQUEST=GetCapabilities");
         Assert.Contains("<ows:Identifier>buffer</ows:Identifier>", wps);
         Assert.Contains("<ows:Identifier>metricBuffer</ows:Identifier>", wps);
+        Assert.Equal(wps, await Text("/ows/wps?SERVICE=WPS&REQUEST=GetCapabilities"));
     }
 
     [Fact]
     public async Task CascadedWfsAndWmsStoresServeThisServersFeaturesAndMap()
     {
         Assert.Equal(["A", "B", "C"], Names(await Text($"/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES=ows:cplaces&OUTPUTFORMAT=application/json")));
+        // The box reaches the source WFS in lon/lat order, so it picks the same features as on the source layer.
+        Assert.Equal(["A", "B"], Names(await Text("/ogc/collections/ows:cplaces/items?bbox=28.5,39.5,30.5,41.5")));
         AssertRedAtA(await Bytes($"/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&LAYERS=ows:cmap&STYLES={MapBbox}&FORMAT=image/png&TRANSPARENT=true", "image/png"));
     }
 }

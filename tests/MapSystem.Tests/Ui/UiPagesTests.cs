@@ -49,13 +49,16 @@ public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
 
         var login = await client.GetAsync("/login");
         Assert.Equal(HttpStatusCode.OK, login.StatusCode);
+        // A plain form: no interactive circuit starts to render it again over what is typed.
         Assert.Contains("action=\"/api/auth/login-form\"", await login.Content.ReadAsStringAsync());
+        Assert.DoesNotContain("\"type\":\"server\"", await login.Content.ReadAsStringAsync());
         Assert.Contains("Kullanıcı adı veya şifre hatalı.", await UiHost.TextAsync(await client.GetAsync("/login?error=1")));
 
         Assert.Equal("/", await AdminClient.LoginAsync(client, "admin", "admin"));
         var dashboard = await client.GetAsync("/");
         Assert.Equal(HttpStatusCode.OK, dashboard.StatusCode);
         Assert.Contains("Genel Bakış", await UiHost.TextAsync(dashboard));
+        Assert.Contains("\"type\":\"server\"", await dashboard.Content.ReadAsStringAsync());
 
         await client.PostAsync("/api/auth/logout", null);
         Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/")).StatusCode);

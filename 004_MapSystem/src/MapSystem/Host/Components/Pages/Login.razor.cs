@@ -5,9 +5,11 @@ using Microsoft.AspNetCore.Components.Rendering;
 namespace MapSystem.Host.Components.Pages;
 
 /// <summary>
-/// Uses an empty layout so the sign-in card is drawn without the normal shell around it.
+/// Uses an empty layout so the sign-in card is drawn without the normal shell around it; served static
+/// (no interactive circuit), so what is typed is what the form posts.
 /// </summary>
 [Layout(typeof(EmptyLayout))]
+[ExcludeFromInteractiveRouting]
 [Route("/login")]
 public class Login : ComponentBase
 {
