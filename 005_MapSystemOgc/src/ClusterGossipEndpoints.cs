@@ -163,7 +163,7 @@ public static class ClusterGossipEndpoints
             Results.Json(transfer.Inventory(workspace, layer)));
 
         g.MapGet("/pyramid-file", ([FromServices] TilePyramidTransfer transfer,
-            string workspace, string layer, string gridset, string format, string style) =>
+            string workspace, string layer, string gridset, string format, string? style) =>
         {
             var file = transfer.LocalFile(new PyramidRef(workspace, layer, gridset, format, style));
             // Tiles written lately can still sit in the write-ahead log beside the file; closing the

@@ -9,6 +9,9 @@ public interface IRenderCache
     RenderResult? Get(string key);
     void Set(string key, RenderResult result);
 
+    /// <summary>Drops one layer's meta-tiles, so a truncated layer is rendered (and stored) again.</summary>
+    void RemoveLayer(string workspaceId, string layerId);
+
     /// <summary>Deterministic key: same BBOX + same data stamp = same bytes.</summary>
     public static string BuildKey(RenderRequest r, DateTimeOffset layerUpdatedUtc, string resolvedStyleId)
         => string.Create(CultureInfo.InvariantCulture,
@@ -25,9 +28,17 @@ public sealed class InMemoryRenderCache : IRenderCache
 
     public RenderResult? Get(string key) => _entries.GetValueOrDefault(key);
 
+    /// <summary>Removes the layer's meta-tile keys ("rtile|ws/layer@…").</summary>
+    public void RemoveLayer(string workspaceId, string layerId)
+    {
+        foreach (var key in _entries.Keys)
+            if (key.StartsWith($"rtile|{workspaceId}/{layerId}@", StringComparison.Ordinal)) _entries.TryRemove(key, out _);
+    }
+
     public void Set(string key, RenderResult result)
     {
-        // Only a newly added key is queued, so each key appears in the eviction queue once.
+        // Only a newly added key is queued. A key that RemoveLayer dropped is queued again when it
+        // comes back, so its older place may evict it early.
         if (_entries.TryAdd(key, result))
         {
             _order.Enqueue(key);

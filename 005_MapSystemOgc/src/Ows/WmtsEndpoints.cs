@@ -333,11 +333,9 @@ public static class WmtsEndpoints
             int oq = meta.BlockOrigin(x, z), or = meta.BlockOrigin(y, z);
             int per = meta.PerAxisForZoom(z);
             var tileBox = gridSet.TileBounds(z, oq, or);
-            // The block is clamped at the matrix edge. At a level 8 tiles wide, origin 4 and per 8
-            // give a last column of min(11, 7) = 7.
-            int exc = (int)Math.Min(oq + per - 1, gridSet.MatrixWidth(z) - 1);
-            int eyr = (int)Math.Min(or + per - 1, gridSet.MatrixHeight(z) - 1);
-            var farBox = gridSet.TileBounds(z, exc, eyr);
+            // The block is not clamped at the matrix edge: the renderer cuts it into per × per
+            // tiles, so at a level narrower than per it reaches past the edge, as /maps does.
+            var farBox = gridSet.TileBounds(z, oq + per - 1, or + per - 1);
             // Rows grow downward, so the top edge comes from the origin tile and the bottom edge
             // from the far tile.
             var mbox = new BoundingBox(tileBox.MinX, farBox.MinY, farBox.MaxX, tileBox.MaxY, gridSet.Srid);

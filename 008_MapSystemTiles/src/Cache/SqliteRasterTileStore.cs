@@ -3,6 +3,7 @@ using System.Data;
 using System.Text;
 using MapSystem.Core.Configuration;
 using MapSystem.Rendering;
+using MapSystem.Tiles.GridSets;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -184,6 +185,8 @@ INSERT OR IGNORE INTO metadata(name,value) VALUES('ms_gridset','{Slug(gridSet)}'
     {
         // Null or empty tiles are never stored, so an empty result always reads back as a miss.
         if (data is null || data.Length == 0) return;
+        // Tiles a meta-block reaches past the matrix edge with (e.g. at zoom 0 and 1) are not stored.
+        if (GridSetRegistry.Find(gridSet)?.IsValid(z, x, y) == false) return;
         var cs = Connect(workspaceId, layerId, gridSet, format, styleId, stamp);
         if (cs is null) return;
         try

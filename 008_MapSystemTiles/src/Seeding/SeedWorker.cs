@@ -23,6 +23,7 @@ public sealed class SeedWorker : BackgroundService
     private readonly IMapRenderer _renderer;
     private readonly MetaTileRenderer _meta;
     private readonly IRasterTileStore _rasterStore;
+    private readonly IRenderCache _renderCache;
     private readonly ITileCache _tileCache;
     private readonly ResourceGovernor _governor;
     private readonly ILogger<SeedWorker> _logger;
@@ -42,6 +43,7 @@ public sealed class SeedWorker : BackgroundService
         IMapRenderer renderer,
         MetaTileRenderer meta,
         IRasterTileStore rasterStore,
+        IRenderCache renderCache,
         ITileCache tileCache,
         ResourceGovernor governor,
         ILogger<SeedWorker> logger)
@@ -53,6 +55,7 @@ public sealed class SeedWorker : BackgroundService
         _renderer = renderer;
         _meta = meta;
         _rasterStore = rasterStore;
+        _renderCache = renderCache;
         _tileCache = tileCache;
         _governor = governor;
         _logger = logger;
@@ -130,6 +133,7 @@ public sealed class SeedWorker : BackgroundService
             {
                 await _tileCache.InvalidateLayerAsync(job.WorkspaceId, job.LayerId, ct);
                 _rasterStore.InvalidateLayer(job.WorkspaceId, job.LayerId);
+                _renderCache.RemoveLayer(job.WorkspaceId, job.LayerId);
             }
             catch (Exception ex)
             {
@@ -233,12 +237,9 @@ public sealed class SeedWorker : BackgroundService
                     var oy = _meta.BlockOrigin(y, z);
                     var perAxis = _meta.PerAxisForZoom(z);
                     var innerBbox = gridSet.TileBounds(z, ox, oy);
-                    // The block runs from its origin tile to the last tile in perAxis, clamped at
-                    // the matrix edge. For example, origin 8 with perAxis 4 and width 10 gives
-                    // index 9, not 11.
-                    var rightIdx = (int)Math.Min(ox + perAxis - 1, gridSet.MatrixWidth(z) - 1);
-                    var topIdx = (int)Math.Min(oy + perAxis - 1, gridSet.MatrixHeight(z) - 1);
-                    var outerBbox = gridSet.TileBounds(z, rightIdx, topIdx);
+                    // The block runs from its origin tile to the last tile in perAxis, not clamped
+                    // at the matrix edge, because the renderer cuts it into perAxis × perAxis tiles.
+                    var outerBbox = gridSet.TileBounds(z, ox + perAxis - 1, oy + perAxis - 1);
                     // Min X and max Y come from the origin tile, and max X and min Y from the far
                     // corner tile. This assumes row indices grow as Y falls.
                     var block = new BoundingBox(innerBbox.MinX, outerBbox.MinY, outerBbox.MaxX, innerBbox.MaxY, gridSet.Srid);

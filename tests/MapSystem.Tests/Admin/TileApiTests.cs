@@ -3,6 +3,9 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using MapSystem.Tests.Support;
+using NetTopologySuite.Features;
+using NetTopologySuite.Geometries;
+using NetTopologySuite.IO.Esri;
 using Xunit;
 
 namespace MapSystem.Tests.Admin;
@@ -40,6 +43,29 @@ public sealed class TileApiTests
         Assert.Equal("done", done.GetProperty("state").GetString());
         var archive = await admin.GetByteArrayAsync(done.GetProperty("download").GetString());
         Assert.Equal("PMTiles", Encoding.ASCII.GetString(archive, 0, 7));
+    }
+
+    [Fact]
+    public async Task After_a_truncate_a_seed_stores_its_tiles_again_and_a_changed_source_gives_a_new_png_tile()
+    {
+        using var factory = new MapSystemFactory();
+        var admin = await AdminClient.SignedInAdminAsync(factory);
+        await AdminClient.PublishPointLayerAsync(admin, factory, "city");
+        var before = await admin.GetByteArrayAsync("/maps/city:points/0/0/0.png");
+
+        // The source changes (one point far from the others) without the catalog knowing.
+        Shapefile.WriteAllFeatures([new Feature(new Point(-100, -40) { SRID = 4326 }, new AttributesTable { { "name", "moved" } })],
+            Path.Combine(factory.DataDirectory, "sources", "points.shp"));
+        (await admin.PostAsJsonAsync("/api/tilecache/truncate", new { workspace = "city", layer = "points" })).EnsureSuccessStatusCode();
+        var seed = await (await admin.PostAsJsonAsync("/api/tilecache/seed", new
+        {
+            workspace = "city", layer = "points", minZoom = 0, maxZoom = 0, formats = new[] { "png" },
+        })).Content.ReadFromJsonAsync<JsonElement>();
+        await PollAsync(admin, "/api/tilecache/jobs/" + seed.GetProperty("jobId").GetString(), j => j.GetProperty("completed").GetBoolean());
+
+        Assert.Equal(1, (await admin.GetFromJsonAsync<JsonElement>("/api/tilecache/status?workspace=city&layer=points"))
+            .GetProperty("totals").GetProperty("tiles").GetInt64());
+        Assert.NotEqual(before, await admin.GetByteArrayAsync("/maps/city:points/0/0/0.png"));
     }
 
     [Fact]

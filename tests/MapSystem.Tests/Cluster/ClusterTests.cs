@@ -93,7 +93,7 @@ public sealed class ClusterTests
             using var b = new MapSystemFactory(Node("node-b", 5412, prefix, "join-secret"));
             foreach (var node in new[] { a, b })
                 await node.Services.GetRequiredService<ICatalogWriter>().UpsertWorkspaceAsync(Workspace("w1", "roads", "rivers"));
-            var client = a.CreateClient();
+            var client = await Admin.AdminClient.SignedInAdminAsync(a);
 
             await Until(async () => (await GetJson(client, "/api/cluster/nodes")).GetProperty("nodes").GetArrayLength() == 2, "both nodes listed");
             await Until(async () => (await GetJson(client, "/api/cluster/nodes")).GetProperty("leaderId").GetString() is "node-a" or "node-b", "a leader");
@@ -210,18 +210,28 @@ public sealed class ClusterTests
             {
                 ["username"] = "admin", ["password"] = "admin",
             }))).Dispose();
-            (await admin.GetAsync("/wmts?SERVICE=WMTS&VERSION=1.0.0&REQUEST=GetTile&LAYER=dist:spots&STYLE=default&TILEMATRIXSET=WebMercatorQuad&TILEMATRIX=0&TILEROW=0&TILECOL=0&FORMAT=image/png")).EnsureSuccessStatusCode();
-            var pyramid = Assert.Single(a.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
-            Assert.Empty(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
-
-            using var copied = await admin.PostAsJsonAsync("/api/tilecache/copy", new
+            // "plain" has no style, so its WMTS STYLE=default pyramid is stored with none.
+            var spots = a.Services.GetRequiredService<ICatalog>().GetWorkspace("dist")!.FindLayer("spots")!;
+            await a.Services.GetRequiredService<ICatalogWriter>().UpsertLayerAsync("dist", new LayerConfig
             {
-                workspace = "dist", layer = "spots", gridSet = pyramid.GridSet, format = pyramid.Format,
-                style = pyramid.Style ?? "", targetNodeId = "node-b",
+                Id = "plain", DataStoreId = "pg", SourceObject = spots.SourceObject, GeometryColumn = "geom", GeometryType = "Point",
+                Srid = 4326, Status = LayerStatus.Published, Protocols = ServiceProtocols.All,
             });
-            Assert.Equal(HttpStatusCode.OK, copied.StatusCode);
-            var arrived = Assert.Single(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", "spots"));
-            Assert.Equal((pyramid.GridSet, pyramid.Format, pyramid.TileCount), (arrived.GridSet, arrived.Format, arrived.TileCount));
+            foreach (var (layer, style) in new[] { ("spots", "red"), ("plain", "") })
+            {
+                (await admin.GetAsync($"/wmts?SERVICE=WMTS&VERSION=1.0.0&REQUEST=GetTile&LAYER=dist:{layer}&STYLE=default&TILEMATRIXSET=WebMercatorQuad&TILEMATRIX=0&TILEROW=0&TILECOL=0&FORMAT=image/png")).EnsureSuccessStatusCode();
+                var pyramid = Assert.Single(a.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", layer));
+                Assert.Equal(style, pyramid.Style ?? "");
+                Assert.Empty(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", layer));
+
+                using var copied = await admin.PostAsJsonAsync("/api/tilecache/copy", new
+                {
+                    workspace = "dist", layer, gridSet = pyramid.GridSet, format = pyramid.Format, style, targetNodeId = "node-b",
+                });
+                Assert.Equal(HttpStatusCode.OK, copied.StatusCode);
+                var arrived = Assert.Single(b.Services.GetRequiredService<TilePyramidTransfer>().Inventory("dist", layer));
+                Assert.Equal((pyramid.GridSet, pyramid.Format, pyramid.TileCount), (arrived.GridSet, arrived.Format, arrived.TileCount));
+            }
         });
 
     [Fact]

@@ -13,6 +13,7 @@ using NetTopologySuite.Features;
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO.Esri;
 using NetTopologySuite.IO.VectorTiles.Mapbox;
+using SkiaSharp;
 using StackExchange.Redis;
 using Xunit;
 
@@ -123,6 +124,26 @@ public sealed class TilesTests : IAsyncLifetime
         Assert.Null(await cache.GetAsync(seeded));
         Assert.Null(await cache.GetAsync(new TileRequest(Ws, Layer, 0, 0, 0)));
         Assert.False((await Services.GetRequiredService<ITileService>().GetTileAsync(seeded)).FromCache);
+    }
+
+    [Fact]
+    public async Task WmtsPngTilesAtZoomsZeroAndOneShowTheWellsAndASeedOfThoseZoomsStoresExactlyTheirTiles()
+    {
+        var client = _factory.CreateClient();
+        async Task AssertWellsAround(string zRowCol, int px, int py)
+        {
+            using var tile = SKBitmap.Decode(await client.GetByteArrayAsync($"/wmts/rest/{Ws}:{Layer}/default/WebMercatorQuad/{zRowCol}.png"));
+            Assert.Contains(Enumerable.Range(px - 10, 20).SelectMany(x => Enumerable.Range(py - 10, 20).Select(y => tile.GetPixel(x, y))), c => c.Alpha > 0);
+        }
+        // The wells (lon 29..31, lat 39..41) fall around pixel (149, 97) of the z0 tile, rendered here by WMTS.
+        await AssertWellsAround("0/0/0", 149, 97);
+
+        var job = new SeedJob { WorkspaceId = Ws, LayerId = Layer, MinZoom = 0, MaxZoom = 1, Bbox = BoundingBox.World, Formats = ["png"] };
+        await Services.GetRequiredService<ISeedQueue>().EnqueueAsync(job);
+        Assert.Null((await WaitForCompletionAsync(job.JobId)).Error);
+        Assert.Equal(5, Assert.Single(Services.GetRequiredService<IRasterTileStore>().Describe(Ws, Layer)).TileCount);
+        // ... and around pixel (43, 194) of z1 row 0 column 1, rendered by the seed.
+        await AssertWellsAround("1/0/1", 43, 194);
     }
 
     [Fact]
