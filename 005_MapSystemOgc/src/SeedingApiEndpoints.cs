@@ -55,7 +55,7 @@ public static class SeedingApiEndpoints
             return p is null ? Results.NotFound() : Results.Json(p);
         });
 
-        api.MapPost("/truncate", async (HttpContext ctx, ICatalog catalog, ITileCache cache, IRasterTileStore rasterStore, IRenderCache renderCache, TruncateDto dto, CancellationToken ct) =>
+        api.MapPost("/truncate", async (HttpContext ctx, ICatalog catalog, ITileCache cache, IRasterTileStore rasterStore, TruncateDto dto, CancellationToken ct) =>
         {
             var layer = catalog.ResolveLayer(dto.Workspace, dto.Layer);
             if (layer is null) return Results.NotFound($"Layer '{dto.Workspace}:{dto.Layer}' not found.");
@@ -66,7 +66,6 @@ public static class SeedingApiEndpoints
             // blobs left tiles rendering from the still-warm raster cache.
             await cache.InvalidateLayerAsync(dto.Workspace, dto.Layer, ct);
             rasterStore.InvalidateLayer(dto.Workspace, dto.Layer);
-            renderCache.RemoveLayer(dto.Workspace, dto.Layer);
             return Results.Json(new { truncated = dto.Workspace + ":" + dto.Layer });
         });
 

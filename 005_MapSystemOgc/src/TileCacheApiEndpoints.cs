@@ -199,7 +199,7 @@ public static class TileCacheApiEndpoints
 
         // Deletes the cache of a layer: all formats or one specific.
         api.MapPost("/truncate", async (HttpContext ctx, ICatalog catalog, ITileCache cache,
-            IRasterTileStore rasterStore, IRenderCache renderCache, ClearDto dto, CancellationToken ct) =>
+            IRasterTileStore rasterStore, ClearDto dto, CancellationToken ct) =>
         {
             if (catalog.ResolveLayer(dto.Workspace, dto.Layer) is null)
                 return Results.NotFound($"Layer '{dto.Workspace}:{dto.Layer}' not found.");
@@ -207,7 +207,6 @@ public static class TileCacheApiEndpoints
             var formats = dto.Formats is { Length: > 0 }
                 ? dto.Formats.Select(f => f.ToLowerInvariant()).ToArray()
                 : null;
-            renderCache.RemoveLayer(dto.Workspace, dto.Layer);
             // Vector tiles live in the tile cache; clear it wholesale whenever a vector tile might be affected.
             if (formats is null || formats.Any(f => f is "pbf" or "mvt"))
                 await cache.InvalidateLayerAsync(dto.Workspace, dto.Layer, ct);

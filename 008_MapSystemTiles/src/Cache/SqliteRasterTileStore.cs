@@ -14,12 +14,14 @@ public sealed class SqliteRasterTileStore : IRasterTileStore
 {
     private readonly string _dir;
     private readonly ILogger<SqliteRasterTileStore>? _logger;
+    private readonly IRenderCache? _renderCache;
     private readonly ConcurrentDictionary<string, string> _ready = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, byte> _adopted = new(StringComparer.Ordinal);
 
-    public SqliteRasterTileStore(IOptions<MapSystemCoreOptions> coreOptions, IOptions<TilesOptions> tileOptions, ILogger<SqliteRasterTileStore>? logger = null)
+    public SqliteRasterTileStore(IOptions<MapSystemCoreOptions> coreOptions, IOptions<TilesOptions> tileOptions, ILogger<SqliteRasterTileStore>? logger = null, IRenderCache? renderCache = null)
     {
         _logger = logger;
+        _renderCache = renderCache;
         var configured = tileOptions.Value.CacheDirectory;
         if (!string.IsNullOrWhiteSpace(configured))
         {
@@ -238,6 +240,9 @@ ON CONFLICT(zoom_level, tile_column, tile_row) DO UPDATE SET tile_data=excluded.
             // check. It matches any key containing the prefix, not only keys that start with it.
             foreach (var k in _ready.Keys.Where(k => k.Contains(prefix, StringComparison.OrdinalIgnoreCase)).ToList())
                 _ready.TryRemove(k, out _);
+            // The in-memory meta-tiles in front of the store go too, so the next request or seed
+            // renders and stores them again.
+            _renderCache?.RemoveLayer(workspaceId, layerId);
             _logger?.LogInformation("raster tile cache truncated for {Ws}/{Layer}", workspaceId, layerId);
         }
         catch (Exception ex)

@@ -23,7 +23,6 @@ public sealed class SeedWorker : BackgroundService
     private readonly IMapRenderer _renderer;
     private readonly MetaTileRenderer _meta;
     private readonly IRasterTileStore _rasterStore;
-    private readonly IRenderCache _renderCache;
     private readonly ITileCache _tileCache;
     private readonly ResourceGovernor _governor;
     private readonly ILogger<SeedWorker> _logger;
@@ -43,7 +42,6 @@ public sealed class SeedWorker : BackgroundService
         IMapRenderer renderer,
         MetaTileRenderer meta,
         IRasterTileStore rasterStore,
-        IRenderCache renderCache,
         ITileCache tileCache,
         ResourceGovernor governor,
         ILogger<SeedWorker> logger)
@@ -55,7 +53,6 @@ public sealed class SeedWorker : BackgroundService
         _renderer = renderer;
         _meta = meta;
         _rasterStore = rasterStore;
-        _renderCache = renderCache;
         _tileCache = tileCache;
         _governor = governor;
         _logger = logger;
@@ -133,7 +130,6 @@ public sealed class SeedWorker : BackgroundService
             {
                 await _tileCache.InvalidateLayerAsync(job.WorkspaceId, job.LayerId, ct);
                 _rasterStore.InvalidateLayer(job.WorkspaceId, job.LayerId);
-                _renderCache.RemoveLayer(job.WorkspaceId, job.LayerId);
             }
             catch (Exception ex)
             {

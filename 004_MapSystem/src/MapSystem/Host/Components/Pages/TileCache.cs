@@ -45,7 +45,6 @@ public class TileCache : ComponentBase, IDisposable
     [Inject] private ISeedProgressStore SeedProgress { get; set; } = null!;
     [Inject] private ISeedQueue SeedQueue { get; set; } = null!;
     [Inject] private IRasterTileStore RasterStore { get; set; } = null!;
-    [Inject] private IRenderCache RenderCache { get; set; } = null!;
     [Inject] private ITileCache VectorCache { get; set; } = null!;
     [Inject] private TileCacheAdmin Admin { get; set; } = null!;
     [Inject] private ICatalogWriter Writer { get; set; } = null!;
@@ -309,7 +308,6 @@ public class TileCache : ComponentBase, IDisposable
     {
         await VectorCache.InvalidateLayerAsync(wsId, layerId);
         RasterStore.InvalidateLayer(wsId, layerId);
-        RenderCache.RemoveLayer(wsId, layerId);
         Refresh();
         _message = $"{wsId}:{layerId} {L["önbelleği tamamen temizlendi."]}";
         _error = false;
@@ -323,7 +321,6 @@ public class TileCache : ComponentBase, IDisposable
             await VectorCache.InvalidateLayerAsync(wsId, layerId);
         else
             RasterStore.InvalidateLayer(wsId, layerId, p.GridSet, p.Format);   // tek grid set + format
-        RenderCache.RemoveLayer(wsId, layerId);
         Refresh();
         _message = $"{wsId}:{layerId} · {GridLabel(p.GridSet)} · {p.Format} {L["temizlendi."]}";
         _error = false;
