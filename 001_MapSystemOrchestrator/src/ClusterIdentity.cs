@@ -53,6 +53,12 @@ public sealed class ClusterIdentity
         if (!string.IsNullOrWhiteSpace(configured) && !IsMachineNameDefault(configured))
         {
             NodeId = RedisClusterAuthority.Sanitize(configured);
+            // An id the cluster derived from the configured one in a previous run (the configured
+            // id plus a four-hex-digit suffix, e.g. "web-01-3fa2") takes its place.
+            var assigned = File.Exists(IdFile) ? File.ReadAllText(IdFile).Trim() : "";
+            if (assigned.Length == NodeId.Length + 5 && assigned.StartsWith(NodeId + "-", StringComparison.Ordinal)
+                && assigned[^4..].All(char.IsAsciiHexDigitLower))
+                NodeId = assigned;
             return NodeId;
         }
 

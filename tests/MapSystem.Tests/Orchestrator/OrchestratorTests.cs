@@ -150,4 +150,33 @@ public sealed class OrchestratorTests
             await DropKeysAsync(prefix);
         }
     }
+
+    [Fact]
+    public async Task NodeGivenASuffixedIdKeepsItAndItsTokenAfterARestart()
+    {
+        var prefix = "mstest-" + Guid.NewGuid().ToString("N")[..10];
+        try
+        {
+            using var first = new MapSystemFactory(Node("node-a", 5331, prefix, "join-secret"));
+            var registry = first.Services.GetRequiredService<INodeRegistry>();
+            await Until(async () => (await registry.GetLiveNodesAsync()).Any(n => n.NodeId == "node-a"), "the first node registers");
+
+            // A second machine configured with the same id is given a suffixed one; a restart on its data keeps both.
+            var dir = Path.Combine(Path.GetTempPath(), "mapsystem-test-" + Guid.NewGuid().ToString("N"));
+            string assigned, token;
+            using (var twin = new MapSystemFactory(Node("node-a", 5332, prefix, "join-secret"), dir))
+            {
+                var identity = twin.Services.GetRequiredService<ClusterIdentity>();
+                (assigned, token) = (identity.NodeId, identity.Token!);
+            }
+            Assert.StartsWith("node-a-", assigned);
+            using var restarted = new MapSystemFactory(Node("node-a", 5332, prefix, "join-secret"), dir);
+            var again = restarted.Services.GetRequiredService<ClusterIdentity>();
+            Assert.Equal((assigned, token), (again.NodeId, again.Token));
+        }
+        finally
+        {
+            await DropKeysAsync(prefix);
+        }
+    }
 }
