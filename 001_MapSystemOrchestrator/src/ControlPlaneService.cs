@@ -23,6 +23,8 @@ public sealed class ControlPlaneService : BackgroundService
     private readonly OrchestratorOptions _options;
     private readonly ILogger<ControlPlaneService> _logger;
     private readonly ConcurrentDictionary<string, LayerPlacement> _routingTable = new(StringComparer.OrdinalIgnoreCase);
+    private bool _wasLeader;
+    private bool _publishPending;
 
     public ControlPlaneService(
         ICatalog catalog, INodeRegistry registry, IPlacementEngine placement, IRoutingStore routing,
@@ -57,7 +59,11 @@ public sealed class ControlPlaneService : BackgroundService
             try
             {
                 // Only the leader reconciles -> at most one writer of the routing table cluster-wide.
-                if (_leader.IsLeader)
+                var isLeader = _leader.IsLeader;
+                if (isLeader && !_wasLeader)
+                    _publishPending = true;
+                _wasLeader = isLeader;
+                if (isLeader)
                     await ReconcileAsync(stoppingToken);
             }
             catch (Exception ex)
@@ -111,11 +117,16 @@ public sealed class ControlPlaneService : BackgroundService
             changed = true;
         }
 
-        // Nothing is published when the plan matches the table. This holds even on the first run
-        // if the table is already filled, and an empty plan that removes nothing publishes
-        // nothing.
-        if (changed)
+        // Nothing is published when the plan matches the table and no earlier publish is still
+        // owed (a failed publish, or leadership just gained). This holds even on the first run
+        // if the table is already filled, and otherwise an empty plan that removes nothing
+        // publishes nothing.
+        if (changed || _publishPending)
+        {
+            _publishPending = true;
             await _routing.PublishAsync(plan, ct);
+            _publishPending = false;
+        }
 
         _logger.LogDebug("Reconciled {Layers} layer(s) across {Nodes} node(s).", layers.Count, nodes.Count);
     }
