@@ -49,6 +49,7 @@ public sealed class LeaderElectionService : BackgroundService, ILeaderElection
 
         // Renew well inside the lease (Lease/3) so a single missed tick doesn't drop leadership.
         var interval = Lease / 3;
+        var lastRenewed = DateTime.UtcNow;
         while (!stoppingToken.IsCancellationRequested)
         {
             try
@@ -63,6 +64,10 @@ public sealed class LeaderElectionService : BackgroundService, ILeaderElection
                         _handle = null;
                         _logger.LogWarning("Lost control-plane leadership (lease renewal failed).");
                     }
+                    else
+                    {
+                        lastRenewed = DateTime.UtcNow;
+                    }
                 }
                 else
                 {
@@ -71,12 +76,22 @@ public sealed class LeaderElectionService : BackgroundService, ILeaderElection
                     if (acquired is not null)
                     {
                         _handle = acquired;
+                        lastRenewed = DateTime.UtcNow;
                         _logger.LogInformation("Acquired control-plane leadership.");
                     }
                 }
             }
             catch (OperationCanceledException) { break; }
-            catch (Exception ex) { _logger.LogWarning(ex, "Leader election step failed; retrying."); }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Leader election step failed; retrying.");
+                // Step down before the lease can lapse if renewals keep failing.
+                if (_handle is not null && DateTime.UtcNow - lastRenewed + interval >= Lease)
+                {
+                    _handle = null;
+                    _logger.LogWarning("Lost control-plane leadership (lease renewal kept failing).");
+                }
+            }
 
             try { await Task.Delay(interval, stoppingToken); } catch (OperationCanceledException) { break; }
         }
