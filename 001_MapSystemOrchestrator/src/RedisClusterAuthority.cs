@@ -144,8 +144,17 @@ public sealed class RedisClusterAuthority : IClusterAuthority
         // this write loses a race with a concurrent re-registration.
         try
         {
-            credential.LastSeenUtc = DateTimeOffset.UtcNow;
-            await db.StringSetAsync(CredKey(nodeId), JsonSerializer.Serialize(credential));
+            var key = CredKey(nodeId);
+            var current = await db.StringGetAsync(key);
+            var latest = current.HasValue ? JsonSerializer.Deserialize<NodeCredential>(current.ToString()) : null;
+            if (latest is not null && latest.IsActive && FixedTimeEquals(latest.TokenHash, credential.TokenHash))
+            {
+                latest.LastSeenUtc = DateTimeOffset.UtcNow;
+                var tran = db.CreateTransaction();
+                tran.AddCondition(Condition.StringEqual(key, current));
+                _ = tran.StringSetAsync(key, JsonSerializer.Serialize(latest));
+                await tran.ExecuteAsync();
+            }
         }
         catch
         {
