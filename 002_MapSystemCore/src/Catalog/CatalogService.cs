@@ -194,7 +194,7 @@ public sealed class CatalogService : ICatalog, ICatalogWriter, IHostedService
                 // what is now on disk.
                 await _store.DeleteWorkspaceAsync(change.WorkspaceId, ct);
                 await _cache.RemoveWorkspaceAsync(change.WorkspaceId, ct);
-                ReplaceAll(await _store.LoadAllAsync(ct));
+                await ReloadAsync(ct);
                 _logger.LogInformation("Applied peer deletion of workspace {Ws}; now at version {Version}.",
                     change.WorkspaceId, Version);
             }
@@ -204,11 +204,16 @@ public sealed class CatalogService : ICatalog, ICatalogWriter, IHostedService
                 if (shared is not null)
                 {
                     await _store.SaveWorkspaceAsync(shared, ct);
-                    // Swaps in the shared workspace by id against the current snapshot; this path
-                    // takes neither the write lock nor the cluster lock.
-                    var ws = _snapshot.Workspaces.Where(w => !Eq(w.Id, shared.Id)).ToList();
-                    ws.Add(shared);
-                    ReplaceAll(ws);
+                    // Swaps in the shared workspace by id against the current snapshot under the
+                    // write lock; this path does not take the cluster lock.
+                    await _writeLock.WaitAsync(ct);
+                    try
+                    {
+                        var ws = _snapshot.Workspaces.Where(w => !Eq(w.Id, shared.Id)).ToList();
+                        ws.Add(shared);
+                        ReplaceAll(ws);
+                    }
+                    finally { _writeLock.Release(); }
                     await NotifySinksAsync(change);
                     _logger.LogInformation("Applied peer change {Kind} for workspace {Ws} from the shared copy; now at version {Version}.",
                         change.Kind, change.WorkspaceId, Version);
@@ -219,7 +224,7 @@ public sealed class CatalogService : ICatalog, ICatalogWriter, IHostedService
                         change.Kind, change.WorkspaceId);
                     // With no shared copy to trust, the local files become the snapshot; sinks are
                     // not notified on this path.
-                    ReplaceAll(await _store.LoadAllAsync(ct));
+                    await ReloadAsync(ct);
                 }
             }
         }
@@ -332,21 +337,28 @@ public sealed class CatalogService : ICatalog, ICatalogWriter, IHostedService
     private async Task MutateWorkspaceAsync(string workspaceId, CatalogChangeKind kind,
         string entityId, Action<Workspace> mutate)
     {
-        // Looked up before the locks are taken, so the copy is built from the snapshot as it stood
-        // at call time.
-        var ws = GetWorkspace(workspaceId) ?? throw new InvalidOperationException($"Workspace '{workspaceId}' not found.");
-        // A deep copy through JSON, so the mutation never touches the workspace objects shared by
-        // the live snapshot.
-        var copy = Clone(ws);
-        mutate(copy);
-        await WriteAsync(copy, kind, entityId, list =>
+        // Looked up once the locks are held, so the copy is built from the latest snapshot.
+        Workspace? copy = null;
+        await WriteAsync(() =>
+        {
+            var ws = GetWorkspace(workspaceId) ?? throw new InvalidOperationException($"Workspace '{workspaceId}' not found.");
+            // A deep copy through JSON, so the mutation never touches the workspace objects shared by
+            // the live snapshot.
+            copy = Clone(ws);
+            mutate(copy);
+            return copy;
+        }, kind, entityId, list =>
         {
             list.RemoveAll(w => Eq(w.Id, workspaceId));
-            list.Add(copy);
+            list.Add(copy!);
         });
     }
 
-    private async Task WriteAsync(Workspace workspace, CatalogChangeKind kind, string entityId,
+    private Task WriteAsync(Workspace workspace, CatalogChangeKind kind, string entityId,
+        Action<List<Workspace>> mutate) =>
+        WriteAsync(() => workspace, kind, entityId, mutate);
+
+    private async Task WriteAsync(Func<Workspace> build, CatalogChangeKind kind, string entityId,
         Action<List<Workspace>> mutate)
     {
         // The local lock first keeps writers on this node from queueing separately on the cluster
@@ -357,6 +369,8 @@ public sealed class CatalogService : ICatalog, ICatalogWriter, IHostedService
             await using var clusterLock = await _distributedLock.AcquireAsync(
                 "catalog-write", TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10))
                 ?? throw new TimeoutException("Could not acquire the cluster catalog-write lock.");
+
+            var workspace = build();
 
             // Persisted before the snapshot changes: if saving throws, readers still see the old
             // data and the version is not bumped.
