@@ -96,6 +96,7 @@ public sealed class WmsCascadeDataStore : IDataStore, IRasterDataStore
             return new RasterTile(w, h, rgba);
         }
         catch (HttpRequestException)         { return null; }
+        catch (TaskCanceledException)        { return null; }
         catch (InvalidOperationException)    { return null; }
         catch (UnknownImageFormatException)  { return null; }
     }
