@@ -93,7 +93,7 @@ WHERE c.data_type = 'features' ORDER BY 1";
     {
         if (!File.Exists(_path)) yield break;
         if (!query.IgnoreMaxFeatures && layer.Vector?.MaxFeatures is { } max && max > 0)
-            query.Limit = Math.Min(query.Limit, max);
+            query.Limit = query.Limit > 0 ? Math.Min(query.Limit, max) : max;
 
         var layerWkt = layer.Srid == query.OutputSrid ? null : CrsRegistry.WktForEpsg(layer.Srid);
         var outWkt = layerWkt is null ? null : CrsRegistry.WktForEpsg(query.OutputSrid);

@@ -121,9 +121,9 @@ public sealed class ShapefileDataStore : IDataStore, IExtentSource
         // The config-side maxFeatures cap applies to the layer regardless of the request.
         if (!query.IgnoreMaxFeatures && layer.Vector?.MaxFeatures is { } max && max > 0)
         {
-            // A Limit of 0 is treated as unlimited further down, so Math.Min with a positive cap
-            // turns an unlimited request into the cap.
-            query.Limit = Math.Min(query.Limit, max);
+            // A Limit of 0 is treated as unlimited further down, so an unlimited request is
+            // turned into the cap.
+            query.Limit = query.Limit > 0 ? Math.Min(query.Limit, max) : max;
         }
 
         List<FeatureRecord> source;

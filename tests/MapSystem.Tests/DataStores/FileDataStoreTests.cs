@@ -107,6 +107,20 @@ INSERT INTO gpkg_geometry_columns VALUES ('roads', 'geom', 'LINESTRING', 4326, 0
     }
 
     [Fact]
+    public async Task LayerMaxFeaturesCapsAnUnlimitedQuery()
+    {
+        var shp = Path.Combine(_dir, "wells.shp");
+        Shapefile.WriteAllFeatures(new[] { 1.0, 2.0, 3.0 }.Select(x =>
+            new Feature(Wgs84.CreatePoint(new Coordinate(x, x)), new AttributesTable { { "name", "w" + x } })), shp);
+        foreach (var store in new[] { Stores.Open(DataStoreKind.Shapefile, shp), Stores.Open(DataStoreKind.GeoPackage, WriteGeoPackage(_dir)) })
+        {
+            var layer = Stores.Layer(Assert.Single(await store.DiscoverLayersAsync()));
+            layer.Vector = new VectorSettings { MaxFeatures = 2 };
+            Assert.Equal(2, (await Stores.ListAsync(store, layer, new FeatureQuery { Limit = 0 })).Count);
+        }
+    }
+
+    [Fact]
     public async Task ShapefileThatIsMissingAnswersNoLayersAndNoFeatures()
     {
         var store = Stores.Open(DataStoreKind.Shapefile, Path.Combine(_dir, "missing.shp"));
