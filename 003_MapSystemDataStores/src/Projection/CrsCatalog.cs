@@ -12,7 +12,7 @@ namespace MapSystem.DataStores.Projection;
 public static class CrsCatalog
 {
     private static readonly object Gate = new();
-    private static IReadOnlyList<CrsEntry> _all;
+    private static volatile IReadOnlyList<CrsEntry> _all;
     private static Dictionary<int, CrsEntry> _byCode;
 
     // Metres per degree at the WGS84 equator, the unit of a geographic CRS.
@@ -63,10 +63,14 @@ public static class CrsCatalog
                 return _all;
             lock (Gate)
             {
-                _all ??= Build();
-                // _byCode is filled under the same lock right after _all, so Find can read it
-                // after touching All.
-                _byCode ??= _all.ToDictionary(e => e.Epsg);
+                if (_all == null)
+                {
+                    var all = Build();
+                    // _byCode is filled under the same lock before _all is published, so Find can read it
+                    // after touching All.
+                    _byCode = all.ToDictionary(e => e.Epsg);
+                    _all = all;
+                }
                 return _all;
             }
         }
