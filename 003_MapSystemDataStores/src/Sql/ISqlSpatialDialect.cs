@@ -198,7 +198,7 @@ WHERE {where}
     public string QuoteIdentifier(string name) => Quote(name);
 
     public string GeometryFromWkbExpression(string wkbParam, string sridParam)
-        => $"SDO_UTIL.FROM_WKBGEOMETRY({wkbParam})";
+        => $"SDO_GEOMETRY({wkbParam}, {sridParam})";
 
     private static string Quote(string identifier) => "\"" + identifier.Replace("\"", "\"\"") + "\"";
 }
