@@ -611,6 +611,7 @@ public sealed class Localizer
             ["Katman/kaynak bulunamadı."] = "Layer/data store not found.",
             ["Önizleme hatası:"] = "Preview error:",
             ["Kimlik (slug) gerekli."] = "Identifier (slug) is required.",
+            ["Bu kimlik (slug) zaten kullanılıyor."] = "That identifier (slug) is already in use.",
             ["Kaynak katman seçin."] = "Select a source layer.",
             ["Yayında katman yok."] = "No published layers.",
             // --- StyleEditor, LayerSettings, Preview

@@ -149,6 +149,8 @@ public partial class CatalogServices
             // _edit is a copy, so the old entry is found by Id rather than by reference; removing
             // it keeps one template per Id, and the saved template moves to the end of the list.
             var existing = ws.FindCatalogTemplate(_edit.Id);
+            if (_isNew && existing is not null)
+            { _previewError = L["Bu kimlik (slug) zaten kullanılıyor."]; return; }
             if (existing is not null) ws.CatalogTemplates.Remove(existing);
             ws.CatalogTemplates.Add(_edit);
             await Writer.UpsertWorkspaceAsync(ws);
