@@ -320,6 +320,8 @@ public partial class DataSourceWizard : ComponentBase
         _storeId = existing.Id;
         _connectionString = existing.ConnectionString;
         if (existing.Options.TryGetValue("schema", out var sch)) _schema = sch;
+        if (existing.Options.TryGetValue("version", out var ver)) _cascadeVersion = ver;
+        if (existing.Options.TryGetValue("authHeader", out var auth)) _cascadeAuth = auth;
         _existing = true;
         await DiscoverAsync(); // kesintisiz: bağlan, keşfet, Review adımına geç
     }
@@ -647,11 +649,12 @@ public partial class DataSourceWizard : ComponentBase
     { _styleMode = mode; _styleMsg = null; _styleErr = false; }
 
     /// <summary>
-    /// Lists the styles of the workspace chosen in the dropdown. Returns an empty list when that
-    /// workspace does not exist yet.
+    /// Lists the styles of the workspace chosen in the dropdown, or of the edited store's own
+    /// workspace when editing. Returns an empty list when that workspace does not exist yet.
     /// </summary>
     private List<StyleConfig> WorkspaceStyles() =>
-        (string.IsNullOrEmpty(_wsSelection) ? null : Catalog.GetWorkspace(_wsSelection)?.Styles)
+        (string.IsNullOrEmpty(_wsSelection) ? null
+            : Catalog.GetWorkspace(string.IsNullOrWhiteSpace(Store) ? _wsSelection : _workspaceId)?.Styles)
         ?? new List<StyleConfig>();
 
     /// <summary>
