@@ -304,14 +304,16 @@ public static class BackupApiEndpoints
     public static async Task<BackupManifest> ReadManifestAsync(
         Stream stream, string fileName, long size, CancellationToken ct)
     {
-        // ZipArchive needs Seek; a FormFile stream does not offer it to us. We buffer the read stream.
-        await using var buffer = new MemoryStream();
-        // The whole upload is held in memory here, so memory use grows with the size of the
-        // uploaded backup.
-        await stream.CopyToAsync(buffer, ct);
-        buffer.Position = 0;
+        // ZipArchive needs Seek; a stream that does not offer it is buffered in memory first, and
+        // a seekable one (a kept upload file) is read in place, whatever its size.
+        await using var buffer = stream.CanSeek ? null : new MemoryStream();
+        if (buffer is not null)
+        {
+            await stream.CopyToAsync(buffer, ct);
+            buffer.Position = 0;
+        }
 
-        using var zip = new ZipArchive(buffer, ZipArchiveMode.Read);
+        using var zip = new ZipArchive(buffer ?? stream, ZipArchiveMode.Read, leaveOpen: true);
         var entries = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
 
         var workspaces = new List<WorkspaceSummary>();

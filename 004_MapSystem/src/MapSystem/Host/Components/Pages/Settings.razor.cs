@@ -30,7 +30,7 @@ public class Settings : ComponentBase, IDisposable
     private bool _reloading;
     private string? _reloadMsg;
     private BackupManifest? _manifest;
-    private byte[]? _uploaded;
+    private string? _uploadedPath;
     private string? _uploadedName;
     private string? _staged;
     private string? _backupMsg;
@@ -495,7 +495,7 @@ public class Settings : ComponentBase, IDisposable
         __builder.AddComponentParameter(308, "OnChange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs>(this, InspectBackupAsync));
         __builder.AddComponentParameter(309, "accept", ".zip");
         // The picker is disabled during inspection and staging, so a second file cannot replace
-        // _uploaded mid-operation.
+        // the kept upload mid-operation.
         __builder.AddComponentParameter(310, "disabled", _backupBusy);
         __builder.CloseComponent();
         __builder.CloseElement();
@@ -975,27 +975,28 @@ public class Settings : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Reads the whole upload into memory and parses its manifest. The bytes are kept so a later
-    /// restore can be staged without uploading again.
+    /// Copies the whole upload to a temporary file and parses its manifest. The file is kept so a
+    /// later restore can be staged without uploading again.
     /// </summary>
     private async Task InspectBackupAsync(InputFileChangeEventArgs e)
     {
         // Clears any earlier result first. If this inspection fails, no previous manifest or file
         // can still be staged.
-        _backupBusy = true; _backupMsg = null; _backupErr = false; _manifest = null; _uploaded = null;
+        _backupBusy = true; _backupMsg = null; _backupErr = false; _manifest = null;
+        DeleteUploadedFile();
         try
         {
             // Upload cap of 5 GiB, that is 5 × 1024³ = 5,368,709,120 bytes. The L suffix keeps the
             // multiplication in long, because it would overflow int.
             await using var stream = e.File.OpenReadStream(5L * 1024 * 1024 * 1024);
-            using var buffer = new MemoryStream();
+            _uploadedPath = Path.GetTempFileName();
+            await using var buffer = new FileStream(_uploadedPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.Asynchronous);
             await stream.CopyToAsync(buffer);
-            _uploaded = buffer.ToArray();
             _uploadedName = e.File.Name;
             // CopyToAsync left the position at the end. It has to be rewound before the manifest
             // reader can see any data.
             buffer.Position = 0;
-            _manifest = await BackupApiEndpoints.ReadManifestAsync(buffer, e.File.Name, _uploaded.Length, default);
+            _manifest = await BackupApiEndpoints.ReadManifestAsync(buffer, e.File.Name, buffer.Length, default);
             _backupMsg = L["Yedek okundu. İçeriği aşağıda; onaylamadan hiçbir şey değişmedi."];
         }
         catch (Exception ex) { _backupErr = true; _backupMsg = L["Yedek okunamadı:"] + " " + ex.Message; }
@@ -1008,7 +1009,7 @@ public class Settings : ComponentBase, IDisposable
     /// </summary>
     private async Task StageRestoreAsync()
     {
-        if (_uploaded is null || _uploadedName is null || _manifest is null) return;
+        if (_uploadedPath is null || _uploadedName is null || _manifest is null) return;
         // Checked again here because the button's visibility is only a UI guard.
         if (!_manifest.HasKeyRing || !_manifest.HasCatalog)
         {
@@ -1019,9 +1020,9 @@ public class Settings : ComponentBase, IDisposable
         _backupBusy = true; _backupMsg = null; _backupErr = false;
         try
         {
-            // A read-only stream over the kept bytes. The staging call cannot modify the buffer,
+            // A read-only stream over the kept file. The staging call cannot modify the file,
             // so it can be reused later.
-            using var source = new MemoryStream(_uploaded, false);
+            await using var source = new FileStream(_uploadedPath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.Asynchronous);
             await BackupApiEndpoints.StageRestoreAsync(DataDir, source, _uploadedName, _me, default);
             // The UI action is recorded in the audit log itself. It uses "-" for the address,
             // since no request address is available here, and "?" when the user name is unknown.
@@ -1141,9 +1142,24 @@ public class Settings : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Stops the timer, so no callback reaches this component after it is gone.
+    /// Stops the timer, so no callback reaches this component after it is gone, and deletes the
+    /// kept upload.
     /// </summary>
-    public void Dispose() => _refresh?.Dispose();
+    public void Dispose()
+    {
+        _refresh?.Dispose();
+        DeleteUploadedFile();
+    }
+
+    /// <summary>Deletes the kept upload's temporary file, if any; a file still in use is left.</summary>
+    private void DeleteUploadedFile()
+    {
+        if (_uploadedPath is null) return;
+        try { File.Delete(_uploadedPath); }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+        _uploadedPath = null;
+    }
 
     [Inject]
     private IOptions<MapSystemCoreOptions> CoreOptions { get; set; } = null!;
