@@ -686,8 +686,8 @@ public class StyleDesigner : ComponentBase, IAsyncDisposable
         b.AddMarkupContent(6, "\n");
         b.OpenElement(7, "input"); b.AddAttribute(8, "type", "range");
         b.AddAttribute(9, "min", min); b.AddAttribute(10, "max", max); b.AddAttribute(11, "step", step);
-        b.AddAttribute(12, "value", BindConverter.FormatValue(value));
-        b.AddAttribute(13, "onchange", EventCallback.Factory.CreateBinder(this, (double v) => { set(v); return Apply(); }, value));
+        b.AddAttribute(12, "value", BindConverter.FormatValue(value, CultureInfo.InvariantCulture));
+        b.AddAttribute(13, "onchange", EventCallback.Factory.CreateBinder(this, (double v) => { set(v); return Apply(); }, value, CultureInfo.InvariantCulture));
         b.SetUpdatesAttributeName("value");
         b.CloseElement(); b.CloseElement();
     };
