@@ -103,6 +103,16 @@ public sealed class UiPagesTests(UiHost host) : IClassFixture<UiHost>
     }
 
     [Fact(Timeout = UiHost.Limit)]
+    public async Task Style_editor_gives_a_layer_a_new_style_when_its_derived_id_is_taken()
+    {
+        (await host.Admin.PostAsJsonAsync("/api/workspaces/city/layers", new { id = "other", dataStoreId = "shp", sourceObject = "points" })).EnsureSuccessStatusCode();
+        (await host.Admin.PostAsJsonAsync("/api/workspaces/city/styles", new { id = "other-style", sld = "<kept/>" })).EnsureSuccessStatusCode();
+        var edit = await host.Admin.GetAsync("/styles/edit/city/other");
+        Assert.EndsWith("/styles/style/city/other-style-2?layer=other", edit.Headers.Location!.OriginalString);
+        Assert.Equal("<kept/>", await host.Admin.GetStringAsync("/api/workspaces/city/styles/other-style/sld"));
+    }
+
+    [Fact(Timeout = UiHost.Limit)]
     public async Task Language_links_switch_the_interface_between_turkish_and_english()
     {
         var client = await AdminClient.SignedInAdminAsync(host.Factory);

@@ -83,7 +83,9 @@ public class StyleEditor : ComponentBase
         }
 
         // Yok → minimal stil oluştur, katmana bağla, ardından açıp tasarla.
-        var newId = Slug(Layer + "-style");
+        var baseId = Slug(Layer + "-style");
+        var newId = baseId;
+        for (var n = 2; ws.FindStyle(newId) is not null; n++) newId = $"{baseId}-{n}";
         // The style is written before the layer, so the layer never points to a style id that was
         // not stored.
         await Writer.UpsertStyleAsync(Ws, new StyleConfig
