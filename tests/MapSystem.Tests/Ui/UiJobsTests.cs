@@ -228,6 +228,54 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
     }
 
     [Fact(Timeout = Limit)]
+    public async Task Style_designer_reads_a_slider_the_same_under_a_comma_decimal_culture()
+    {
+        (await host.Admin.PostAsJsonAsync("/api/workspaces/city/styles", new { id = "faded" })).EnsureSuccessStatusCode();
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+        try
+        {
+            using var ui = Ui();
+            var page = ui.Render<StyleDesigner>(p => p.Add(x => x.Ws, "city").Add(x => x.StyleId, "faded"));
+            // The browser sends a range's value with a dot, whatever the page's language.
+            page.FindAll("label.ms-field").First(l => l.TextContent.StartsWith("Opaklık")).QuerySelector("input[type=range]")!.Change("0.5");
+            Button(page, "Kaydet").Click();
+            var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
+            page.WaitForAssertion(() => Assert.EndsWith("/styles", ui.Services.GetRequiredService<NavigationManager>().Uri));
+            Assert.Contains("\"opacity\":0.5", catalog.GetWorkspace("city")!.FindStyle("faded")!.Definition);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Styles_page_keeps_an_existing_style_when_an_sld_import_or_a_layer_edit_takes_its_id()
+    {
+        var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
+        var ws = catalog.Workspaces.First().Id;
+        const string kept = "{\"fill\":{\"color\":\"#123456\"}}";
+        (await host.Admin.PostAsJsonAsync($"/api/workspaces/{ws}/styles", new { id = "kept", definition = kept })).EnsureSuccessStatusCode();
+        (await host.Admin.PostAsJsonAsync("/api/workspaces/city/layers", new { id = "twin", dataStoreId = "shp", sourceObject = "points" })).EnsureSuccessStatusCode();
+        (await host.Admin.PostAsJsonAsync("/api/workspaces/city/styles", new { id = "twin-style", definition = kept })).EnsureSuccessStatusCode();
+        using var ui = Ui();
+        var page = ui.Render<MapSystem.Host.Components.Pages.Styles>();
+
+        // An SLD imported under a taken id is refused.
+        Button(page, "Stil Ekle").Click();
+        page.FindAll("select").First(s => s.QuerySelector("option[value=sld]") is not null).Change("sld");
+        page.Find("input[placeholder='örn. yollar-sld']").Change("kept");
+        page.Find("textarea").Change(CatalogApiTests.Sld);
+        await page.InvokeAsync(() => Button(page, "Ekle").Click());
+        page.WaitForAssertion(() => Assert.Contains("Bu stil adı zaten var.", page.Markup));
+        Assert.Null(catalog.GetWorkspace(ws)!.FindStyle("kept")!.Sld);
+
+        // A layer with no style opens the style that already has its derived id, unchanged.
+        await page.InvokeAsync(() => page.FindAll("tr").First(r => r.TextContent.Contains("city:twin")).QuerySelectorAll("button").First(b => b.TextContent == "Düzenle").Click());
+        page.WaitForAssertion(() => Assert.EndsWith("/styles/style/city/twin-style?layer=twin", ui.Services.GetRequiredService<NavigationManager>().Uri));
+        Assert.Equal(kept, catalog.GetWorkspace("city")!.FindStyle("twin-style")!.Definition);
+        Assert.Equal("twin-style", catalog.GetWorkspace("city")!.FindLayer("twin")!.DefaultStyleId);
+    }
+
+    [Fact(Timeout = Limit)]
     public async Task Settings_page_saves_the_budget_stages_a_backup_adds_a_user_and_shows_the_audit()
     {
         // A staged restore sits beside the data directory, where every host looks at start: this one has its own parent.
@@ -393,6 +441,30 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         Button(page, "Kaydet").Click();
         page.WaitForAssertion(() => Assert.NotNull(host.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindCatalogTemplate("points-tpl")));
         Assert.Equal(System.Net.HttpStatusCode.OK, (await host.Admin.GetAsync("/city/csw?SERVICE=CSW&REQUEST=GetRecords&Q=tpl:points-tpl")).StatusCode);
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Catalog_services_page_refuses_a_new_template_with_a_taken_id_and_saves_an_edited_one()
+    {
+        var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
+        var city = catalog.GetWorkspace("city")!;
+        city.CatalogTemplates.Add(new CatalogTemplateConfig { Id = "taken-tpl", Title = "Taken", LayerId = "points" });
+        await host.Factory.Services.GetRequiredService<ICatalogWriter>().UpsertWorkspaceAsync(city);
+        using var ui = Ui();
+        var page = ui.Render<CatalogServices>();
+        page.Find(".ms-cat-ws select").Change("city");
+        Button(page, "+ Yeni şablon").Click();
+        page.Find("input[placeholder='ör. projeler']").Change("taken-tpl");
+        page.FindAll("select").First(s => s.QuerySelector("option[value=points]") is not null).Change("points");
+        Button(page, "Kaydet").Click();
+        page.WaitForAssertion(() => Assert.Contains("Bu kimlik (slug) zaten kullanılıyor.", page.Markup));
+        Assert.Equal("Taken", catalog.GetWorkspace("city")!.FindCatalogTemplate("taken-tpl")!.Title);
+
+        // The template itself, opened for editing, still saves under its own id.
+        page.FindAll(".ms-cat-card").First(c => c.TextContent.Contains("taken-tpl")).QuerySelectorAll("button").First(b => b.TextContent == "Düzenle").Click();
+        page.Find("input[placeholder='ör. Altyapı Projeleri']").Change("Renamed");
+        Button(page, "Kaydet").Click();
+        page.WaitForAssertion(() => Assert.Equal("Renamed", catalog.GetWorkspace("city")!.FindCatalogTemplate("taken-tpl")!.Title));
     }
 
     [Fact(Timeout = Limit)]
@@ -570,6 +642,32 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         // The cascaded map shows the remote points.
         using var map = SkiaSharp.SKBitmap.Decode(await client.GetByteArrayAsync($"/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&LAYERS={ws.Id}:cmap&STYLES=&CRS=EPSG:4326&BBOX=39.5,32.5,40.5,33.5&WIDTH=64&HEIGHT=64&FORMAT=image/png&TRANSPARENT=true"));
         Assert.Contains(map.Pixels, p => p.Alpha > 200);
+    }
+
+    [Fact(Timeout = Limit)]
+    public async Task Connect_wizard_keeps_a_cascaded_stores_version_and_auth_header_when_it_is_edited()
+    {
+        using var factory = new MapSystemFactory();
+        var node = factory.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddHttpClient("cascade").ConfigurePrimaryHttpMessageHandler(() => host.Factory.Server.CreateHandler())));
+        var writer = node.Services.GetRequiredService<ICatalogWriter>();
+        await writer.UpsertWorkspaceAsync(new Workspace { Id = "edge" });
+        await writer.UpsertDataStoreAsync("edge", new DataStoreConfig
+        {
+            Id = "cwfs", Kind = DataStoreKind.WfsProxy, ConnectionString = host.Factory.Server.BaseAddress + "wfs",
+            Options = { ["version"] = "2.0.0", ["authHeader"] = "Bearer edge-token" }
+        });
+        using var ui = Ui(node.Services);
+        ui.Services.GetRequiredService<NavigationManager>().NavigateTo("/connect?ws=edge&store=cwfs");
+        var page = ui.Render<DataSourceWizard>();
+        AngleSharp.Dom.IElement Row() => page.FindAll("tbody tr").First(r => r.QuerySelector("td.ms-mono")!.TextContent == "city:points");
+        page.WaitForAssertion(() => Row().QuerySelector("input[type=checkbox]")!.Change(true), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.Find(".ms-panel .ms-btn-primary").Click());
+        page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent.Contains("Kaydet ve yayınla")).Click());
+        page.WaitForAssertion(() => Assert.EndsWith("/layers", ui.Services.GetRequiredService<NavigationManager>().Uri), TimeSpan.FromSeconds(10));
+        var store = node.Services.GetRequiredService<ICatalog>().GetWorkspace("edge")!.FindDataStore("cwfs")!;
+        Assert.Equal("2.0.0", store.Options["version"]);
+        Assert.Equal("Bearer edge-token", store.Options["authHeader"]);
     }
 
     /// <summary>

@@ -555,6 +555,7 @@ public class Styles : ComponentBase
             // The stored id is the slug of the typed id, not the raw text.
             var id = Slug(_styleId);
             var s = new StyleConfig { Id = id, Title = new() { ["tr"] = id }, Sld = _sldText };
+            if (Catalog.GetWorkspace(DefaultWorkspace.Id)?.FindStyle(id) is not null) { _msg = L["Bu stil adı zaten var."]; return; }
             // The SLD is converted before saving so the preview has legacy JSON to read. A
             // conversion failure is ignored, and the style is still saved with only its SLD text.
             try { s.LegacyStyleJson = StyleSvc.GetStyleJson(s, "src", "src"); } catch { }
@@ -610,8 +611,9 @@ public class Styles : ComponentBase
 
     /// <summary>
     /// Opens the designer for the layer's assigned style when that style exists. Otherwise it
-    /// creates a style from DefaultDoc, assigns it to the layer and opens that. A default style id
-    /// that points to a deleted style takes the second path.
+    /// creates a style from DefaultDoc unless one with the derived id already exists, assigns it to
+    /// the layer and opens that. A default style id that points to a deleted style takes the
+    /// second path.
     /// </summary>
     private async Task EditLayerStyle(string wsId, string layerId, string? styleId)
     {
@@ -622,13 +624,14 @@ public class Styles : ComponentBase
         }
         // Layer "Roads" gives "roads-style".
         var newId = Slug(layerId + "-style");
-        await Writer.UpsertStyleAsync(wsId, new StyleConfig
-        {
-            Id = newId,
-            Title = new() { ["tr"] = layerId },
-            Definition = DefaultDoc,
-            UpdatedUtc = DateTimeOffset.UtcNow
-        });
+        if (Catalog.GetWorkspace(wsId)?.FindStyle(newId) is null)
+            await Writer.UpsertStyleAsync(wsId, new StyleConfig
+            {
+                Id = newId,
+                Title = new() { ["tr"] = layerId },
+                Definition = DefaultDoc,
+                UpdatedUtc = DateTimeOffset.UtcNow
+            });
         // The layer is assigned before navigating, so the designer opened with ?layer= sees the
         // new style as the layer's default.
         await AssignStyle(wsId, layerId, newId);
