@@ -79,8 +79,10 @@ public static class AdminApiEndpoints
         });
 
         // Önizleme/keşif — çalışan yönetici de kimlik bilgisi girip Test/Keşif'i kullanır.
-        group.MapPost("/datastores/test", async (IDataStoreFactory factory, DataStoreDto dto, CancellationToken ct) =>
+        group.MapPost("/datastores/test", async (HttpContext ctx, ICatalog catalog, IDataStoreFactory factory,
+            DataStoreDto dto, CancellationToken ct) =>
         {
+            if (RequireAnyManage(ctx, catalog) is { } deny) return deny;
             if (!TryParseKind(dto.Kind, out var kind)) return Results.BadRequest($"Unknown data store kind '{dto.Kind}'.");
             var store = new DataStoreConfig { Id = dto.Id, Kind = kind, ConnectionString = dto.ConnectionString ?? "" };
             try
@@ -100,8 +102,10 @@ public static class AdminApiEndpoints
             }
         });
 
-        group.MapPost("/datastores/discover", async (IDataStoreFactory factory, DataStoreDto dto, CancellationToken ct) =>
+        group.MapPost("/datastores/discover", async (HttpContext ctx, ICatalog catalog, IDataStoreFactory factory,
+            DataStoreDto dto, CancellationToken ct) =>
         {
+            if (RequireAnyManage(ctx, catalog) is { } deny) return deny;
             if (!TryParseKind(dto.Kind, out var kind)) return Results.BadRequest($"Unknown data store kind '{dto.Kind}'.");
             var store = new DataStoreConfig { Id = dto.Id, Kind = kind, ConnectionString = dto.ConnectionString ?? "" };
             try
@@ -166,6 +170,12 @@ public static class AdminApiEndpoints
 
         return app;
     }
+
+    private static IResult? RequireAnyManage(HttpContext ctx, ICatalog catalog) =>
+        ctx.User.IsInRole("Admin")
+        || catalog.Workspaces.Any(w => WorkspaceAccess.RequireManage(ctx, catalog, w.Id) == null)
+            ? null
+            : Results.Forbid();
 
     private static bool TryParseKind(string kind, out DataStoreKind result) =>
         Enum.TryParse(kind, true, out result) && result != default;

@@ -52,4 +52,20 @@ public sealed class AdminApiTests
             new { id = "shp", kind = "Shapefile", connectionString = "x.shp" })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await viewer.DeleteAsync("/api/workspaces/city")).StatusCode);
     }
+
+    [Fact]
+    public async Task Store_probes_and_the_cache_status_are_refused_to_a_viewer()
+    {
+        using var factory = new MapSystemFactory();
+        var admin = await AdminClient.SignedInAdminAsync(factory);
+        await admin.PostAsJsonAsync("/api/auth/users", new { username = "viewer", password = "viewer-pass", role = "Viewer" });
+        var viewer = AdminClient.Create(factory);
+        await AdminClient.LoginAsync(viewer, "viewer", "viewer-pass");
+        var store = new { id = "shp", kind = "Shapefile", connectionString = AdminClient.WritePointShapefile(factory.DataDirectory) };
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsJsonAsync("/api/datastores/test", store)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsJsonAsync("/api/datastores/discover", store)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.GetAsync("/api/tilecache/status")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/api/tilecache/status")).StatusCode);
+    }
 }
