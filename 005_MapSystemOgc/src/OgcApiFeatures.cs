@@ -102,11 +102,17 @@ internal static class OgcApiFeatures
             // afterwards.
             qry.Limit = (native ? 0 : offset) + limit + 1;
             List<FeatureRecord> records = new();
+            var scanned = 0;
             try
             {
                 await foreach (var f in src.QueryAsync(r.Layer, qry, ct))
-                    if (f.Geometry is not null)
+                {
+                    // The surplus row of a native window is left to the next page, which starts
+                    // at it.
+                    if (f.Geometry is not null && (!native || scanned < limit))
                         records.Add(f);
+                    scanned++;
+                }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -120,10 +126,10 @@ internal static class OgcApiFeatures
             // native source applies the offset before that filter.
             if (!native)
                 records = records.Skip(offset).ToList();
-            // A surplus row proves at least one more feature follows, and it is trimmed so the
-            // page holds exactly limit features.
-            var hasNext = records.Count > limit;
-            if (hasNext) records.RemoveRange(limit, records.Count - limit);
+            // Reading every row asked for shows that more rows may follow (rows without a
+            // geometry count too); the page is trimmed to at most limit features.
+            var hasNext = scanned > (native ? 0 : offset) + limit;
+            if (records.Count > limit) records.RemoveRange(limit, records.Count - limit);
 
             var col = OgcShared.CollectionId(r.Workspace.Id, r.Layer.Id);
             var links = new JsonArray(
@@ -167,9 +173,9 @@ internal static class OgcApiFeatures
             var index = 0;
             await foreach (var f in src.QueryAsync(r.Layer, qry, ct))
             {
-                // index advances for every scanned record, including those with no geometry. The
-                // ordinal therefore counts raw scan position, not position among returned
-                // features.
+                // index advances only for records with a geometry. The ordinal therefore counts
+                // position among returned features, as the items route numbers them.
+                if (f.Geometry is null) continue;
                 var rec = f; var i = index++;
                 var id = FeatureId(rec, i);
                 // The id is compared ordinally and case-sensitively. A record whose id matches but
