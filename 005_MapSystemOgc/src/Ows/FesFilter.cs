@@ -85,8 +85,8 @@ internal static class FesFilter
                 rids.Add(v);
                 continue;
             }
-            // bbox is passed by ref so a BBOX nested anywhere under And/Or/Not still reaches the
-            // result; when several appear, the last one visited wins.
+            // bbox is passed by ref so a BBOX nested under And still reaches the result (under
+            // Or/Not it is refused); when several appear, the last one visited wins.
             var sqlFragment = Node(child, ref bbox, out var childErr);
             if (childErr != null)
             {
@@ -123,6 +123,11 @@ internal static class FesFilter
         {
             case "And":
             case "Or":
+                if (local == "Or" && e.Descendants(Fes + "BBOX").Any())
+                {
+                    error = ("OperationNotSupported", "fes:BBOX inside fes:Or is not supported.", "BBOX");
+                    return null;
+                }
                 var parts = new List<string>();
                 foreach (var c in e.Elements())
                 {
@@ -143,9 +148,14 @@ internal static class FesFilter
                 // Only the first child is negated; further children are ignored.
                 var first = e.Elements().FirstOrDefault();
                 if (first is null) { return null; }
+                if (first.DescendantsAndSelf(Fes + "BBOX").Any())
+                {
+                    error = ("OperationNotSupported", "fes:BBOX inside fes:Not is not supported.", "BBOX");
+                    return null;
+                }
                 var inner = Node(first, ref bbox, out error);
                 if (error != null) { return null; }
-                // NOT over a BBOX yields nothing, so the box is still applied unnegated.
+                // A BBOX under NOT is reported unsupported above, so it is never applied unnegated.
                 return inner is null ? null : "NOT (" + inner + ")";
             }
 
@@ -189,7 +199,17 @@ internal static class FesFilter
                 var caseInsensitive = string.Equals((string?)e.Attribute("matchCase"), "false", StringComparison.OrdinalIgnoreCase);
                 var op = caseInsensitive ? "ILIKE" : "LIKE";
                 // FES wildCard/singleChar → SQL % / _; a character after escapeChar is copied verbatim.
-                return $"{Quote(prop)} {op} {Literal(ToSqlPattern(literal, wild, single, esc))}";
+                var pattern = ToSqlPattern(literal, wild, single, esc, out var wildcards);
+                // The filter grammar's LIKE has no escape, so a % or _ meant literally would act as
+                // a wildcard: a pattern without wildcards is then compared for equality, and any
+                // other is refused rather than matching more rows.
+                if (pattern.Count(c => c is '%' or '_') > wildcards)
+                {
+                    if (wildcards == 0 && !caseInsensitive) { return $"{Quote(prop)} = {Literal(pattern)}"; }
+                    error = ("OperationNotSupported", local + " with a literal % or _ is not supported for this pattern.", local);
+                    return null;
+                }
+                return $"{Quote(prop)} {op} {Literal(pattern)}";
             }
 
             case "BBOX":
@@ -291,9 +311,13 @@ internal static class FesFilter
             : "'" + value.Replace("'", "''") + "'";
     }
 
-    /// <summary>Translate an FES wildcard pattern into SQL LIKE wildcards (% and _).</summary>
-    private static string ToSqlPattern(string pattern, string wild, string single, string esc)
+    /// <summary>
+    /// Translate an FES wildcard pattern into SQL LIKE wildcards (% and _); <paramref name="wildcards"/>
+    /// counts those written.
+    /// </summary>
+    private static string ToSqlPattern(string pattern, string wild, string single, string esc, out int wildcards)
     {
+        wildcards = 0;
         var sb = new StringBuilder();
         for (var i = 0; i < pattern.Length; i++)
         {
@@ -301,8 +325,7 @@ internal static class FesFilter
             // be treated as an ordinary character.
             if (esc.Length > 0 && pattern.AsSpan(i).StartsWith(esc.AsSpan()) && i + esc.Length < pattern.Length)
             {
-                // The escaped character is copied as-is; if it is % or _ it still acts as a SQL
-                // wildcard.
+                // The escaped character is copied as-is; the caller deals with a % or _ copied so.
                 sb.Append(pattern[i + esc.Length]);
                 i += esc.Length;
                 continue;
@@ -310,6 +333,7 @@ internal static class FesFilter
             if (wild.Length > 0 && pattern.AsSpan(i).StartsWith(wild.AsSpan()))
             {
                 sb.Append('%');
+                wildcards++;
                 // Minus one because the loop's own increment moves past the last matched
                 // character.
                 i += wild.Length - 1;
@@ -318,6 +342,7 @@ internal static class FesFilter
             if (single.Length > 0 && pattern.AsSpan(i).StartsWith(single.AsSpan()))
             {
                 sb.Append('_');
+                wildcards++;
                 i += single.Length - 1;
                 continue;
             }
