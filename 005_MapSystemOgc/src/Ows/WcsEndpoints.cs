@@ -60,7 +60,7 @@ public static class WcsEndpoints
 
     private static async Task<string> CapabilitiesAsync(HttpContext ctx, ICatalog catalog, IDataStoreFactory factory, string? scope)
     {
-        var url = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.Path}";
+        var url = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}{ctx.Request.Path}";
         var sb = new StringBuilder();
         sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
         sb.AppendLine("<wcs:Capabilities xmlns:wcs=\"http://www.opengis.net/wcs/2.0\" xmlns:ows=\"http://www.opengis.net/ows/2.0\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" version=\"2.0.1\">");

@@ -367,13 +367,16 @@ public static class WfsEndpoints
 
         var store = factory.Open(resolved.DataStore);
         var records = new List<FeatureRecord>();
+        var scanned = 0;
         try
         {
             await foreach (var record in store.QueryAsync(resolved.Layer, fq, ct))
             {
+                scanned++;
                 // Records without geometry are skipped here. They never reach any output format,
-                // and they are not counted in numberMatched.
-                if (record.Geometry is not null)
+                // and they are not counted in numberMatched. The surplus record of a native page
+                // is left to the next page, which starts at it.
+                if (record.Geometry is not null && (inMemory || !nativePaging || scanned <= count))
                     records.Add(record);
             }
         }
@@ -384,11 +387,11 @@ public static class WfsEndpoints
 
         // For RESULTTYPE=hits, an over-budget scan is not refused. It reports
         // numberMatched="unknown" with a next link.
-        if (hits && records.Count > InMemoryScanBudget)
+        if (hits && scanned > InMemoryScanBudget)
             return HitsResponse(ctx, q, resolved, "unknown", startIndex, count, true);
         // Refused only after the read, since the budget can only be judged from what the store
-        // returned. Geometry-less records were already dropped, so they do not count toward it.
-        if (inMemory && records.Count > InMemoryScanBudget)
+        // returned. Geometry-less records were read from the store, so they count toward it.
+        if (inMemory && scanned > InMemoryScanBudget)
             return WfsException("OperationProcessingFailed",
                 $"The filter/sort had to be evaluated over more than {InMemoryScanBudget:N0} features. " +
                 "Narrow the request with BBOX, or page through it with COUNT/STARTINDEX without a filter.", "FILTER", 403);
@@ -439,10 +442,10 @@ public static class WfsEndpoints
         }
         else
         {
-            // The store was asked for count+1 records, so more than count means a next page
-            // exists.
-            hasMore = records.Count > count;
-            if (hasMore)
+            // The store was asked for count+1 records, so reading more than count means a next
+            // page may exist, also when records without geometry were dropped.
+            hasMore = scanned > count;
+            if (records.Count > count)
                 records.RemoveRange(count, records.Count - count);
             // The total is only known when this page is the last one. It is then startIndex plus
             // the records returned: start 20 with 7 returned gives "27".
@@ -709,7 +712,7 @@ public static class WfsEndpoints
         var groups = layers.GroupBy(r => r.Workspace.Id, StringComparer.Ordinal).ToList();
         if (groups.Count > 1)
         {
-            var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.Path}";
+            var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}{ctx.Request.Path}";
             var wrapper = new StringBuilder();
             wrapper.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
             wrapper.AppendLine("<xsd:schema xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" elementFormDefault=\"qualified\" version=\"1.0\">");
@@ -774,7 +777,7 @@ public static class WfsEndpoints
         }
         catch
         {
-            discovered = Array.Empty<AttributeField>();
+            return Array.Empty<AttributeField>();
         }
         DiscoveredFields[key] = discovered;
         return discovered;
@@ -820,7 +823,7 @@ public static class WfsEndpoints
 
     private static string BuildCapabilities(HttpContext ctx, ICatalog catalog, string? scope)
     {
-        var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.Path}";
+        var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}{ctx.Request.Path}";
         var ws = scope is null ? null : catalog.GetWorkspace(scope);
 
         // -- INSPIRE Download Service extended capabilities -------------------

@@ -365,8 +365,8 @@ public static class WmtsEndpoints
     {
         // baseUrl includes the request path, so capabilities fetched under a workspace prefix
         // advertise the scoped endpoint.
-        string baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.Path}";
-        string host = $"{ctx.Request.Scheme}://{ctx.Request.Host}";
+        string baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}{ctx.Request.Path}";
+        string host = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}";
         var sb = new System.Text.StringBuilder();
         const string NsOws = " xmlns:ows=\"http://www.opengis.net/ows/1.1\"";
         const string NsXlink = " xmlns:xlink=\"http://www.w3.org/1999/xlink\"";
