@@ -93,6 +93,8 @@ public static class WmsEndpoints
         var workspace = catalog.GetWorkspace(resolvedRefs[0].Ref.WorkspaceId);
         if (workspace?.IsServiceEnabled(ServiceProtocols.Wms) != true)
             return Results.NotFound();
+        if (resolvedRefs.Any(t => catalog.GetWorkspace(t.Ref.WorkspaceId)?.IsServiceEnabled(ServiceProtocols.Wms) != true))
+            return Results.NotFound();
 
         if (!int.TryParse(q["WIDTH"], out var width) || !int.TryParse(q["HEIGHT"], out var height))
             return WmsException("WIDTH/HEIGHT are required.", "MissingDimensionValue");
@@ -434,11 +436,11 @@ public static class WmsEndpoints
 
     private static string BuildCapabilities(HttpContext ctx, ICatalog catalog, string? scope)
     {
-        var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.Path}";
+        var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}{ctx.Request.Path}";
         var scopedWorkspace = scope is null ? null : catalog.GetWorkspace(scope);
         var inspire = InspireSupport.Enabled(scopedWorkspace);
         var lang = scopedWorkspace is null ? null : InspireSupport.ResolveLanguage(scopedWorkspace, ctx.Request.Query["LANGUAGE"].ToString());
-        var cswUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{(scope is null ? "" : "/" + scope)}/csw";
+        var cswUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.PathBase}{(scope is null ? "" : "/" + scope)}/csw";
         var sb = new StringBuilder();
         sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
         sb.AppendLine($"<WMS_Capabilities version=\"1.3.0\" updateSequence=\"{CapabilitiesSequence(catalog)}\" xmlns=\"http://www.opengis.net/wms\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"{(inspire ? " xmlns:inspire_common=\"http://inspire.ec.europa.eu/schemas/common/1.0\" xmlns:inspire_vs=\"http://inspire.ec.europa.eu/schemas/inspire_vs/1.0\"" : "")} xsi:schemaLocation=\"http://www.opengis.net/wms http://schemas.opengis.net/wms/1.3.0/capabilities_1_3_0.xsd{(inspire ? " http://inspire.ec.europa.eu/schemas/inspire_vs/1.0 https://inspire.ec.europa.eu/schemas/inspire_vs/1.0/inspire_vs.xsd" : "")}\">");

@@ -2,6 +2,11 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
+using MapSystem.Core.Catalog;
+using MapSystem.Core.Domain;
+using MapSystem.Tests.Support;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using SkiaSharp;
 using Xunit;
 
@@ -66,6 +71,70 @@ public sealed class OgcServicesTests(OgcFixture fx) : IClassFixture<OgcFixture>
         var first = JsonNode.Parse(await Text($"/ogc/collections/{Places}/items?limit=1"))!["features"]![0]!;
         var one = JsonNode.Parse(await Text($"/ogc/collections/{Places}/items/{first["id"]}"))!;
         Assert.Equal(first["properties"]!["name"]!.GetValue<string>(), one["properties"]!["name"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task FeaturePagesIdsAndLikeOverRowsWithoutGeometry()
+    {
+        // Rows in table order: A (a point), N (no geometry), "A%" (a point); the layer has no id column.
+        var table = fx.Table + "_gaps";
+        async Task Sql(string sql)
+        {
+            await using var cn = new NpgsqlConnection(TestEnv.Postgres);
+            await cn.OpenAsync();
+            await using var cmd = new NpgsqlCommand(sql, cn);
+            await cmd.ExecuteNonQueryAsync();
+        }
+        await Sql($"CREATE TABLE {table} (name text, geom geometry(Point,4326)); INSERT INTO {table} VALUES " +
+                  "('A', ST_SetSRID(ST_MakePoint(29, 41), 4326)), ('N', NULL), ('A%', ST_SetSRID(ST_MakePoint(31, 39), 4326));");
+        var writer = fx.Host.Services.GetRequiredService<ICatalogWriter>();
+        await writer.UpsertLayerAsync(OgcFixture.Ws, new LayerConfig
+        {
+            Id = "gaps", DataStoreId = "pg", SourceObject = table, GeometryColumn = "geom", GeometryType = "Point", Srid = 4326,
+            Status = LayerStatus.Published, Protocols = ServiceProtocols.All, Fields = [new AttributeField { Name = "name", DataType = "string" }],
+        });
+        try
+        {
+            // Following the next links one feature a page reaches every feature; WFS offers a next page too.
+            var names = new List<string>();
+            for (var url = "/ogc/collections/ows:gaps/items?limit=1"; url is not null;)
+            {
+                var page = JsonNode.Parse(await Text(url))!;
+                names.AddRange(Names(page.ToJsonString()));
+                url = page["links"]!.AsArray().FirstOrDefault(l => l!["rel"]!.GetValue<string>() == "next")?["href"]!.GetValue<string>();
+            }
+            Assert.Equal(["A", "A%"], names.Order());
+            Assert.Contains(" next=\"", await Text("/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES=ows:gaps&COUNT=1"));
+            // Each listed id fetches its own feature.
+            foreach (var feature in JsonNode.Parse(await Text("/ogc/collections/ows:gaps/items"))!["features"]!.AsArray())
+                Assert.Equal(feature!["properties"]!["name"]!.GetValue<string>(), JsonNode.Parse(await Text(
+                    $"/ogc/collections/ows:gaps/items/{feature["id"]}"))!["properties"]!["name"]!.GetValue<string>());
+            // With wildCard '*', a '%' in a fes:PropertyIsLike pattern is an ordinary character.
+            var filter = Uri.EscapeDataString("<fes:Filter xmlns:fes=\"http://www.opengis.net/fes/2.0\"><fes:PropertyIsLike wildCard=\"*\" singleChar=\".\" escapeChar=\"!\">" +
+                "<fes:ValueReference>name</fes:ValueReference><fes:Literal>A%</fes:Literal></fes:PropertyIsLike></fes:Filter>");
+            Assert.Equal(["A%"], Names(await Text($"/wfs?SERVICE=WFS&VERSION=2.0.0&REQUEST=GetFeature&TYPENAMES=ows:gaps&OUTPUTFORMAT=application/json&FILTER={filter}")));
+        }
+        finally
+        {
+            await writer.DeleteLayerAsync(OgcFixture.Ws, "gaps");
+            await Sql($"DROP TABLE IF EXISTS {table}");
+        }
+    }
+
+    [Fact]
+    public async Task WmsGetMapRefusesAGroupOfAWorkspaceWithoutWms()
+    {
+        var writer = fx.Host.Services.GetRequiredService<ICatalogWriter>();
+        await writer.UpsertWorkspaceAsync(new Workspace { Id = "dark", EnabledServices = ServiceProtocols.Wfs });
+        await writer.UpsertLayerGroupAsync("dark", new LayerGroup { Id = "g" });
+        try
+        {
+            await Text($"/wms?SERVICE=WMS&VERSION=1.3.0&REQUEST=GetMap&LAYERS={Places},dark:g&STYLES=,{MapBbox}&FORMAT=image/png", HttpStatusCode.NotFound);
+        }
+        finally
+        {
+            await writer.DeleteWorkspaceAsync("dark");
+        }
     }
 
     [Fact]
