@@ -119,8 +119,13 @@ public static class TileCacheApiEndpoints
         });
 
         // Status the admin sees before invalidating or seeding.
-        api.MapGet("/status", (TileCacheAdmin admin, string? workspace, string? layer) =>
+        api.MapGet("/status", (HttpContext ctx, ICatalog catalog, TileCacheAdmin admin, string? workspace,
+            string? layer) =>
         {
+            if (workspace is not null && WorkspaceAccess.RequireManage(ctx, catalog, workspace) is { } deny)
+                return deny;
+            if (workspace is null && !ctx.User.IsInRole("Admin"))
+                return Results.Forbid();
             var storage = admin.Storage();
             var pyramids = admin.Pyramids(workspace, layer);
             return Results.Json(new
