@@ -60,9 +60,8 @@ public sealed class TileCacheSyncService : BackgroundService
 
         foreach (var placement in mine)
         {
-            // The local inventory is read once per placement and is not refreshed after a pull.
-            // Two peers can both look warmer than the same stale count, so each of them may be
-            // pulled from.
+            // The local inventory is read once per placement and re-read after each pull, so a
+            // later peer is compared against the tiles already copied here.
             var local = _transfer.Inventory(placement.WorkspaceId, placement.LayerId); // warm tile cache here
             foreach (var peer in peers)
             {
@@ -87,6 +86,7 @@ public sealed class TileCacheSyncService : BackgroundService
                     var gref = new PyramidRef(candidate.Workspace, candidate.Layer, candidate.GridSet, candidate.Format, candidate.Style);
                     _logger.LogInformation("Layer {Layer} is placed here but the warm cache is on {Peer} ({Remote} vs {Local} tiles) — copying.", placement.LayerId, peer, candidate.TileCount, localCount);
                     await _transfer.PullAsync(peer, gref, ct);
+                    local = _transfer.Inventory(placement.WorkspaceId, placement.LayerId);
                 }
             }
         }
