@@ -87,10 +87,12 @@ public sealed class MetaTileRenderer
         string blockKey = $"metablock|{ws}/{layer}|{gridSet}|{z}/{ox}/{oy}|{styleId}|{stamp}";
         // Concurrent misses anywhere in the same block share one render task instead of each
         // rendering the whole block.
-        var task = _inflight.GetOrAdd(blockKey, _ => RenderBlockAsync(ws, layer, gridSet, z, ox, oy, blockBbox, styleId, stamp, persist, ct));
-        // Every waiter removes the entry once the shared render finishes, so the next miss for
-        // this block after a failed or incomplete render starts a fresh render.
-        try { await task; } finally { _inflight.TryRemove(blockKey, out _); }
+        var task = _inflight.GetOrAdd(blockKey, _ => RenderBlockAsync(ws, layer, gridSet, z, ox, oy, blockBbox, styleId, stamp, persist, CancellationToken.None));
+        // The render is bound to no caller's token, so one caller's cancel cannot fail the others;
+        // the data sources' own timeouts end it. Every waiter removes this render's entry once it
+        // finishes or the waiter stops waiting, so the next miss for this block after a failed or
+        // incomplete render starts a fresh render.
+        try { await task.WaitAsync(ct); } finally { _inflight.TryRemove(KeyValuePair.Create(blockKey, task)); }
 
         var cached = _cache.Get(tileKey);
         if (cached is not null) return cached;
@@ -110,7 +112,7 @@ public sealed class MetaTileRenderer
 
     private async Task RenderBlockAsync(string ws, string layer, string gridSet, int z, int ox, int oy, BoundingBox blockBbox, string styleId, long stamp, bool persist, CancellationToken ct)
     {
-        // Waiting counts against the caller's token, so a cancelled request can abandon the queue
+        // Waiting counts against the given token, so a cancelled render can abandon the queue
         // before it starts rendering.
         await BlockGate.WaitAsync(ct);
         try { await RenderBlockCoreAsync(ws, layer, gridSet, z, ox, oy, blockBbox, styleId, stamp, persist, ct); }
