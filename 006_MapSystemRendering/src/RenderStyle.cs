@@ -193,8 +193,8 @@ public sealed class RenderStyle
         {
             using var doc = System.Text.Json.JsonDocument.Parse(styleJson);
             // A root without "layers" keeps all defaults; a non-array "layers" throws
-            // InvalidOperationException from EnumerateArray, which the JsonException catch does
-            // not handle.
+            // InvalidOperationException from EnumerateArray, which is caught below and yields
+            // the defaults.
             if (!doc.RootElement.TryGetProperty("layers", out var layers)) return s;
 
             foreach (System.Text.Json.JsonElement layer in layers.EnumerateArray())
@@ -224,6 +224,7 @@ public sealed class RenderStyle
             }
         }
         catch (System.Text.Json.JsonException) { /* invalid style_json keeps defaults */ }
+        catch (InvalidOperationException) { return new RenderStyle(); /* wrong element kinds */ }
         return s;
     }
 
