@@ -50,13 +50,26 @@ public static class SkiaSceneRenderer
                     // A feature can match several rules and is then drawn and labelled once per
                     // matching rule.
                     bool matched = false;
+                    // Cells still free before this feature are decided once per feature, so every
+                    // matching rule sees the same free cells.
+                    HashSet<long>? fresh = null, kept = null;
+                    if (cells is not null)
+                    {
+                        fresh = new HashSet<long>();
+                        CollectPointKeys(f.Geometry, bbox4326, width, height, decimateCellPx, fresh);
+                        fresh.RemoveWhere(cells.Contains);
+                        kept = new HashSet<long>();
+                    }
                     foreach (var (r, ps) in compiled)
                     {
                         if (r.Filter is not null && !r.Filter.Matches(f.Attributes)) continue;
                         matched = true;
+                        if (fresh is not null) cells!.ExceptWith(fresh);
                         drawn += Draw(canvas, f.Geometry, bbox4326, width, height, ps, cells, decimateCellPx);
+                        if (fresh is not null) foreach (var k in fresh) if (cells!.Contains(k)) kept!.Add(k);
                         CollectLabel(f, r.Label, zoom, bbox4326, width, height, labels);
                     }
+                    if (kept is not null) cells!.UnionWith(kept);
                     if (!matched)
                     {
                         drawn += Draw(canvas, f.Geometry, bbox4326, width, height, paints, cells, decimateCellPx);
@@ -136,6 +149,22 @@ public static class SkiaSceneRenderer
                     if (!ReferenceEquals(child, g)) n += Draw(canvas, child, b, w, h, paints, cells, cellPx);
                 }
                 return n;
+        }
+    }
+
+    /// <summary>Collects the decimation cell keys of every point in the geometry, as Draw computes them.</summary>
+    private static void CollectPointKeys(Geometry g, BoundingBox b, int w, int h, double cellPx, HashSet<long> sink)
+    {
+        if (g is Point pt)
+        {
+            var (x, y) = RenderMath.ToPixel(pt.X, pt.Y, b, w, h);
+            sink.Add(((long)(x / cellPx)) << 21 ^ (long)(y / cellPx));
+            return;
+        }
+        for (int i = 0; i < g.NumGeometries; i++)
+        {
+            var child = g.GetGeometryN(i);
+            if (!ReferenceEquals(child, g)) CollectPointKeys(child, b, w, h, cellPx, sink);
         }
     }
 
