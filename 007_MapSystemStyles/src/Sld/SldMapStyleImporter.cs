@@ -50,7 +50,8 @@ public static class SldMapStyleImporter
                         // A polygon's outline replaces the rule's line only when an explicit
                         // "stroke" parameter exists. ReadLine alone would return the default
                         // colour whenever a Stroke element is present.
-                        if (ReadLine(sym) is { } strokeOnPolygon && Param(sym, "stroke") is not null)
+                        if (sym.Elements().FirstOrDefault(e => e.Name.LocalName == "Stroke") is { } outline
+                            && Param(outline, "stroke") is not null && ReadLine(sym) is { } strokeOnPolygon)
                             r.Line = strokeOnPolygon;
                         break;
                     case "PointSymbolizer":
@@ -204,8 +205,8 @@ public static class SldMapStyleImporter
         return new LabelSymbolizer
         {
             Field = field,
-            Color = Param(sym, "fill") ?? "#1e293b",
-            Size = ParseDouble(sym.Descendants().FirstOrDefault(e => e.Name.LocalName == "Size")?.Value) ?? 12,
+            Color = (sym.Elements().FirstOrDefault(e => e.Name.LocalName == "Fill") is { } textFill ? Param(textFill, "fill") : null) ?? "#1e293b",
+            Size = ParseDouble(Param(sym, "font-size")) ?? 12,
             Halo = halo is null
                 ? null
                 : halo.Descendants().Where(e => e.Name.LocalName is "CssParameter" or "SvgParameter")

@@ -136,6 +136,56 @@ public sealed class StyleImportTests
     }
 
     [Fact]
+    public void Sld_label_takes_its_font_size_and_own_fill_and_a_hatch_adds_no_outline()
+    {
+        const string sld = """
+            <StyledLayerDescriptor version="1.1.0" xmlns="http://www.opengis.net/sld"
+                xmlns:se="http://www.opengis.net/se" xmlns:ogc="http://www.opengis.net/ogc">
+              <NamedLayer><se:Name>parcels</se:Name>
+                <UserStyle><se:Name>Parcels</se:Name>
+                  <se:FeatureTypeStyle>
+                    <se:Rule>
+                      <se:PolygonSymbolizer><se:Fill><se:GraphicFill><se:Graphic>
+                        <se:Mark><se:WellKnownName>shape://slash</se:WellKnownName>
+                          <se:Stroke><se:SvgParameter name="stroke">#0000ff</se:SvgParameter><se:SvgParameter name="stroke-width">3</se:SvgParameter></se:Stroke></se:Mark>
+                        <se:Size>8</se:Size>
+                      </se:Graphic></se:GraphicFill></se:Fill></se:PolygonSymbolizer>
+                    </se:Rule>
+                    <se:Rule>
+                      <se:TextSymbolizer>
+                        <se:Label><ogc:PropertyName>name</ogc:PropertyName></se:Label>
+                        <se:Font><se:SvgParameter name="font-size">16</se:SvgParameter></se:Font>
+                        <se:Halo><se:Radius>2</se:Radius><se:Fill><se:SvgParameter name="fill">#ffffff</se:SvgParameter></se:Fill></se:Halo>
+                        <se:Fill><se:SvgParameter name="fill">#112233</se:SvgParameter></se:Fill>
+                      </se:TextSymbolizer>
+                    </se:Rule>
+                  </se:FeatureTypeStyle>
+                </UserStyle>
+              </NamedLayer>
+            </StyledLayerDescriptor>
+            """;
+
+        var style = SldMapStyleImporter.Import(sld);
+        var hatch = style.Rules![0];
+        Assert.Equal(("slash", "#0000ff"), (hatch.Fill!.Pattern, hatch.Fill.Color));
+        Assert.Null(hatch.Line);
+        var label = style.Rules[1].Label!;
+        Assert.Equal(("name", "#112233", 16.0, "#ffffff"), (label.Field, label.Color, label.Size, label.Halo));
+
+        using var factory = new MapSystemFactory();
+        var service = factory.Services.GetRequiredService<IStyleService>();
+        using var json = JsonDocument.Parse(service.GetStyleJson(new StyleConfig { Id = "parcels", Sld = sld }, "src", "parcels"));
+        var symbol = json.RootElement.GetProperty("layers")[1];
+        Assert.Equal(16, symbol.GetProperty("layout").GetProperty("text-size").GetDouble());
+        Assert.Equal("#112233", symbol.GetProperty("paint").GetProperty("text-color").GetString());
+
+        // A GL style whose text-field is plain text converts to SLD without that label.
+        var plainText = new StyleConfig { Id = "gl", LegacyStyleJson = """{"name":"gl","layers":[{"type":"symbol","layout":{"text-field":"{name}"}},{"type":"line","paint":{"line-color":"#123456"}}]}""" };
+        var back = SldMapStyleImporter.Import(service.GetSld(plainText));
+        Assert.Equal("#123456", Assert.Single(back.Rules!).Line!.Color);
+    }
+
+    [Fact]
     public void Style_service_converts_sld_to_style_json_and_back()
     {
         using var factory = new MapSystemFactory();
