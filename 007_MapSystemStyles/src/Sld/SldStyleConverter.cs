@@ -173,7 +173,7 @@ public sealed class SldStyleConverter : IStyleConverter
                        ?? labelNode?.Value.Trim();
         // Labels with no property and no text produce no layer.
         if (string.IsNullOrEmpty(property)) return null;
-        var size = ParseDouble(sym.Descendants().FirstOrDefault(e => e.Name.LocalName == "Size")?.Value) ?? 12.0;
+        var size = ParseDouble(Param(sym, "font-size")) ?? 12.0;
         return new JsonObject
         {
             ["id"] = id, ["type"] = "symbol", ["source"] = source, ["source-layer"] = sourceLayer,
@@ -181,7 +181,12 @@ public sealed class SldStyleConverter : IStyleConverter
             {
                 ["text-field"] = new JsonArray("get", property), ["text-size"] = size
             },
-            ["paint"] = new JsonObject { ["text-color"] = Param(sym, "fill") ?? "#1e293b" }
+            ["paint"] = new JsonObject
+            {
+                ["text-color"] = (sym.Elements().FirstOrDefault(e => e.Name.LocalName == "Fill") is { } fill
+                    ? Param(fill, "fill")
+                    : null) ?? "#1e293b"
+            }
         };
     }
 
@@ -237,7 +242,7 @@ public sealed class SldStyleConverter : IStyleConverter
     /// </summary>
     private static XElement? TextToSld(JsonObject layer, JsonObject? paint)
     {
-        var field = layer["layout"]?["text-field"]?.AsArray();
+        var field = layer["layout"]?["text-field"] as JsonArray;
         if (field?.Count != 2 || field[0]?.GetValue<string>() != "get") return null;
         var property = field[1]?.GetValue<string>();
         if (property is null) return null;
