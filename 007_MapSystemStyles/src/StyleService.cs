@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using MapSystem.Core.Domain;
 
@@ -8,6 +9,7 @@ public sealed class StyleService : IStyleService
 {
     private readonly IStyleConverter _converter;
     private readonly ILogger<StyleService> _logger;
+    private readonly ConcurrentDictionary<(string Sld, string SourceName, string SourceLayer), string> _jsonCache = new();
 
     public StyleService(IStyleConverter converter, ILogger<StyleService> logger)
     {
@@ -23,10 +25,10 @@ public sealed class StyleService : IStyleService
 
         if (!string.IsNullOrEmpty(style.Sld))
         {
-            string json = _converter.SldToStyleJson(style.Sld!, sourceName, sourceLayer);
-            // Stores the converted JSON on the style so later requests return it directly; the
-            // style object is mutated, so it must be the one reused across requests.
-            style.LegacyStyleJson = json;          // cache the conversion
+            // Caches the converted JSON per SLD, source name and source layer so later requests
+            // with the same arguments return it directly.
+            string json = _jsonCache.GetOrAdd((style.Sld!, sourceName, sourceLayer),
+                k => _converter.SldToStyleJson(k.Sld, k.SourceName, k.SourceLayer));          // cache the conversion
             return json;
         }
 

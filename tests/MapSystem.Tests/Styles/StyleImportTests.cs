@@ -199,7 +199,8 @@ public sealed class StyleImportTests
         Assert.Equal(("fill", "src", "water"), (fill.GetProperty("type").GetString(), fill.GetProperty("source").GetString(), fill.GetProperty("source-layer").GetString()));
         Assert.Equal("#ff0000", fill.GetProperty("paint").GetProperty("fill-color").GetString());
         Assert.Equal(7, fill.GetProperty("minzoom").GetInt32());
-        Assert.Same(text, sldStyle.LegacyStyleJson);
+        using var other = JsonDocument.Parse(service.GetStyleJson(sldStyle, "base", "lakes"));
+        Assert.Equal("lakes", other.RootElement.GetProperty("layers")[0].GetProperty("source-layer").GetString());
 
         var glOnly = new StyleConfig { Id = "gl", LegacyStyleJson = """{"name":"gl","layers":[{"type":"line","paint":{"line-color":"#123456","line-width":2}}]}""" };
         var back = SldMapStyleImporter.Import(service.GetSld(glOnly));
