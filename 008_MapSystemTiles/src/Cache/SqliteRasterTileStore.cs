@@ -200,8 +200,11 @@ INSERT OR IGNORE INTO metadata(name,value) VALUES('ms_gridset','{Slug(gridSet)}'
             using (var wait = cn.CreateCommand()) { wait.CommandText = "PRAGMA busy_timeout=5000;"; wait.ExecuteNonQuery(); }
             using var cmd = cn.CreateCommand();
             // Upsert: a second write for the same tile replaces its data.
-            cmd.CommandText = @"INSERT INTO tiles(zoom_level, tile_column, tile_row, tile_data) VALUES($z,$x,$y,$d)
+            // The row is written only while the file's stored stamp still equals the caller's.
+            cmd.CommandText = @"INSERT INTO tiles(zoom_level, tile_column, tile_row, tile_data) SELECT $z,$x,$y,$d
+WHERE EXISTS (SELECT 1 FROM metadata WHERE name='ms_stamp' AND value=$s)
 ON CONFLICT(zoom_level, tile_column, tile_row) DO UPDATE SET tile_data=excluded.tile_data";
+            cmd.Parameters.AddWithValue("$s", stamp.ToString());
             cmd.Parameters.AddWithValue("$z", z);
             cmd.Parameters.AddWithValue("$x", x);
             cmd.Parameters.AddWithValue("$y", TmsRow(z, y));

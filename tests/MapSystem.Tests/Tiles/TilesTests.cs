@@ -106,6 +106,23 @@ public sealed class TilesTests : IAsyncLifetime
     }
 
     [Fact]
+    public void RasterTileOfAnOlderStampIsNotStoredOnceTheLayersStampMovedOn()
+    {
+        var store = Services.GetRequiredService<IRasterTileStore>();
+        var t = WellsTile();
+        byte[] tile = [1, 2, 3];
+        // A render starts under stamp 1; before it ends, the layer changes to stamp 2, which empties the pyramid.
+        Assert.Null(store.Get(Ws, Layer, "WebMercatorQuad", t.Z, t.X, t.Y, "image/png", null, 1));
+        Assert.Null(store.Get(Ws, Layer, "WebMercatorQuad", t.Z, t.X, t.Y, "image/png", null, 2));
+
+        store.Set(Ws, Layer, "WebMercatorQuad", t.Z, t.X, t.Y, "image/png", null, 1, tile);
+        Assert.Null(store.Get(Ws, Layer, "WebMercatorQuad", t.Z, t.X, t.Y, "image/png", null, 2));
+
+        store.Set(Ws, Layer, "WebMercatorQuad", t.Z, t.X, t.Y, "image/png", null, 2, tile);
+        Assert.Equal(tile, store.Get(Ws, Layer, "WebMercatorQuad", t.Z, t.X, t.Y, "image/png", null, 2));
+    }
+
+    [Fact]
     public async Task SeedJobRunsThroughTheQueueToCompletionAndTruncateEmptiesTheLayersCache()
     {
         var job = new SeedJob { WorkspaceId = Ws, LayerId = Layer, MinZoom = 0, MaxZoom = 3, Bbox = Extent };
