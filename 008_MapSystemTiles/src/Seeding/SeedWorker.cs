@@ -259,7 +259,7 @@ public sealed class SeedWorker : BackgroundService
                     break;
             }
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             // One bad tile shouldn't kill a seed run — the live path will still
