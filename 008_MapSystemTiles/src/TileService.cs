@@ -118,9 +118,9 @@ public sealed class TileService : ITileService
         _metrics?.TileServed(hit: false);
 
         var key = request.ToString();
-        // The produce task is bound to the first caller's token, so a cancel by that caller can
-        // end the render shared by the others.
-        var task = _inFlight.GetOrAdd(key, _ => ProduceAndCacheAsync(request, resolved, ct));
+        // The produce task is bound to no caller's token, so a cancel by one caller cannot
+        // end the render shared by the others; each caller stops waiting on its own token.
+        var task = _inFlight.GetOrAdd(key, _ => ProduceAndCacheAsync(request, resolved, CancellationToken.None));
         try
         {
             using var activity = MapSystemDiagnostics.Tiles.StartActivity(
@@ -131,7 +131,7 @@ public sealed class TileService : ITileService
             byte[] produced;
             try
             {
-                produced = await task;
+                produced = await task.WaitAsync(ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
@@ -152,9 +152,10 @@ public sealed class TileService : ITileService
         }
         finally
         {
-            // Every waiter removes the key once the task has settled, so the next request after a
-            // failure starts a fresh produce instead of reusing the faulted task.
-            _inFlight.TryRemove(key, out _);
+            // Every waiter removes this task's entry once the task has settled or it stops waiting,
+            // so the next request after a failure starts a fresh produce instead of reusing the
+            // faulted task, and a newer produce under the same key stays.
+            _inFlight.TryRemove(KeyValuePair.Create(key, task));
         }
     }
 
@@ -240,8 +241,8 @@ public sealed class TileService : ITileService
                 // One render per (layer, z, block).
                 var blockKey = $"mvtblk|{request.WorkspaceId}/{request.LayerId}|{z}/{ox}/{oy}";
                 var blockTask = _mvtBlocks.GetOrAdd(blockKey, _ => RenderMvtBlockAsync(
-                    resolved, fps, z, ox, oy, ct));
-                try { await blockTask; }
+                    resolved, fps, z, ox, oy, CancellationToken.None));
+                try { await blockTask.WaitAsync(ct); }
                 finally { _mvtBlocks.TryRemove(blockKey, out _); }
                 // Every tile of the block is now cached; return this one.
                 // The empty fallback covers a pull that was not written to
