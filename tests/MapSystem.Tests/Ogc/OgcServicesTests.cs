@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MapSystem.Tests.Ogc;
 
-/// <summary>One test per OGC job of part 005, through the program's start (see <see cref="OgcFixture"/>).</summary>
+/// <summary>One test per OGC job, through the program's start (see <see cref="OgcFixture"/>).</summary>
 public sealed class OgcServicesTests(OgcFixture fx) : IClassFixture<OgcFixture>
 {
     private const string Places = OgcFixture.Ws + ":places";

@@ -24,7 +24,7 @@ using StackExchange.Redis;
 
 var builder = WebApplication.CreateBuilder(args);
 
-// ---- 002 Core: options, catalog, settings ----
+// ---- Core: options, catalog, settings ----
 // The data directory is "data" under the content root unless MapSystem:DataDirectory names one; a
 // relative one is taken against the content root too, so every part sees the same absolute path.
 builder.Configuration["MapSystem:DataDirectory"] = Path.GetFullPath(
@@ -59,14 +59,14 @@ builder.Services.AddSingleton<ResourceGovernor>();
 builder.Services.AddSingleton<StyleIconStore>();
 builder.Services.AddSingleton<MapSystemMetrics>();
 
-// ---- 003 DataStores ----
+// ---- DataStores ----
 builder.Services.AddMapSystemDataStores();
 
-// ---- 007 Styles / 006 Rendering ----
+// ---- Styles / Rendering ----
 builder.Services.AddMapSystemStyles();
 builder.Services.AddMapSystemRendering(builder.Configuration);
 
-// ---- 008 Tiles ----
+// ---- Tiles ----
 builder.Services.Configure<TilesOptions>(builder.Configuration.GetSection(TilesOptions.SectionName));
 builder.Services.AddSingleton<TileStats>();
 builder.Services.AddSingleton<SqliteTileCache>();
@@ -88,9 +88,9 @@ builder.Services.AddHostedService<SeedWorker>();
 builder.Services.AddHostedService<DataSourceWarmupService>();
 builder.Services.AddHostedService<OverviewPrewarmService>();
 
-// ---- 001 Orchestrator ----
+// ---- Orchestrator ----
 builder.Services.AddMapSystemOrchestrator(builder.Configuration);
-// The node-to-node services of part 005 talk to the peers, which only a Redis cluster has.
+// The node-to-node services talk to the peers, which only a Redis cluster has.
 if (!string.IsNullOrWhiteSpace(builder.Configuration["MapSystem:Redis"]))
 {
     builder.Services.AddSingleton<TilePyramidTransfer>();
@@ -100,8 +100,8 @@ if (!string.IsNullOrWhiteSpace(builder.Configuration["MapSystem:Redis"]))
         builder.Services.AddHostedService<CatalogMeshSyncService>();
 }
 
-// ---- 005 Ogc services ----
-// Every built-in geoprocess of part 005 goes to the ProcessRegistry.
+// ---- Ogc services ----
+// Every built-in geoprocess goes to the ProcessRegistry.
 foreach (var process in typeof(MapSystem.Ogc.Processes.ProcessRegistry).Assembly.GetTypes().Where(t => t is { IsClass: true, IsAbstract: false } && t.IsAssignableTo(typeof(MapSystem.Ogc.Processes.IGeoProcess))))
     builder.Services.AddSingleton(typeof(MapSystem.Ogc.Processes.IGeoProcess), process);
 builder.Services.AddSingleton<MapSystem.Ogc.Processes.ProcessRegistry>();
@@ -111,7 +111,7 @@ builder.Services.AddSingleton<TileCacheAdmin>();
 builder.Services.AddSingleton<GpuMonitor>();
 builder.Services.AddSingleton<IKeyRingExchange, KeyRingExchange>();
 
-// ---- 005 Admin, auth, backup ----
+// ---- Admin, auth, backup ----
 // A restore staged through the backup API is applied before any store opens the data directory.
 var adminCore = builder.Configuration.GetSection(MapSystemCoreOptions.SectionName)
     .Get<MapSystemCoreOptions>() ?? new();
@@ -146,7 +146,7 @@ builder.Services.AddOptions<KeyManagementOptions>()
             sp.GetRequiredService<ILoggerFactory>()),
         adminCore.RedisKeyPrefix + ":dataprotection-keys"));
 
-// ---- 004 UI ----
+// ---- UI ----
 // The framework's and npm libraries' static web assets are served from the build output in every environment, not only Development.
 builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
@@ -189,11 +189,11 @@ app.Use((ctx, next) => ctx.Request.Path.StartsWithSegments("/api") && ctx.User.I
     && !anonymousApi.Any(p => ctx.Request.Path.StartsWithSegments(p))
         ? Results.Forbid().ExecuteAsync(ctx) : next());
 
-// ---- endpoints: 005 Ogc services ----
+// ---- endpoints: Ogc services ----
 app.MapMapSystemOgc();
 app.MapMapSystemRasterMaps();
 
-// ---- endpoints: 005 Admin, auth, backup, cluster ----
+// ---- endpoints: Admin, auth, backup, cluster ----
 app.MapMapSystemClusterApi();
 app.MapMapSystemClusterGossip();
 app.MapMapSystemAuthApi();
@@ -214,7 +214,7 @@ app.MapGet("/health/ready", (IServiceProvider sp) =>
 app.MapGet("/metrics", (MapSystemMetrics metrics) =>
     Results.Text(metrics.ToPrometheusText(), "text/plain; version=0.0.4"));
 
-// ---- endpoints: 004 UI ----
+// ---- endpoints: UI ----
 // The language links store the culture in the cookie that request localization reads (tr, the default, or en).
 app.MapGet("/set-culture", (string culture, string? redirect, HttpContext ctx) =>
 {
