@@ -35,9 +35,9 @@ public static class MapRasterEndpoints
                         return Results.NotFound();
                     if (!TileMatrix.IsValid(z, x, y)) return Results.NotFound();
                     var groupBounds = TileMatrix.TileBounds3857(z, x, y);
-                    var r3 = await renderer.RenderGroupAsync(col.Value.WorkspaceId, grp.Id, groupBounds, 256, 256, "image/png", transparent: true, attributeFilter: null, ct);
+                    var groupImage = await renderer.RenderGroupAsync(col.Value.WorkspaceId, grp.Id, groupBounds, 256, 256, "image/png", transparent: true, attributeFilter: null, ct);
                     ctx.Response.Headers.CacheControl = "public, max-age=300";
-                    return OgcShared.ConditionalBytes(ctx, r3.Content, r3.ContentType);
+                    return OgcShared.ConditionalBytes(ctx, groupImage.Content, groupImage.ContentType);
                 }
 
                 var resolved = catalog.ResolveServable(col.Value.WorkspaceId, col.Value.LayerId, ServiceProtocols.OgcApiMaps);

@@ -40,8 +40,8 @@ public static class SeedingApiEndpoints
             };
 
             var estimated = SeedWorker.CountTiles(bbox ?? BoundingBox.World, dto.MinZoom, dto.MaxZoom);
-            if (estimated > 5_000_000)
-                return Results.BadRequest($"Job too large ({estimated} tiles > {5_000_000}). Narrow the bbox or zoom range.");
+            if (estimated > SeedWorker.MaxTilesPerJob)
+                return Results.BadRequest($"Job too large ({estimated} tiles > {SeedWorker.MaxTilesPerJob}). Narrow the bbox or zoom range.");
 
             // Report initial progress before enqueueing so a client polling right after this call sees a non-null status.
             await progress.ReportAsync(new SeedProgress(job.JobId, 0, estimated, false, null), ct);

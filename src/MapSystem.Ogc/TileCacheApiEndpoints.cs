@@ -175,9 +175,8 @@ public static class TileCacheApiEndpoints
             };
             var estimated = SeedWorker.CountTiles(bbox ?? BoundingBox.World, dto.MinZoom, dto.MaxZoom, gridSet)
                             * formats.Count;
-            const long maxJobTiles = 5_000_000;
-            if (estimated > maxJobTiles)
-                return Results.BadRequest($"Job too large ({estimated} tiles > {maxJobTiles}). Narrow the area, the zoom range or the formats.");
+            if (estimated > SeedWorker.MaxTilesPerJob)
+                return Results.BadRequest($"Job too large ({estimated} tiles > {SeedWorker.MaxTilesPerJob}). Narrow the area, the zoom range or the formats.");
             await progress.ReportAsync(new SeedProgress(job.JobId, 0, estimated, false, null), ct);
             await queue.EnqueueAsync(job, ct);
             return Results.Json(new

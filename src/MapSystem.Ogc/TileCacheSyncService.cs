@@ -83,9 +83,9 @@ public sealed class TileCacheSyncService : BackgroundService
                     if (candidate.TileCount <= 0 || candidate.TileCount <= localCount * 1.2d) { continue; }
                     // The ref is built from the peer's own workspace and layer values, not from
                     // the placement's.
-                    var gref = new PyramidRef(candidate.Workspace, candidate.Layer, candidate.GridSet, candidate.Format, candidate.Style);
+                    var pyramidRef = new PyramidRef(candidate.Workspace, candidate.Layer, candidate.GridSet, candidate.Format, candidate.Style);
                     _logger.LogInformation("Layer {Layer} is placed here but the warm cache is on {Peer} ({Remote} vs {Local} tiles) — copying.", placement.LayerId, peer, candidate.TileCount, localCount);
-                    await _transfer.PullAsync(peer, gref, ct);
+                    await _transfer.PullAsync(peer, pyramidRef, ct);
                     local = _transfer.Inventory(placement.WorkspaceId, placement.LayerId);
                 }
             }

@@ -34,7 +34,7 @@ public static class AdvancedOwsEndpoints
             };
         });
 
-        // CSW 2.0.2 – discovery / policy 1 (only valid / approved resources).
+        // CSW 2.0.2 – discovery (only valid / approved resources).
         app.MapGet("/csw", async (HttpContext ctx, ICatalog catalog, CatalogTemplateService templates, CancellationToken ct) =>
         {
             IQueryCollection query = ctx.Request.Query;
@@ -51,7 +51,7 @@ public static class AdvancedOwsEndpoints
         return app;
     }
 
-    // SEC-1/8: Only valid AND approved resources are discoverable (metadata policy 1).
+    // Only valid AND approved resources are discoverable.
     internal static bool IsDiscoverable(LayerConfig layer)
     {
         // A layer is listed only if approved. A layer with no metadata counts as published, so
@@ -118,7 +118,7 @@ public static class AdvancedOwsEndpoints
     }
 
     /// <summary>
-    /// CSW returns geospatial metadata of VALID and APPROVED resources only (policy 1).
+    /// CSW returns geospatial metadata of VALID and APPROVED resources only.
     /// </summary>
     private static async Task<string> CswRecordsAsync(ICatalog catalog, CatalogTemplateService templates, string? q, string? scope, CancellationToken ct)
     {
@@ -133,7 +133,7 @@ public static class AdvancedOwsEndpoints
             {
                 // This check sits inside the layer loop, so an out-of-scope workspace is skipped
                 // layer by layer, after the IsDiscoverable filter.
-                if (scope is not null && ws.Id != scope) continue; // SEC-2: tenant scope
+                if (scope is not null && ws.Id != scope) continue; // tenant scope
                 // The title is resolved before the text filter, so Q matches the localized title
                 // as well as the layer id.
                 string title = layer.Title.Resolve(ws.DefaultLanguage, "tr");
@@ -158,7 +158,7 @@ public static class AdvancedOwsEndpoints
                 sb.AppendLine("    </csw:Record>");
             }
         }
-        // Catalog-driven resources (build-mode CSW queryables, DEV-7).
+        // Catalog-driven resources (build-mode CSW queryables).
         foreach (Workspace ws in catalog.Workspaces)
         {
             if (scope is not null && ws.Id != scope) continue;
@@ -180,7 +180,7 @@ public static class AdvancedOwsEndpoints
                     sb.AppendLine("    <csw:Record>");
                     sb.AppendLine($"      <dc:identifier>{Escape(rec.Id)}</dc:identifier>");
                     sb.AppendLine($"      <dc:title>{Escape(title)}</dc:title>");
-                    foreach ((string title2, CatalogFieldRole role, string value) in rec.Fields)
+                    foreach ((string fieldTitle, CatalogFieldRole role, string value) in rec.Fields)
                     {
                         // Field roles with no Dublin Core counterpart are dropped from the record.
                         string? dcTerm = role switch
@@ -196,7 +196,7 @@ public static class AdvancedOwsEndpoints
                         {
                             // A non-empty field label prefixes the value, e.g. label "Theme" and
                             // value "water" give "Theme: water".
-                            sb.AppendLine($"      <{dcTerm}>{Escape(!string.IsNullOrEmpty(title2) ? title2 + ": " + value : value)}</{dcTerm}>");
+                            sb.AppendLine($"      <{dcTerm}>{Escape(!string.IsNullOrEmpty(fieldTitle) ? fieldTitle + ": " + value : value)}</{dcTerm}>");
                         }
                     }
                     if (rec.Extent is BoundingBox e)

@@ -107,14 +107,14 @@ internal static class InspireSupport
         // previous day.
         var date = metadataDate.UtcDateTime.ToString("yyyy-MM-dd");
         sb.AppendLine($"{indent}<{prefix}:ExtendedCapabilities>");
-        sb.AppendLine($"{indent}  <inspire_common:ResourceLocator><inspire_common:URL>{acn(serviceUrl)}</inspire_common:URL><inspire_common:MediaType>application/xml</inspire_common:MediaType></inspire_common:ResourceLocator>");
+        sb.AppendLine($"{indent}  <inspire_common:ResourceLocator><inspire_common:URL>{XmlEscape(serviceUrl)}</inspire_common:URL><inspire_common:MediaType>application/xml</inspire_common:MediaType></inspire_common:ResourceLocator>");
         sb.AppendLine($"{indent}  <inspire_common:ResourceType>service</inspire_common:ResourceType>");
         sb.AppendLine($"{indent}  <inspire_common:TemporalReference><inspire_common:DateOfLastRevision>{date}</inspire_common:DateOfLastRevision></inspire_common:TemporalReference>");
         sb.AppendLine($"{indent}  <inspire_common:Conformity>");
         sb.AppendLine($"{indent}    <inspire_common:Specification><inspire_common:Title>COMMISSION REGULATION (EC) No 976/2009 of 19 October 2009 implementing Directive 2007/2/EC of the European Parliament and of the Council as regards the Network Services</inspire_common:Title><inspire_common:DateOfPublication>2009-10-20</inspire_common:DateOfPublication></inspire_common:Specification>");
         sb.AppendLine($"{indent}    <inspire_common:Degree>notEvaluated</inspire_common:Degree>");
         sb.AppendLine($"{indent}  </inspire_common:Conformity>");
-        sb.AppendLine($"{indent}  <inspire_common:MetadataPointOfContact><inspire_common:OrganisationName>{acn(ic.ContactOrganisation ?? "MapSystem")}</inspire_common:OrganisationName><inspire_common:EmailAddress>{acn(ic.ContactEmail ?? "admin@localhost")}</inspire_common:EmailAddress></inspire_common:MetadataPointOfContact>");
+        sb.AppendLine($"{indent}  <inspire_common:MetadataPointOfContact><inspire_common:OrganisationName>{XmlEscape(ic.ContactOrganisation ?? "MapSystem")}</inspire_common:OrganisationName><inspire_common:EmailAddress>{XmlEscape(ic.ContactEmail ?? "admin@localhost")}</inspire_common:EmailAddress></inspire_common:MetadataPointOfContact>");
         sb.AppendLine($"{indent}  <inspire_common:MetadataDate>{date}</inspire_common:MetadataDate>");
         // serviceType and mandatoryKeyword are written unescaped and must already be valid XML
         // text.
@@ -131,12 +131,12 @@ internal static class InspireSupport
         // A blank namespace leaves out the Namespace element and writes only the Code.
         if (datasets is not null)
             foreach (var (code, nsNs) in datasets)
-                sb.AppendLine($"{indent}  <{prefix}:SpatialDataSetIdentifier><inspire_common:Code>{acn(code)}</inspire_common:Code>{(string.IsNullOrWhiteSpace(nsNs) ? "" : "<inspire_common:Namespace>" + acn(nsNs) + "</inspire_common:Namespace>")}</{prefix}:SpatialDataSetIdentifier>");
+                sb.AppendLine($"{indent}  <{prefix}:SpatialDataSetIdentifier><inspire_common:Code>{XmlEscape(code)}</inspire_common:Code>{(string.IsNullOrWhiteSpace(nsNs) ? "" : "<inspire_common:Namespace>" + XmlEscape(nsNs) + "</inspire_common:Namespace>")}</{prefix}:SpatialDataSetIdentifier>");
         sb.AppendLine($"{indent}</{prefix}:ExtendedCapabilities>");
     }
 
     /// <summary>
     /// Escapes XML special characters; null becomes an empty string.
     /// </summary>
-    internal static string acn(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
+    internal static string XmlEscape(string? s) => System.Security.SecurityElement.Escape(s ?? "") ?? "";
 }

@@ -31,9 +31,6 @@ public static class WfsEndpoints
     // beyond that the request is refused or reports numberMatched="unknown".
     private const int InMemoryScanBudget = 250_000;
 
-    private const string Wgs84Wkt =
-        "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]";
-
     // Attribute fields discovered from the data source, per layer version.
     private static readonly ConcurrentDictionary<string, IReadOnlyList<AttributeField>> DiscoveredFields = new();
     internal const string WfsSchemaImport =
@@ -352,8 +349,8 @@ public static class WfsEndpoints
                     var sourceWkt = CrsRegistry.WktForEpsg(bboxSrid);
                     if (sourceWkt is not null)
                     {
-                        CoordinateTransformer.TryTransformPoint(minX, minY, sourceWkt, Wgs84Wkt, out minX, out minY);
-                        CoordinateTransformer.TryTransformPoint(maxX, maxY, sourceWkt, Wgs84Wkt, out maxX, out maxY);
+                        CoordinateTransformer.TryTransformPoint(minX, minY, sourceWkt, CoordinateTransformer.Wgs84Wkt, out minX, out minY);
+                        CoordinateTransformer.TryTransformPoint(maxX, maxY, sourceWkt, CoordinateTransformer.Wgs84Wkt, out maxX, out maxY);
                     }
                 }
                 // Up to this point, if the BBOX could not be parsed it is ignored and no spatial
@@ -470,7 +467,7 @@ public static class WfsEndpoints
                     foreach (var kv in source.Attributes)
                         copy.Attributes[kv.Key] = kv.Value;
                     if (copy.Geometry is not null)
-                        CoordinateTransformer.TransformInPlace(copy.Geometry, Wgs84Wkt, targetWkt);
+                        CoordinateTransformer.TransformInPlace(copy.Geometry, CoordinateTransformer.Wgs84Wkt, targetWkt);
                     records[i] = copy;
                 }
             }

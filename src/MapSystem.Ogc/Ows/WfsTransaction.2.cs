@@ -21,9 +21,6 @@ namespace MapSystem.Ogc.Ows;
 /// </summary>
 public static class WfsTransaction
 {
-    private const string Wgs84Wkt =
-        "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]";
-
     /// <summary>Parses a Transaction document into operations (pure + unit‑testable).</summary>
     public static List<WfsTxOp> Parse(string xml)
     {
@@ -139,9 +136,9 @@ public static class WfsTransaction
             // "7", so an id that itself contains a dot loses its leading part.
             return lastDot >= 0 ? rid[(lastDot + 1)..] : rid;
         }
-        var isEqual = filter.Descendants().FirstOrDefault(e => e.Name.LocalName == "PropertyIsEqualTo");
-        if (isEqual is null) return null;
-        return isEqual.Elements().FirstOrDefault(e => e.Name.LocalName == "Literal")?.Value.Trim();
+        var propertyIsEqualTo = filter.Descendants().FirstOrDefault(e => e.Name.LocalName == "PropertyIsEqualTo");
+        if (propertyIsEqualTo is null) return null;
+        return propertyIsEqualTo.Elements().FirstOrDefault(e => e.Name.LocalName == "Literal")?.Value.Trim();
     }
 
     private static string StripPrefix(string s)
@@ -188,7 +185,7 @@ public static class WfsTransaction
             {
                 var wkt = CrsRegistry.WktForEpsg(srid);                // reproject to WGS84
                 if (wkt is not null)
-                    CoordinateTransformer.TransformInPlace(g, wkt, Wgs84Wkt);
+                    CoordinateTransformer.TransformInPlace(g, wkt, CoordinateTransformer.Wgs84Wkt);
             }
             geometry = g;
             return true;
@@ -312,8 +309,8 @@ public static class WfsTransaction
         // layer is reported without writing anything and without a credential prompt.
         foreach (var op in ops)
         {
-            var hit0 = OgcShared.ResolveScopedLayer(op.TypeName, scope);
-            var resolved = hit0 is null ? null : catalog.ResolveServable(hit0.Value.Item1, hit0.Value.Item2, ServiceProtocols.Wfs);
+            var scoped = OgcShared.ResolveScopedLayer(op.TypeName, scope);
+            var resolved = scoped is null ? null : catalog.ResolveServable(scoped.Value.WorkspaceId, scoped.Value.LayerId, ServiceProtocols.Wfs);
             if (resolved is null || !resolved.Workspace.IsServiceEnabled(ServiceProtocols.Wfs))
                 return OwsException("InvalidValue", "Unrecognized feature type: " + op.TypeName);
         }
@@ -408,7 +405,7 @@ public static class WfsTransaction
         // The geometry is copied before transforming, so the parsed operation's geometry stays in
         // 4326.
         var h = g.Copy();
-        CoordinateTransformer.TransformInPlace(h, Wgs84Wkt, destWkt);
+        CoordinateTransformer.TransformInPlace(h, CoordinateTransformer.Wgs84Wkt, destWkt);
         return h;
     }
 

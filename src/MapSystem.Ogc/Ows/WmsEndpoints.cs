@@ -517,7 +517,7 @@ public static class WmsEndpoints
             }
             // CSW ISO 19115 GetRecordById response by the same layer id.
             sb.AppendLine("      <MetadataURL type=\"ISO19115:2003\">");
-            sb.AppendLine("        <Format>application/xml</Format>");
+            sb.AppendLine($"        <Format>{MetadataFormat}</Format>");
             sb.AppendLine($"        <OnlineResource xlink:type=\"simple\" xlink:href=\"{System.Security.SecurityElement.Escape(cswUrl)}?SERVICE=CSW&amp;VERSION=2.0.2&amp;REQUEST=GetRecordById&amp;ID={System.Security.SecurityElement.Escape(col)}&amp;outputSchema=http://www.isotc211.org/2005/gmd\"/>");
             sb.AppendLine("      </MetadataURL>");
             var styleIds = StyleIdsFor(l).ToList();
@@ -565,7 +565,7 @@ public static class WmsEndpoints
                 sb.AppendLine("      </EX_GeographicBoundingBox>");
                 sb.AppendLine($"      <BoundingBox CRS=\"EPSG:4326\" minx=\"{Inv(ext.MinY)}\" miny=\"{Inv(ext.MinX)}\" maxx=\"{Inv(ext.MaxY)}\" maxy=\"{Inv(ext.MaxX)}\"/>");
                 sb.AppendLine("      <MetadataURL type=\"ISO19115:2003\">");
-                sb.AppendLine("        <Format>application/xml</Format>");
+                sb.AppendLine($"        <Format>{MetadataFormat}</Format>");
                 sb.AppendLine($"        <OnlineResource xlink:type=\"simple\" xlink:href=\"{System.Security.SecurityElement.Escape(cswUrl)}?SERVICE=CSW&amp;VERSION=2.0.2&amp;REQUEST=GetRecordById&amp;ID={System.Security.SecurityElement.Escape(col)}&amp;outputSchema=http://www.isotc211.org/2005/gmd\"/>");
                 sb.AppendLine("      </MetadataURL>");
                 sb.AppendLine("    </Layer>");

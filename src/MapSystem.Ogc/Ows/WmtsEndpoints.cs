@@ -269,10 +269,10 @@ public static class WmtsEndpoints
         {
             var box = gridSet.TileBounds(z, x, y);
             string fmt = wantRaster && format.Length > 0 ? format : "image/png";
-            var gmap = await renderer.RenderGroupAsync(parsed.Value.WorkspaceId, group.Id, box,
+            var groupTile = await renderer.RenderGroupAsync(parsed.Value.WorkspaceId, group.Id, box,
                 TileSize, TileSize, fmt, true, null, ct);
             ctx.Response.Headers.CacheControl = "public, max-age=300";
-            return Results.Bytes(gmap.Content, gmap.ContentType);
+            return Results.Bytes(groupTile.Content, groupTile.ContentType);
         }
         var resolved = catalog.ResolveServable(parsed.Value.WorkspaceId, parsed.Value.LayerId, ServiceProtocols.Wmts);
         if (resolved is null) return WmtsException("InvalidParameterValue", $"Layer '{layerParam}' was not found.", "LAYER");
@@ -317,34 +317,34 @@ public static class WmtsEndpoints
                     ctx.Response.Headers.CacheControl = "public, max-age=300";
                     return Results.Bytes(cached, fmt);
                 }
-                var fboxRaw = gridSet.TileBounds(z, x, y);
-                var frender = await renderer.RenderAsync(new RenderRequest(parsed.Value.WorkspaceId, parsed.Value.LayerId, fboxRaw,
+                var tileBounds = gridSet.TileBounds(z, x, y);
+                var rendered = await renderer.RenderAsync(new RenderRequest(parsed.Value.WorkspaceId, parsed.Value.LayerId, tileBounds,
                     TileSize, TileSize, style, fmt, wantWebp, null, null, null), ct);
                 // The tile is always rendered and returned, but it is stored only when the layer
                 // caches this format.
                 if (resolved.Layer.CachesFormat(wantJpeg ? "jpg" : "webp"))
-                    store.Set(parsed.Value.WorkspaceId, parsed.Value.LayerId, gridSet.Id, z, x, y, fmt, style, stamp, frender.Content);
+                    store.Set(parsed.Value.WorkspaceId, parsed.Value.LayerId, gridSet.Id, z, x, y, fmt, style, stamp, rendered.Content);
                 ctx.Response.Headers.CacheControl = "public, max-age=300";
-                return Results.Bytes(frender.Content, frender.ContentType);
+                return Results.Bytes(rendered.Content, rendered.ContentType);
             }
 
             // PNG tiles are cut from a meta-render covering a block of per × per tiles, starting
             // at the block origin for this level.
-            int oq = meta.BlockOrigin(x, z), or = meta.BlockOrigin(y, z);
+            int blockCol = meta.BlockOrigin(x, z), blockRow = meta.BlockOrigin(y, z);
             int per = meta.PerAxisForZoom(z);
-            var tileBox = gridSet.TileBounds(z, oq, or);
+            var originBox = gridSet.TileBounds(z, blockCol, blockRow);
             // The block is not clamped at the matrix edge: the renderer cuts it into per × per
             // tiles, so at a level narrower than per it reaches past the edge, as /maps does.
-            var farBox = gridSet.TileBounds(z, oq + per - 1, or + per - 1);
+            var farBox = gridSet.TileBounds(z, blockCol + per - 1, blockRow + per - 1);
             // Rows grow downward, so the top edge comes from the origin tile and the bottom edge
             // from the far tile.
-            var mbox = new BoundingBox(tileBox.MinX, farBox.MinY, farBox.MaxX, tileBox.MaxY, gridSet.Srid);
+            var blockBox = new BoundingBox(originBox.MinX, farBox.MinY, farBox.MaxX, originBox.MaxY, gridSet.Srid);
             // The requested x and y pick which sub-tile of the meta-render is returned.
-            var meta4 = await meta.GetTileAsync(parsed.Value.WorkspaceId, parsed.Value.LayerId, z, x, y, mbox,
+            var subTile = await meta.GetTileAsync(parsed.Value.WorkspaceId, parsed.Value.LayerId, z, x, y, blockBox,
                 style, stamp, ct, gridSet.Id,
                 resolved.Layer.CachesFormat("png"));
             ctx.Response.Headers.CacheControl = "public, max-age=300";
-            return Results.Bytes(meta4.Content, meta4.ContentType);
+            return Results.Bytes(subTile.Content, subTile.ContentType);
         }
 
         // TileRequest carries no grid set, so vector tiles are limited to WebMercatorQuad.
