@@ -200,7 +200,7 @@ public partial class DataSourceWizard : ComponentBase
         v.Contrast = Enum.TryParse<RasterContrast>(_rContrast, true, out var co) ? co : RasterContrast.Auto;
         if (double.TryParse(_rMin, System.Globalization.NumberStyles.Any, inv, out var smin)) v.StretchMin = smin;
         if (double.TryParse(_rMax, System.Globalization.NumberStyles.Any, inv, out var smax)) v.StretchMax = smax;
-        if (int.TryParse(_rEpsg, out var re2)) v.DeclaredEpsg = re2;
+        if (int.TryParse(_rEpsg, out var epsg)) v.DeclaredEpsg = epsg;
         if (int.TryParse(_rBandR, out var br)) v.BandRed = br;
         if (int.TryParse(_rBandG, out var bg)) v.BandGreen = bg;
         if (int.TryParse(_rBandB, out var bb)) v.BandBlue = bb;
@@ -590,8 +590,8 @@ public partial class DataSourceWizard : ComponentBase
             layer.Abstract = new LocalizedText { ["tr"] = _cAbstract.Trim() };
         var kw = _cKeywords.Split(',').Select(k => k.Trim()).Where(k => k.Length > 0).ToList();
         if (kw.Count > 0) (layer.Metadata ??= new MetadataConfig()).Keywords = kw;
-        if (int.TryParse(_cMinZoom, out var mz)) layer.MinZoom = Math.Clamp(mz, 0, 28);
-        if (int.TryParse(_cMaxZoom, out var xz)) layer.MaxZoom = Math.Clamp(xz, 0, 28);
+        if (int.TryParse(_cMinZoom, out var minZoom)) layer.MinZoom = Math.Clamp(minZoom, 0, 28);
+        if (int.TryParse(_cMaxZoom, out var maxZoom)) layer.MaxZoom = Math.Clamp(maxZoom, 0, 28);
     }
 
     // ---------------- SQL field (join/filtre/hesaplanmış kolon) ----------------
@@ -684,7 +684,7 @@ public partial class DataSourceWizard : ComponentBase
     {
         // Existing mode with no style chosen, and SLD mode with nothing imported, both fall
         // through to the default case, so the layer keeps the built-in style.
-        string styleId = null;
+        string styleId;
         switch (_styleMode)
         {
             case StyleMode.Existing when !string.IsNullOrWhiteSpace(_styleExistingId):

@@ -1164,7 +1164,6 @@ public class Layers : ComponentBase
         // An EPSG code the registry cannot resolve yields null. Callers treat that as "no extent"
         // (SaveGroup) or show an error (FillGroupBbox).
         if (string.IsNullOrEmpty(target)) return null;
-        const string src = "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]";
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         // All four corners are projected, not just min and max, because a projection can bend the
         // box. The result is the min/max of the four projected points. For example, corners
@@ -1174,7 +1173,7 @@ public class Layers : ComponentBase
         {
             // If any corner fails to transform, the whole box is dropped (null) rather than
             // returned as a partial box.
-            if (!CoordinateTransformer.TryTransformPoint(cx, cy, src, target, out var px, out var py)) return null;
+            if (!CoordinateTransformer.TryTransformPoint(cx, cy, CoordinateTransformer.Wgs84Wkt, target, out var px, out var py)) return null;
             if (px < minX) minX = px; if (py < minY) minY = py;
             if (px > maxX) maxX = px; if (py > maxY) maxY = py;
         }

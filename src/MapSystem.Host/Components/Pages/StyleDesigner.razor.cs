@@ -592,9 +592,9 @@ public class StyleDesigner : ComponentBase, IAsyncDisposable
         // Field names can only be loaded when the value splits into exactly two parts. An empty
         // selection, or an id that contains an extra ':', leaves the list empty, and then the
         // filter and label inputs get no suggestions.
-        var pro = _previewLayer.Split(':');
-        if (pro.Length != 2) return;
-        var layer = Catalog.GetWorkspace(pro[0])?.FindLayer(pro[1]);
+        var parts = _previewLayer.Split(':');
+        if (parts.Length != 2) return;
+        var layer = Catalog.GetWorkspace(parts[0])?.FindLayer(parts[1]);
         if (layer?.Fields is { } fields)
             _fieldNames = fields.Select(f => f.Name).Where(n => !string.IsNullOrEmpty(n)).ToList();
     }

@@ -35,7 +35,7 @@ public class TileCache : ComponentBase, IDisposable
     /// For example, 2,000,000 tiles in three formats estimate to 6,000,000 and are refused before
     /// anything is queued.
     /// </summary>
-    private const long MaxSeedTiles = 5_000_000;
+    private const long MaxSeedTiles = SeedWorker.MaxTilesPerJob;
 
     [Inject] private IOptions<OrchestratorOptions> OrchOptions { get; set; } = null!;
     [Inject] private IOptions<MapSystemCoreOptions> CoreOptions { get; set; } = null!;
