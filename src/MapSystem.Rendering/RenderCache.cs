@@ -81,8 +81,7 @@ public static class RenderMath
             var any = false;
             foreach (var (x, y) in new[] { (b.MinX, b.MinY), (b.MaxX, b.MinY), (b.MinX, b.MaxY), (b.MaxX, b.MaxY) })
             {
-                const string Geographic = "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]";
-                if (DataStores.Projection.CoordinateTransformer.TryTransformPoint(x, y, sourceWkt, Geographic, out var lon, out var lat))
+                if (DataStores.Projection.CoordinateTransformer.TryTransformPoint(x, y, sourceWkt, DataStores.Projection.CoordinateTransformer.Wgs84Wkt, out var lon, out var lat))
                 {
                     any = true;
                     minX = Math.Min(minX, lon); maxX = Math.Max(maxX, lon);
@@ -136,8 +135,7 @@ public static class RenderMath
         // correctly instead of using degrees-against-meters math.
         if (bbox.Srid != 4326 && DataStores.Projection.CrsRegistry.WktForEpsg(bbox.Srid) is { } wkt)
         {
-            const string Geographic = "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]";
-            if (DataStores.Projection.CoordinateTransformer.TryTransformPoint(lon, lat, Geographic, wkt, out var x, out var y))
+            if (DataStores.Projection.CoordinateTransformer.TryTransformPoint(lon, lat, DataStores.Projection.CoordinateTransformer.Wgs84Wkt, wkt, out var x, out var y))
                 return ((float)((x - bbox.MinX) / w * width), (float)((bbox.MaxY - y) / h * height));
         }
         // Fallback for 4326 and for CRSs that are unknown or could not be transformed: degrees are

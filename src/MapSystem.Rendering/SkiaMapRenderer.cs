@@ -218,7 +218,7 @@ public sealed class SkiaMapRenderer : IMapRenderer
                             // The overview is keyed by layer UpdatedUtc ticks, so a layer edit
                             // forces a rebuild. The factory lambda streams the whole layer without
                             // a bbox.
-                            var pov = overviewActive
+                            var pointOverview = overviewActive
                                 ? await _overview.GetAsync(request.WorkspaceId, resolved.Layer.Id,
                                     resolved.Layer.UpdatedUtc.UtcTicks, ttl,
                                     (c) => fastPts.StreamPointsAsync(resolved.Layer, new FeatureQuery
@@ -235,9 +235,9 @@ public sealed class SkiaMapRenderer : IMapRenderer
 
                             List<float> xs, ys;
                             int scanned;
-                            if (pov is not null)
+                            if (pointOverview is not null)
                             {
-                                var (lons, lats) = pov.Query(ratioForLog, bbox);
+                                var (lons, lats) = pointOverview.Query(ratioForLog, bbox);
 
                                 // One candidate per screen grid cell (dot size) = one dot.
                                 (xs, ys) = MapAndDecimatePoints(lons, lats, bboxE, dw, dh, dotR);
@@ -259,7 +259,7 @@ public sealed class SkiaMapRenderer : IMapRenderer
                             }
                             sw.Stop();
 
-                            var sw2 = Stopwatch.StartNew();
+                            var paintWatch = Stopwatch.StartNew();
                             // Outside the style's point zoom range an empty transparent bitmap is
                             // still painted, so the later DrawBitmap always has a source.
                             painted = RenderStyle.InRange(ratioForLog,
@@ -269,16 +269,16 @@ public sealed class SkiaMapRenderer : IMapRenderer
                                     style)
                                 : PaintPoints(new List<float>(), new List<float>(),
                                     dw, dh, style);
-                            sw2.Stop();
+                            paintWatch.Stop();
                             // Only tiles 512 px or wider are logged, to keep routine small tiles
                             // out of the info log.
                             if (width >= 512)
                                 _logger.LogInformation(
                                     "render {W}x{H} (fast pts): srid={ReqSrid} zoom={OvZ} ov={OvHit} "
                                     + "scanned={S} drawn={N} pull={Q}ms paint={P}ms",
-                                    width, height, request.Bbox.Srid, ratioForLog, pov is not null,
+                                    width, height, request.Bbox.Srid, ratioForLog, pointOverview is not null,
                                     scanned, xs.Count, sw.ElapsedMilliseconds,
-                                    sw2.ElapsedMilliseconds);
+                                    paintWatch.ElapsedMilliseconds);
                         }
                         else
                         {
@@ -289,7 +289,7 @@ public sealed class SkiaMapRenderer : IMapRenderer
                             // layer pass through unfiltered.
                             var seen = isPointLayer ? new HashSet<long>() : null;
                             var features = new List<FeatureRecord>(256);
-                            var swq = Stopwatch.StartNew();
+                            var readWatch = Stopwatch.StartNew();
                             var read = 0;
                             await foreach (var record in dataStore.QueryAsync(resolved.Layer, query, ct))
                             {
@@ -305,9 +305,9 @@ public sealed class SkiaMapRenderer : IMapRenderer
                                 }
                                 features.Add(record);
                             }
-                            swq.Stop();
+                            readWatch.Stop();
 
-                            var swp = Stopwatch.StartNew();
+                            var paintWatch = Stopwatch.StartNew();
                             var overViewZoom = OverviewZoom(bboxE, dw);
                             // When no GPU surface can be created, the paint falls back to the CPU
                             // even with GPU mode on.
@@ -318,14 +318,14 @@ public sealed class SkiaMapRenderer : IMapRenderer
                             // The surface is disposed before the log line; only its null state is
                             // read afterwards.
                             gpuSurface?.Dispose();
-                            swp.Stop();
+                            paintWatch.Stop();
                             // A small tile is still logged when reading plus painting takes 250 ms
                             // or more.
-                            if (width >= 512 || swq.ElapsedMilliseconds + swp.ElapsedMilliseconds >= 250)
+                            if (width >= 512 || readWatch.ElapsedMilliseconds + paintWatch.ElapsedMilliseconds >= 250)
                                 _logger.LogInformation(
                                     "render {W}x{H} {Ws}/{Layer}: srid={Srid} zoom={Zoom} okunan={Scanned} cizilen={Drawn} okuma={Read}ms cizim={Paint}ms backend={Backend}",
                                     width, height, request.WorkspaceId, resolved.Layer.Id, request.Bbox.Srid, overViewZoom, read, features.Count,
-                                    swq.ElapsedMilliseconds, swp.ElapsedMilliseconds, gpuSurface is not null ? "GPU" : "CPU");
+                                    readWatch.ElapsedMilliseconds, paintWatch.ElapsedMilliseconds, gpuSurface is not null ? "GPU" : "CPU");
                         }
                     }
 
@@ -679,15 +679,15 @@ public sealed class SkiaMapRenderer : IMapRenderer
     private static SKBitmap PaintPoints(List<float> xs, List<float> ys, int w, int h, RenderStyle style)
     {
         var bm = new SKBitmap(w, h, SKColorType.Rgba8888, SKAlphaType.Premul);
-        var pr = style.Point; // Premultiplied RGBA: colour channels are scaled by alpha
-        byte pr0 = pr.Red, pg0 = pr.Green, pb0 = pr.Blue, pa = pr.Alpha;
-        if (pa != 255)
+        var color = style.Point; // Premultiplied RGBA: colour channels are scaled by alpha
+        byte red = color.Red, green = color.Green, blue = color.Blue, alpha = color.Alpha;
+        if (alpha != 255)
         {
             // The colour channels are premultiplied by hand because the bytes are written straight
             // into a Premul bitmap. For example, red 200 at alpha 128 is stored as 100.
-            pr0 = (byte)(pr0 * pa / 255);
-            pg0 = (byte)(pg0 * pa / 255);
-            pb0 = (byte)(pb0 * pa / 255);
+            red = (byte)(red * alpha / 255);
+            green = (byte)(green * alpha / 255);
+            blue = (byte)(blue * alpha / 255);
         }
 
         var arr = new byte[w * h * 4];
@@ -717,10 +717,10 @@ public sealed class SkiaMapRenderer : IMapRenderer
                     var b = rowBase + (xx * 4);
                     // Dots overwrite rather than blend, so overlapping dots simply repeat the same
                     // colour.
-                    arr[b] = pr0;
-                    arr[b + 1] = pg0;
-                    arr[b + 2] = pb0;
-                    arr[b + 3] = pa;
+                    arr[b] = red;
+                    arr[b + 1] = green;
+                    arr[b + 2] = blue;
+                    arr[b + 3] = alpha;
                 }
             }
         }

@@ -27,9 +27,8 @@ public sealed class StyleService : IStyleService
         {
             // Caches the converted JSON per SLD, source name and source layer so later requests
             // with the same arguments return it directly.
-            string json = _jsonCache.GetOrAdd((style.Sld!, sourceName, sourceLayer),
-                k => _converter.SldToStyleJson(k.Sld, k.SourceName, k.SourceLayer));          // cache the conversion
-            return json;
+            return _jsonCache.GetOrAdd((style.Sld!, sourceName, sourceLayer),
+                k => _converter.SldToStyleJson(k.Sld, k.SourceName, k.SourceLayer));
         }
 
         _logger.LogWarning("Style {Style} has neither GL-style nor SLD content.", style.Id);

@@ -14,14 +14,14 @@ public static class RenderingServiceCollectionExtensions
     {
         // ValidateOnStart makes out-of-range render settings fail at host start, not on the first
         // render.
-        services.AddOptions<RenderOptions>().Bind(config.GetSection("MapSystem:Render"))
+        services.AddOptions<RenderOptions>().Bind(config.GetSection(RenderOptions.SectionName))
             .Validate(o => o.MetaTileSize is >= 1 and <= 16, "MapSystem:Render:MetaTileSize must be within [1, 16].")
             .Validate(o => o.MetaTileSizeHighZoom is >= 1 and <= 16, "MapSystem:Render:MetaTileSizeHighZoom must be within [1, 16].")
             .Validate(o => o.OverviewMinZoom <= o.OverviewMaxZoom, "MapSystem:Render: OverviewMinZoom must be <= OverviewMaxZoom.")
             .Validate(o => o.TilePngQuality is >= 0 and <= 100, "MapSystem:Render:TilePngQuality must be within [0, 100].")
             .ValidateOnStart();
         // Shared overview cache (point-overview images): consistent with the caller's MapSystem:Redis config.
-        if (!string.IsNullOrWhiteSpace(config.GetSection("MapSystem")["Redis"]))
+        if (!string.IsNullOrWhiteSpace(config.GetSection(MapSystemCoreOptions.SectionName)["Redis"]))
             services.AddSingleton<IOverviewBlobStore>(sp => new RedisOverviewBlobStore(
                 sp.GetRequiredService<IConnectionMultiplexer>(), sp.GetRequiredService<IOptions<MapSystemCoreOptions>>()));
         else

@@ -199,10 +199,10 @@ public static class YsldMapStyleImporter
         // Scale denominators shrink as zoom grows, so the upper denominator gives the minimum
         // zoom. Example: hi = 5.59082264e8 / 1024 gives log2(1024) = 10, so MinZoom is 10.
         // Infinity or a non-positive value leaves it open.
-        int? minZoom = hi is > 0 and not double.PositiveInfinity ? ZoomFor(hi.Value) : (int?)null;
+        int? minZoom = hi is > 0 and not double.PositiveInfinity ? ZoomFor(hi.Value) : null;
         // The lower denominator bounds the deepest zoom; zero, negative or null leaves MaxZoom
         // open.
-        int? maxZoom = lo is > 0 ? ZoomFor(lo.Value) : (int?)null;
+        int? maxZoom = lo is > 0 ? ZoomFor(lo.Value) : null;
         return (minZoom, maxZoom);
     }
 

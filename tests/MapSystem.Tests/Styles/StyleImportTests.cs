@@ -112,7 +112,7 @@ public sealed class StyleImportTests
         Assert.Equal(2, style.Rules!.Count);
         var wide = style.Rules[0];
         Assert.Equal(("wide", "lanes > 2"), (wide.Title, wide.Filter));
-        Assert.Equal((10, (int?)null), (wide.MinZoom, wide.MaxZoom));
+        Assert.Equal((10, null), (wide.MinZoom, wide.MaxZoom));
         Assert.Equal(("#ff0000", 4.0), (wide.Line!.Color, wide.Line.Width));
         Assert.Equal([5.0, 2.0], wide.Line.Dash);
         Assert.Equal(("triangle", "#00ff00", 4.0), (style.Rules[1].Point!.Shape, style.Rules[1].Point!.Color, style.Rules[1].Point!.Radius));
