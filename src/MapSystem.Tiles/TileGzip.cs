@@ -34,8 +34,8 @@ public static class TileGzip
         using var gz = new GZipStream(ms, CompressionMode.Decompress);
         // The output buffer is presized at four times the compressed size, matching the expected
         // ratio. A 500-byte blob starts at 2000 bytes.
-        using var out0 = new MemoryStream(gzipped.Length * 4);
-        gz.CopyTo(out0);
-        return out0.ToArray();
+        using var output = new MemoryStream(gzipped.Length * 4);
+        gz.CopyTo(output);
+        return output.ToArray();
     }
 }

@@ -475,12 +475,12 @@ public sealed class TileService : ITileService
 
             // A point can also land in the buffer margin of its eight neighbouring tiles, but only
             // of tiles inside the block.
-            for (var ny0 = -1; ny0 <= 1; ny0++)
+            for (var dy = -1; dy <= 1; dy++)
             {
-                for (var nx0 = -1; nx0 <= 1; nx0++)
+                for (var dx = -1; dx <= 1; dx++)
                 {
-                    var nx = cx + nx0;
-                    var ny = cy + ny0;
+                    var nx = cx + dx;
+                    var ny = cy + dy;
                     if (nx < 0 || nx >= MvtMetaPerAxis || ny < 0 || ny >= MvtMetaPerAxis)
                     {
                         continue;
@@ -531,7 +531,7 @@ public sealed class TileService : ITileService
                 // Serialized with Web defaults (camelCase): never parse the
                 // stored document with ad-hoc options that bind nothing.
                 var parsed = JsonSerializer.Deserialize<MapStyle>(json, JsonSerializerOptions.Web);
-                return parsed?.RequiredAttributes() ?? (IReadOnlyList<string>)Array.Empty<string>();
+                return parsed?.RequiredAttributes() ?? Array.Empty<string>();
             }
             catch (JsonException)
             {

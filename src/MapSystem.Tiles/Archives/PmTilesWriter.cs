@@ -83,14 +83,14 @@ public sealed class PmTilesWriter : IDisposable
         {
             // Entries per leaf start at 4096 and double until the root of leaf pointers fits the
             // budget, so more entries per leaf means fewer root entries.
-            var leavedThreshold = 4096;
+            var entriesPerLeaf = 4096;
             while (true)
             {
                 using var leaves = new MemoryStream();
                 var rootEntries = new List<Entry>();
-                for (var i = 0; i < entries.Count; i += leavedThreshold)
+                for (var i = 0; i < entries.Count; i += entriesPerLeaf)
                 {
-                    var gz = Gzip(SerializeDirectory(entries.GetRange(i, Math.Min(leavedThreshold, entries.Count - i))));
+                    var gz = Gzip(SerializeDirectory(entries.GetRange(i, Math.Min(entriesPerLeaf, entries.Count - i))));
                     // RunLength 0 marks this root entry as a pointer to a leaf directory rather
                     // than a tile.
                     rootEntries.Add(new Entry(entries[i].TileId, (ulong)leaves.Position, (ulong)gz.Length, 0));
@@ -98,7 +98,7 @@ public sealed class PmTilesWriter : IDisposable
                 }
                 rootGzFinal = Gzip(SerializeDirectory(rootEntries));
                 if (rootGzFinal.Length <= RootBudget) { leavesSection = leaves.ToArray(); break; }
-                leavedThreshold *= 2;
+                entriesPerLeaf *= 2;
             }
         }
 

@@ -49,7 +49,7 @@ public static class GridSetRegistry
     public static readonly GridSet WorldCrs84Quad = new GridSet(
         "WorldCRS84Quad", "Geographic (EPSG:4326 / CRS:84)", 4326, "urn:ogc:def:crs:OGC:1.3:CRS84",
         -180.0, -90.0, 180.0, 90.0,
-        256, 22, 2, 1, 111319.49079327358);
+        256, 22, 2, 1, CrsCatalog.MetresPerDegree);
 
     /// <summary>
     /// Shares the Web-Mercator square bounds with WebMercatorQuad; only the SRID and URN differ.
@@ -72,29 +72,29 @@ public static class GridSetRegistry
         var d = new Dictionary<string, GridSet>(StringComparer.OrdinalIgnoreCase);
         foreach (var g in WellKnown) d[g.Id] = g;
         // Common aliases → canonical web-mercator.
-        var wm = WebMercatorQuad;
-        d["EPSG:3857"]        = wm;
-        d["EPSG:900913"]      = wm;
-        d["EPSG:102100"]      = wm;
+        var webMercator = WebMercatorQuad;
+        d["EPSG:3857"]        = webMercator;
+        d["EPSG:900913"]      = webMercator;
+        d["EPSG:102100"]      = webMercator;
         // Both GoogleMapsCompatible spellings alias the 22-level Web-Mercator set, matching its
         // maximum level of 22.
-        d["GoogleMapsCompatible"]       = wm;
-        d["urn:ogc:def:crs:EPSG::3857"] = wm;
-        d["GoogleMapsCompatible:22"]    = wm;
+        d["GoogleMapsCompatible"]       = webMercator;
+        d["urn:ogc:def:crs:EPSG::3857"] = webMercator;
+        d["GoogleMapsCompatible:22"]    = webMercator;
         // World CRS84: historic EPSG:4326 maps axis-order-agnostically here
         // (we don't negotiate axis order from CRS URNs; bbox is always
         // lon/lat). Accept the URN spellings real clients use.
-        var wc = WorldCrs84Quad;
-        d["EPSG:4326"]                  = wc;
-        d["CRS:84"]                     = wc;
-        d["CRS84"]                      = wc;
-        d["GlobalCRS84Quad"]            = wc;
-        d["urn:ogc:def:crs:EPSG::4326"] = wc;
-        d["urn:ogc:def:crs:OGC:1.3:CRS84"] = wc;
+        var crs84 = WorldCrs84Quad;
+        d["EPSG:4326"]                  = crs84;
+        d["CRS:84"]                     = crs84;
+        d["CRS84"]                      = crs84;
+        d["GlobalCRS84Quad"]            = crs84;
+        d["urn:ogc:def:crs:EPSG::4326"] = crs84;
+        d["urn:ogc:def:crs:OGC:1.3:CRS84"] = crs84;
         // World Mercator: accept URN.
-        var wmer = WorldMercatorWgs84Quad;
-        d["EPSG:3395"]                  = wmer;
-        d["urn:ogc:def:crs:EPSG::3395"] = wmer;
+        var worldMercator = WorldMercatorWgs84Quad;
+        d["EPSG:3395"]                  = worldMercator;
+        d["urn:ogc:def:crs:EPSG::3395"] = worldMercator;
         return d;
     }
 
@@ -256,7 +256,7 @@ public static class GridSetRegistry
             256,
             DerivedMaxLevel,
             1, 1,
-            c.Geographic ? 111319.49079327358 : CrsCatalog.MetersPerUnit(epsg));
+            c.Geographic ? CrsCatalog.MetresPerDegree : CrsCatalog.MetersPerUnit(epsg));
     }
 
     /// <summary>

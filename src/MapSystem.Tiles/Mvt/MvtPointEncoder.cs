@@ -44,7 +44,7 @@ public static class MvtPointEncoder
         // Layer wrapper that contains exactly one Feature (all the points).
         var layerFeatures = new List<byte>(geom.Count + 8);
         // Feature.type = POINT (1)
-        WriteTag(layerFeatures, FeatureField, WireVarint);
+        WriteTag(layerFeatures, FeatureTypeField, WireVarint);
         WriteVarint(layerFeatures, GeomTypePoint);
         // Feature.geometry
         WriteTag(layerFeatures, FeatureGeometryField, WireLengthDelimited);
@@ -92,7 +92,7 @@ public static class MvtPointEncoder
     private const uint MvtCmdIdMask = 0x7u;       // ID = 1:* (cmd & 0x7)
     private const int  MvtCmdCountShift = 3;       // count is stored as (id | (count << 3))
 
-    private const int FeatureField         = 3; // Mapbox.VectorTile.Feature.type
+    private const int FeatureTypeField     = 3; // Mapbox.VectorTile.Feature.type
     private const int FeatureGeometryField = 4; // Mapbox.VectorTile.Feature.geometry
     private const int LayerVersionField     = 15; // Mapbox.VectorTile.Layer.version
     private const int LayerNameField        = 1;  // Mapbox.VectorTile.Layer.name
