@@ -58,12 +58,12 @@ public sealed class DataStoreRegistry : IDataStoreFactory
                     " PostGIS, SQL Server, Oracle, GeoPackage, Shapefile, raster (GeoTIFF/COG), cascading WFS/WMS.");
             case DataStoreKind.WfsProxy:
                 return new WfsCascadeDataStore(config.ConnectionString, _httpFactory,
-                    config.Options.TryGetValue("authHeader", out var wa) ? wa : null,
-                    config.Options.TryGetValue("version", out var wv) ? wv : null);
+                    config.Options.TryGetValue("authHeader", out var wfsAuthHeader) ? wfsAuthHeader : null,
+                    config.Options.TryGetValue("version", out var wfsVersion) ? wfsVersion : null);
             case DataStoreKind.WmsProxy:
                 return new WmsCascadeDataStore(config.ConnectionString, _httpFactory,
-                    config.Options.TryGetValue("authHeader", out var ca) ? ca : null,
-                    config.Options.TryGetValue("version", out var cv) ? cv : null);
+                    config.Options.TryGetValue("authHeader", out var wmsAuthHeader) ? wmsAuthHeader : null,
+                    config.Options.TryGetValue("version", out var wmsVersion) ? wmsVersion : null);
             default:
                 throw new NotSupportedException($"Unknown data store kind '{config.Kind}'.");
         }

@@ -16,7 +16,7 @@ public sealed class MeshRoutingStore : IRoutingStore
         await _local.PublishAsync(placements, ct);
         // The full placement list is sent on every publish, not a delta.
         await _peers.BroadcastAsync("/api/cluster/gossip/routing",
-            new RoutingGossip(JsonSerializer.Serialize((IReadOnlyList<LayerPlacement>)placements)), ct);
+            new RoutingGossip(JsonSerializer.Serialize(placements)), ct);
     }
 
     /// <summary>

@@ -78,8 +78,8 @@ public sealed class WmsCascadeDataStore : IDataStore, IRasterDataStore
         string crsKey = v13 ? "CRS=EPSG:4326" : "SRS=EPSG:4326";
         // WMS 1.3 with EPSG:4326 puts latitude first. MinX=10, MinY=50 gives "50,10,..." for 1.3
         // and "10,50,..." for 1.1.
-        string bbox2 = v13 ? $"{Inv(bbox.MinY)},{Inv(bbox.MinX)},{Inv(bbox.MaxY)},{Inv(bbox.MaxX)}" : $"{Inv(bbox.MinX)},{Inv(bbox.MinY)},{Inv(bbox.MaxX)},{Inv(bbox.MaxY)}";
-        string kv = $"SERVICE=WMS&VERSION={_version}&REQUEST=GetMap&LAYERS={Uri.EscapeDataString(name)}&STYLES=&{crsKey}&BBOX={bbox2}&WIDTH={width}&HEIGHT={height}&FORMAT=image/png&TRANSPARENT=TRUE";
+        string bboxParam = v13 ? $"{Inv(bbox.MinY)},{Inv(bbox.MinX)},{Inv(bbox.MaxY)},{Inv(bbox.MaxX)}" : $"{Inv(bbox.MinX)},{Inv(bbox.MinY)},{Inv(bbox.MaxX)},{Inv(bbox.MaxY)}";
+        string kv = $"SERVICE=WMS&VERSION={_version}&REQUEST=GetMap&LAYERS={Uri.EscapeDataString(name)}&STYLES=&{crsKey}&BBOX={bboxParam}&WIDTH={width}&HEIGHT={height}&FORMAT=image/png&TRANSPARENT=TRUE";
         // HTTP and decode failures return null. Other exceptions propagate.
         try
         {

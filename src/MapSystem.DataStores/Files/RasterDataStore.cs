@@ -75,11 +75,11 @@ public sealed class RasterDataStore : IDataStore, IRasterDataStore
         // error is appended when one was recorded.
         if (RasterReaderRegistry.NeedsGdal(_path) && !GdalEnvironment.Available)
         {
-            var why0 = UiText.T(
+            var reason = UiText.T(
                 $"'{ext}' için GDAL gerekli ama native çalışma zamanı bu platformda yüklenemedi",
                 $"'{ext}' needs GDAL but the native runtime could not be loaded on this platform");
-            var initErr0 = GdalEnvironment.InitError;
-            throw new NotSupportedException(why0 + (initErr0 is not null ? $" ({initErr0})." : "."));
+            var initError = GdalEnvironment.InitError;
+            throw new NotSupportedException(reason + (initError is not null ? $" ({initError})." : "."));
         }
         // Any other unreadable file is reported as a plain false without a reason.
         return Task.FromResult(false);

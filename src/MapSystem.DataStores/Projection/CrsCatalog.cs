@@ -135,7 +135,7 @@ public static class CrsCatalog
                 }
                 finally
                 {
-                    ((IDisposable)infos)?.Dispose();
+                    infos?.Dispose();
                 }
             }
         }

@@ -55,7 +55,7 @@ public static class DialectSupport
     {
         var p = cmd.CreateParameter();
         p.ParameterName = name;
-        p.Value = value ?? (object)DBNull.Value;
+        p.Value = value ?? DBNull.Value;
         cmd.Parameters.Add(p);
     }
 

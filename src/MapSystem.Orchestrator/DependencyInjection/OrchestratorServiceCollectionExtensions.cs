@@ -14,8 +14,8 @@ public static class OrchestratorServiceCollectionExtensions
     public static IServiceCollection AddMapSystemOrchestrator(
         this IServiceCollection services, IConfiguration config)
     {
-        services.Configure<OrchestratorOptions>(config.GetSection("MapSystem:Orchestrator"));
-        services.Configure<ClusterOptions>(config.GetSection("MapSystem:Cluster"));
+        services.Configure<OrchestratorOptions>(config.GetSection(OrchestratorOptions.SectionName));
+        services.Configure<ClusterOptions>(config.GetSection(ClusterOptions.SectionName));
         services.AddSingleton<ClusterIdentity>(sp =>
         {
             var core = sp.GetRequiredService<IOptions<MapSystemCoreOptions>>().Value;
@@ -29,9 +29,9 @@ public static class OrchestratorServiceCollectionExtensions
         });
         // A value that is missing, empty or only whitespace counts as no Redis and selects the
         // local single-machine branch.
-        var redis = config.GetSection("MapSystem")["Redis"];
+        var redis = config.GetSection(MapSystemCoreOptions.SectionName)["Redis"];
         // Only "Mesh" in any letter case counts; a missing or different Mode is treated as shared.
-        var mesh = string.Equals(config.GetSection("MapSystem:Cluster")["Mode"],
+        var mesh = string.Equals(config.GetSection(ClusterOptions.SectionName)["Mode"],
             "Mesh", StringComparison.OrdinalIgnoreCase);
         // Mesh needs Redis as well; Mesh without Redis falls through to the local branch. The
         // Redis types are registered under their own types only, and the interfaces resolve to the

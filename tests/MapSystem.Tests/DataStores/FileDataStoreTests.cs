@@ -60,7 +60,7 @@ INSERT INTO gpkg_geometry_columns VALUES ('roads', 'geom', 'LINESTRING', 4326, 0
         var store = Stores.Open(DataStoreKind.GeoPackage, WriteGeoPackage(_dir));
         Assert.True(await store.TestConnectionAsync());
         var found = Assert.Single(await store.DiscoverLayersAsync());
-        Assert.Equal(("roads", "geom", "LINESTRING", (int?)4326), (found.Name, found.GeometryColumn, found.GeometryType, found.Srid));
+        Assert.Equal(("roads", "geom", "LINESTRING", 4326), (found.Name, found.GeometryColumn, found.GeometryType, found.Srid));
         var layer = Stores.Layer(found);
         var fields = await store.DescribeColumnsAsync(layer);
         Assert.Equal(["fid", "name", "lanes"], fields.Select(f => f.Name));

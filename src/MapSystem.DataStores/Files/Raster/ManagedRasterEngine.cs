@@ -48,7 +48,7 @@ public sealed class ManagedRasterEngine : IRasterEngine
         var gt = img.Transform;
         // Only the four corners are projected. For curved projections the edges can bulge past
         // these points, so the extent is approximate.
-        var corners = new[] { (0.0, 0.0), (img.Width, 0.0), (0.0, img.Height), ((double)img.Width, (double)img.Height) };
+        var corners = new[] { (0.0, 0.0), (img.Width, 0.0), (0.0, img.Height), (img.Width, img.Height) };
         double minLon = double.MaxValue, minLat = double.MaxValue, maxLon = double.MinValue, maxLat = double.MinValue;
         bool any = false;
         foreach (var (px, py) in corners)

@@ -48,7 +48,7 @@ public static class RasterCrs
         var src = ResolveWkt(epsg, wkt);
         if (src != null)
             return CoordinateTransformer.TryTransformPoint(lon, lat,
-                "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]",
+                CoordinateTransformer.Wgs84Wkt,
                 src, out x, out y);
         // When no CRS can be resolved, the input is passed through unchanged and false is
         // returned.
@@ -70,7 +70,7 @@ public static class RasterCrs
         var src = ResolveWkt(epsg, wkt);
         if (src != null)
             return CoordinateTransformer.TryTransformPoint(x, y, src,
-                "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]",
+                CoordinateTransformer.Wgs84Wkt,
                 out lon, out lat);
         lon = x; lat = y; return false;
     }
@@ -87,7 +87,7 @@ public static class RasterCrs
         if (epsg == null)
             return null;
         if (epsg == 4326)
-            return "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433],AUTHORITY[\"EPSG\",\"4326\"]]";
+            return CoordinateTransformer.Wgs84Wkt;
         if (epsg is 3857 or 102100 or 900913)
             return "PROJCS[\"WGS 84 / Pseudo-Mercator\",GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433]],PROJECTION[\"Mercator_1SP\"],PARAMETER[\"central_meridian\",0],PARAMETER[\"scale_factor\",1],PARAMETER[\"false_easting\",0],PARAMETER[\"false_northing\",0],UNIT[\"metre\",1],AUTHORITY[\"EPSG\",\"3857\"]]";
         // EPSG codes outside the UTM ranges give null here, so 4269, 4258 and unknown codes get no

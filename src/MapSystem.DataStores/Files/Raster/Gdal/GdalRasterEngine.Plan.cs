@@ -20,7 +20,7 @@ public sealed partial class GdalRasterEngine
                 alphaBand = i;
 
         // A NoData value set on the layer overrides the one the file declares.
-        double noData = 0;
+        double noData;
         bool hasNoData = options?.NoDataValue is not null;
         if (hasNoData)
             noData = options!.NoDataValue!.Value;

@@ -128,7 +128,7 @@ public sealed partial class GdalRasterEngine : IRasterEngine
     private sealed record RenderPlan(
         RenderMode Mode,
         int[] Bands,                 // 1-tabanlı dataset indeksleri
-        double[] Min, double[] Scale, // per-band min0/(max-min)*255 (Gray/Rgb)
+        double[] Min, double[] Scale, // per-band min and 255/(max-min) (Gray/Rgb)
         bool HasNoData, double NoData,
         int SrcAlphaBand,            // >0 → warp dstalpha kullanmadan, kaynak bandı birebir
         byte[] PaletteLut,           // Palette: paletteIndex → r,g,b,alpha (4B/entry)
@@ -231,7 +231,7 @@ public sealed partial class GdalRasterEngine : IRasterEngine
             {
                 // Palette indices at or above PaletteCount are clamped to the last table entry, so
                 // any byte index stays inside the 4-bytes-per-entry LUT.
-                int li = Math.Min((int)idx[i], plan.PaletteCount - 1) * 4;
+                int li = Math.Min(idx[i], plan.PaletteCount - 1) * 4;
                 int p = i * 4;
                 byte r = plan.PaletteLut[li], g = plan.PaletteLut[li + 1], bb = plan.PaletteLut[li + 2];
                 byte a = plan.PaletteLut[li + 3];
@@ -335,7 +335,7 @@ public sealed partial class GdalRasterEngine : IRasterEngine
             using var sr = new SpatialReference(wkt);
             sr.AutoIdentifyEPSG();
             // Returns null when no authority code is identified or the code is not an integer.
-            return int.TryParse(sr.GetAuthorityCode(null), out int code) ? code : (int?)null;
+            return int.TryParse(sr.GetAuthorityCode(null), out int code) ? code : null;
         }
         catch { return null; }
     }
