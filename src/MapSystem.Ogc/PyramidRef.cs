@@ -24,7 +24,7 @@ public sealed record PyramidRef(string Workspace, string Layer, string GridSet, 
 }
 
 /// <summary>
-/// One pyramid as reported by <see cref="ITilePyramidStore.InventoryTiles"/> for
+/// One pyramid as reported by <see cref="TilePyramidTransfer.Inventory"/> for
 /// the <c>/admin/observability/tiles</c> surface: its identity plus cheap
 /// on-disk accounting.
 /// </summary>
