@@ -172,8 +172,7 @@ public static class AdminApiEndpoints
     }
 
     private static IResult? RequireAnyManage(HttpContext ctx, ICatalog catalog) =>
-        ctx.User.IsInRole("Admin")
-        || catalog.Workspaces.Any(w => WorkspaceAccess.RequireManage(ctx, catalog, w.Id) == null)
+        ctx.User.IsInRole("Admin") || catalog.Workspaces.Any(w => WorkspaceAccess.CanManage(ctx.User, catalog, w.Id))
             ? null
             : Results.Forbid();
 

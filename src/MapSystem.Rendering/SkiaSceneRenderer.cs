@@ -110,7 +110,7 @@ public static class SkiaSceneRenderer
                     // The pixel is divided by the cell size before truncation, e.g. x=37.9 with
                     // cellPx=8 gives cellX 4. Negative off-canvas pixels truncate toward zero, so
                     // cells -1 and 0 share key 0.
-                    long key = ((long)(x / cellPx)) << 21 ^ (long)(y / cellPx);
+                    long key = CellKey(x, y, cellPx);
                     if (!cells.Add(key)) return 0;   // an occupant was already drawn in this pixel cell
                 }
                 if (paints.Icon is { } icon)   // pictogram — takes precedence over the dot
@@ -152,13 +152,16 @@ public static class SkiaSceneRenderer
         }
     }
 
+    /// <summary>The decimation cell key of a pixel, for Draw and CollectPointKeys alike.</summary>
+    private static long CellKey(float x, float y, double cellPx) => ((long)(x / cellPx)) << 21 ^ (long)(y / cellPx);
+
     /// <summary>Collects the decimation cell keys of every point in the geometry, as Draw computes them.</summary>
     private static void CollectPointKeys(Geometry g, BoundingBox b, int w, int h, double cellPx, HashSet<long> sink)
     {
         if (g is Point pt)
         {
             var (x, y) = RenderMath.ToPixel(pt.X, pt.Y, b, w, h);
-            sink.Add(((long)(x / cellPx)) << 21 ^ (long)(y / cellPx));
+            sink.Add(CellKey(x, y, cellPx));
             return;
         }
         for (int i = 0; i < g.NumGeometries; i++)
