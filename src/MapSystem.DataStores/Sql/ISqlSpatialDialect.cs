@@ -134,7 +134,7 @@ public sealed class OracleDialect : ISqlSpatialDialect
       SDO_CS.TRANSFORM(
         SDO_GEOMETRY(2003, :bboxSrid, NULL,
           SDO_ELEM_INFO_ARRAY(1, 1003, 3),
-          SDO_ORDINATE_ARRAY(:minX, :minY, :maxX, :maxY)), :layerSrid)) = 'TRUE'){SqlFilter.AndClause(layer.Vector?.AttributeFilter)}{SqlFilter.AndClause(query.AttributeFilter)}";
+          SDO_ORDINATE_ARRAY(:minX, :minY, :maxX, :maxY)), :layerSrid)) = 'TRUE'){SqlFilter.AndClause(layer.Vector?.AttributeFilter)}{SqlFilter.QueryAndClause(query.AttributeFilter)}";
 
         // `decimate` mode (GeometryOnly + DecimateGrid > 0): group points into a `grid`×`grid` (source-CRS units)
         // cell grid and return ONE representative point per occupied cell — an aggregated spatial sample, not the
@@ -251,7 +251,7 @@ public sealed class PostGisDialect : ISqlSpatialDialect
         bool useTwkb = UseTwkb(query, out int twkbPrecision);
         string selectGeom = useTwkb ? $"ST_AsTWKB({takenGeom}, {twkbPrecision}) AS geom_twkb" : $"ST_AsBinary({takenGeom}) AS geom_wkb";
 
-        string where = $"(@hasBbox = FALSE OR {geom} && ST_Transform(ST_MakeEnvelope(@minX, @minY, @maxX, @maxY, @bboxSrid), @layerSrid))" + SqlFilter.AndClause(layer.Vector?.AttributeFilter) + SqlFilter.AndClause(query.AttributeFilter);
+        string where = $"(@hasBbox = FALSE OR {geom} && ST_Transform(ST_MakeEnvelope(@minX, @minY, @maxX, @maxY, @bboxSrid), @layerSrid))" + SqlFilter.AndClause(layer.Vector?.AttributeFilter) + SqlFilter.QueryAndClause(query.AttributeFilter);
 
         // `decimate` mode (GeometryOnly + DecimateGrid > 0): group points into a `grid`×`grid` (output-CRS units)
         // cell grid and return ONE representative point per occupied cell — an aggregated spatial sample, not the
@@ -458,4 +458,11 @@ public static class SqlFilter
         var filter = Sanitize(raw);
         return filter != null ? " AND (" + filter + ")" : string.Empty;
     }
+
+    /// <summary>
+    /// <see cref="AndClause"/> for a request's filter, which must also be one expression of the
+    /// attribute filter grammar (<see cref="StyleFilter"/>), so it cannot close the parenthesis it is
+    /// wrapped in or carry a subquery; otherwise an empty string.
+    /// </summary>
+    public static string QueryAndClause(string? raw) => StyleFilter.TryParse(raw, out _) ? AndClause(raw) : string.Empty;
 }

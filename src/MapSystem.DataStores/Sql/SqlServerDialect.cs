@@ -41,7 +41,7 @@ public sealed class SqlServerDialect : ISqlSpatialDialect
         var filter =
             $"(@hasBbox = 0 OR {geom}.STIntersects(geometry::STGeomFromText(@bboxWkt, @bboxSrid)) = 1)" +
             SqlFilter.AndClause(layer.Vector?.AttributeFilter) +
-            SqlFilter.AndClause(query.AttributeFilter);
+            SqlFilter.QueryAndClause(query.AttributeFilter);
 
         // Grid thinning applies only to geometry-only queries whose output SRID matches the layer,
         // because cells are computed in the layer's own units and carry no reprojection.
