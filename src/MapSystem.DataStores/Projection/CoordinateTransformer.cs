@@ -35,11 +35,13 @@ public static class CoordinateTransformer
 
     /// <summary>
     /// A loose text match, so any geographic WKT that names WGS 84 or carries 4326 anywhere counts
-    /// as WGS84 and is skipped by ToWgs84InPlace.
+    /// as WGS84 and is skipped by ToWgs84InPlace. A projected WKT (PROJCS) never counts, though it
+    /// embeds its WGS 84 GEOGCS.
     /// </summary>
     public static bool IsWgs84(string wkt) =>
         !string.IsNullOrWhiteSpace(wkt) &&
         wkt.Contains("GEOGCS", StringComparison.OrdinalIgnoreCase) &&
+        !wkt.Contains("PROJCS", StringComparison.OrdinalIgnoreCase) &&
         (wkt.Contains("WGS 84", StringComparison.OrdinalIgnoreCase) ||
          wkt.Contains("WGS_1984", StringComparison.OrdinalIgnoreCase) ||
          wkt.Contains("4326"));

@@ -107,6 +107,18 @@ INSERT INTO gpkg_geometry_columns VALUES ('roads', 'geom', 'LINESTRING', 4326, 0
     }
 
     [Fact]
+    public async Task ShapefileInAProjectedCrsOnWgs84IsReadInDegrees()
+    {
+        var shp = Path.Combine(_dir, "mercator.shp");
+        Shapefile.WriteAllFeatures([new Feature(new Point(3656845, 4854324), new AttributesTable { { "name", "ankara" } })], shp);
+        File.WriteAllText(Path.ChangeExtension(shp, ".prj"), MapSystem.DataStores.Projection.CoordinateTransformer.WebMercatorWkt);
+        var store = Stores.Open(DataStoreKind.Shapefile, shp);
+        var point = (Point)Assert.Single(await Stores.ListAsync(store, Stores.Layer(Assert.Single(await store.DiscoverLayersAsync())), new FeatureQuery())).Geometry!;
+        Assert.Equal(32.85, point.X, 2);
+        Assert.Equal(39.92, point.Y, 2);
+    }
+
+    [Fact]
     public async Task LayerMaxFeaturesCapsAnUnlimitedQuery()
     {
         var shp = Path.Combine(_dir, "wells.shp");
