@@ -149,6 +149,14 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
             await page.InvokeAsync(() => Button(page, "Ekle").Click());
             await page.InvokeAsync(() => page.FindAll("button.ms-btn-primary").Last(b => b.TextContent == "Kaydet").Click());
             page.WaitForAssertion(() => Assert.Equal(["points"], fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindLayerGroup("all")!.LayerIds));
+
+            // Renaming a group to another group's name is refused; the other group stays as it was.
+            await fresh.Factory.Services.GetRequiredService<ICatalogWriter>().UpsertLayerGroupAsync("city", new LayerGroup { Id = "other", Title = LocalizedText.Of("tr", "Öteki"), LayerIds = ["points"] });
+            await page.InvokeAsync(() => page.FindAll("tr").First(r => r.TextContent.Contains("(all)")).QuerySelectorAll("button").First(b => b.TextContent == "Düzenle").Click());
+            await page.InvokeAsync(() => Field("Grup adı (servis)").QuerySelector("input")!.Change("other"));
+            await page.InvokeAsync(() => page.FindAll("button.ms-btn-primary").Last(b => b.TextContent == "Kaydet").Click());
+            page.WaitForAssertion(() => Assert.Contains("Bu grup adı zaten var.", page.Markup));
+            Assert.Equal("Öteki", fresh.Factory.Services.GetRequiredService<ICatalog>().GetWorkspace("city")!.FindLayerGroup("other")!.Title["tr"]);
         }
         finally { await fresh.DisposeAsync(); }
     }
@@ -158,6 +166,8 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
     {
         var pg = new NpgsqlConnectionStringBuilder(TestEnv.Postgres);
         var catalog = host.Factory.Services.GetRequiredService<ICatalog>();
+        // A password holding ';' and '=' stays one value when the string is rebuilt.
+        pg.Password = "p;w=1";
         await host.Factory.Services.GetRequiredService<ICatalogWriter>().UpsertDataStoreAsync("city",
             new DataStoreConfig { Id = "edit-pg", Kind = DataStoreKind.PostGis, ConnectionString = pg.ConnectionString });
         using var ui = Ui();
@@ -171,7 +181,7 @@ public sealed class UiJobsTests(UiHost host) : IClassFixture<UiHost>
         await page.InvokeAsync(() => Button(page, "Kaydet").Click());
         page.WaitForAssertion(() => Assert.Equal("Kurum PG", catalog.GetWorkspace("city")!.FindDataStore("edit-pg")!.Title["tr"]));
         var store = catalog.GetWorkspace("city")!.FindDataStore("edit-pg")!;
-        Assert.Equal($"Host=localhost;Port={pg.Port};Database={pg.Database};Username={pg.Username};Password={pg.Password}", store.ConnectionString);
+        Assert.Equal($"Host=localhost;Port={pg.Port};Database={pg.Database};Username={pg.Username};Password=\"p;w=1\"", store.ConnectionString);
         Assert.Equal("public", store.Options["schema"]);
     }
 

@@ -374,13 +374,13 @@ public partial class DataSourceWizard : ComponentBase
         return _kind switch
         {
             DataStoreKind.PostGis =>
-                $"Host={host};Port={port};Database={db};Username={user};Password={_password}"
+                $"Host={host};Port={port};Database={db};{Layers.ConnectionPair("Username", user)};{Layers.ConnectionPair("Password", _password)}"
                 + (pool.Length > 0 ? $";Maximum Pool Size={pool}" : ""),
             DataStoreKind.SqlServer =>
-                $"Server={host},{port};Database={db};User Id={user};Password={_password};TrustServerCertificate=True"
+                $"Server={host},{port};Database={db};{Layers.ConnectionPair("User Id", user)};{Layers.ConnectionPair("Password", _password)};TrustServerCertificate=True"
                 + (pool.Length > 0 ? $";Max Pool Size={pool}" : ""),
             DataStoreKind.Oracle =>
-                $"User Id={user};Password={_password};Data Source=//{host}:{port}/{db}"
+                $"{Layers.ConnectionPair("User Id", user)};{Layers.ConnectionPair("Password", _password)};Data Source=//{host}:{port}/{db}"
                 + (pool.Length > 0 ? $";Max Pool Size={pool}" : ""),
             _ => "",
         };

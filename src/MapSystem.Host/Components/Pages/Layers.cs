@@ -996,11 +996,22 @@ public class Layers : ComponentBase
         // here are not carried over. Kinds outside these three keep their stored string.
         return s.Kind switch
         {
-            DataStoreKind.PostGis => $"Host={host};Port={port};Database={db};Username={user};Password={pass}",
-            DataStoreKind.SqlServer => $"Server={host},{port};Database={db};User Id={user};Password={pass};TrustServerCertificate=True",
-            DataStoreKind.Oracle => $"User Id={user};Password={pass};Data Source=//{host}:{port}/{db}",
+            DataStoreKind.PostGis => $"Host={host};Port={port};Database={db};{ConnectionPair("Username", user)};{ConnectionPair("Password", pass)}",
+            DataStoreKind.SqlServer => $"Server={host},{port};Database={db};{ConnectionPair("User Id", user)};{ConnectionPair("Password", pass)};TrustServerCertificate=True",
+            DataStoreKind.Oracle => $"{ConnectionPair("User Id", user)};{ConnectionPair("Password", pass)};Data Source=//{host}:{port}/{db}",
             _ => s.ConnectionString,
         };
+    }
+
+    /// <summary>
+    /// "key=value", the value quoted when it holds ';', '=', a quote or edge spaces, so a password
+    /// such as "a;b" stays one value.
+    /// </summary>
+    internal static string ConnectionPair(string key, string value)
+    {
+        var pair = new System.Text.StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(pair, key, value);
+        return pair.ToString();
     }
 
     private async Task DeleteStore(string ws, DataStoreConfig s)
@@ -1038,7 +1049,7 @@ public class Layers : ComponentBase
 
     private string? _grpEditWs;
     private bool _grpIsNew;
-    private string _grpId = "", _grpTitle = "", _grpAddLayer = "", _grpInfo = "";
+    private string _grpId = "", _grpEditedId = "", _grpTitle = "", _grpAddLayer = "", _grpInfo = "";
     private List<string> _grpMembers = new();
     private bool _grpBusy;
     // Groups are standalone — each has its own SRID + stored extent.
@@ -1059,7 +1070,7 @@ public class Layers : ComponentBase
         _grpEditWs = ws; _grpIsNew = false;
         // Titles are read and written under "tr" only, so other languages in the title are not
         // shown in the editor.
-        _grpId = g.Id; _grpTitle = g.Title.Resolve("tr", "tr");
+        _grpId = _grpEditedId = g.Id; _grpTitle = g.Title.Resolve("tr", "tr");
         _grpMembers = new(g.LayerIds); _grpAddLayer = ""; _grpInfo = "";
         // Stored per-group SRID + extent are the editable source of truth (the user can adjust).
         _grpSrid = g.Srid.ToString();
@@ -1094,9 +1105,9 @@ public class Layers : ComponentBase
         if (string.IsNullOrEmpty(id)) { _grpInfo = L["Grup adı (servis) geçersiz."]; return; }
         if (_grpMembers.Count < 1) { _grpInfo = L["En az bir katman ekleyin."]; return; }
         var w = Catalog.GetWorkspace(ws);
-        // The duplicate-name check applies only when creating a group. When editing, the group
-        // found by id below is reused and overwritten.
-        if (_grpIsNew && w?.FindLayerGroup(id) != null) { _grpInfo = L["Bu grup adı zaten var."]; return; }
+        // The duplicate-name check applies when creating a group and when an edit changes the
+        // group's name. An edit under its own name reuses and overwrites the group found by id below.
+        if ((_grpIsNew || !string.Equals(id, _grpEditedId, StringComparison.OrdinalIgnoreCase)) && w?.FindLayerGroup(id) != null) { _grpInfo = L["Bu grup adı zaten var."]; return; }
         _grpBusy = true;
         try
         {
