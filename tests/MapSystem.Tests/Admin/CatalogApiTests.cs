@@ -83,7 +83,7 @@ public sealed class CatalogApiTests
         await AdminClient.PublishPointLayerAsync(admin, factory, "city");
 
         var put = await admin.PutAsJsonAsync("/api/workspaces/city/layers/points/metadata",
-            new { contactOrganisation = "City Survey", keywords = new[] { "points" }, published = false });
+            new { contactOrganisation = "City Survey", keywords = new[] { "points" }, topicCategory = "location", published = false });
         Assert.Equal(HttpStatusCode.OK, put.StatusCode);
         var published = await (await admin.PostAsync("/api/workspaces/city/layers/points/metadata/publish", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(published.GetProperty("published").GetBoolean());
@@ -92,5 +92,8 @@ public sealed class CatalogApiTests
         Assert.Contains("gmd:MD_Metadata", xml);
         Assert.Contains("City Survey", xml);
         Assert.Contains("<gco:CharacterString>city:points</gco:CharacterString>", xml);
+        // The data identification lists its language before its topic category, as the ISO 19139 schema orders them.
+        var identification = System.Xml.Linq.XDocument.Parse(xml).Descendants().Single(e => e.Name.LocalName == "MD_DataIdentification");
+        Assert.Equal(["language", "topicCategory", "extent"], identification.Elements().Select(e => e.Name.LocalName).SkipWhile(n => n != "language").Take(3));
     }
 }
