@@ -1,4 +1,5 @@
 using MapSystem.Core.Domain;
+using MapSystem.DataStores.Projection;
 
 namespace MapSystem.Tiles.GridSets;
 
@@ -47,7 +48,11 @@ public sealed record GridSet(string Id, string Title, int Srid, string CrsUrn,
             var (x1, y1) = MercatorForward(b.MaxX, b.MaxY);
             return new BoundingBox(x0, y0, x1, y1, Srid);
         }
-        // Other SRIDs keep their coordinates and are only relabelled.
+        // A catalogued projected CRS takes the extent projected with its WKT, sampled as the grid's
+        // own area is; other SRIDs keep their coordinates and are only relabelled.
+        if (CrsCatalog.Find(Srid) is { Geographic: false } c
+            && GridSetRegistry.ProjectArea(Srid, c with { West = b.MinX, South = b.MinY, East = b.MaxX, North = b.MaxY }) is { } p)
+            return new BoundingBox(p.minX, p.minY, p.maxX, p.maxY, Srid);
         return b with { Srid = Srid };
     }
     private static (double X, double Y) MercatorForward(double lon, double lat)

@@ -6,6 +6,7 @@ using MapSystem.Tiles;
 using MapSystem.Tiles.Archives;
 using MapSystem.Tiles.Cache;
 using MapSystem.Tiles.Diagnostics;
+using MapSystem.DataStores.Projection;
 using MapSystem.Tiles.GridSets;
 using MapSystem.Tiles.Seeding;
 using Microsoft.Extensions.DependencyInjection;
@@ -266,6 +267,11 @@ public sealed class TilesTests : IAsyncLifetime
         Assert.True(utm.IsValid(3, 7, 7));
         Assert.False(utm.IsValid(3, 8, 0));
         Assert.Contains(GridSetRegistry.Selectable(), o => o is { Id: "EPSG:32635", WellKnown: false });
+
+        // A WGS84 extent is projected into the grid's CRS: a small box at 28.5 E, 39 N falls in the tile of its UTM coordinates.
+        Assert.True(CoordinateTransformer.TryTransformPoint(28.5, 39, CrsRegistry.WktForEpsg(4326), CrsRegistry.WktForEpsg(32635), out var ux, out var uy));
+        long col = (long)Math.Floor((ux - utm.MinX) / (utm.Resolution(5) * 256)), row = (long)Math.Floor((utm.MaxY - uy) / (utm.Resolution(5) * 256));
+        Assert.Equal((col, row, col, row), utm.TileRange(new BoundingBox(28.49, 38.99, 28.51, 39.01), 5));
     }
 
     private async Task<SeedProgress> WaitForCompletionAsync(string jobId)
