@@ -103,10 +103,16 @@ public static class MapRasterEndpoints
                 // renderer (no per-tile mosaic artifacts); anything else goes
                 // the store → resolver path.
                 bool isGroup = ws.FindLayerGroup(parsed.Value.LayerId) is { Status: LayerStatus.Published };
+                // A group is served only where the workspace serves maps or tiles, as on the .png route.
+                if (isGroup && !ws.IsServiceEnabled(ServiceProtocols.OgcApiMaps | ServiceProtocols.OgcApiTiles))
+                    return Results.NotFound();
                 var resolved = isGroup ? null : catalog.ResolveServable(parsed.Value.WorkspaceId, parsed.Value.LayerId, ServiceProtocols.OgcApiMaps);
                 if (!isGroup && resolved is null) return Results.NotFound();
                 var styleId = style ?? resolved?.Layer.DefaultStyleId;
-                long stamp = resolved is null ? 0 : OgcShared.CacheStamp(ws, resolved.Layer, styleId);
+                // A group's stamp moves with the group and with each member layer and its default style.
+                long stamp = resolved is not null ? OgcShared.CacheStamp(ws, resolved.Layer, styleId)
+                    : ws.FindLayerGroup(parsed.Value.LayerId)!.LayerIds.Select(ws.FindLayer).OfType<LayerConfig>()
+                        .Aggregate(ws.FindLayerGroup(parsed.Value.LayerId)!.UpdatedUtc.UtcTicks, (acc, l) => unchecked(acc * 31 + OgcShared.CacheStamp(ws, l, l.DefaultStyleId)));
                 var cached = store.Get(parsed.Value.WorkspaceId, parsed.Value.LayerId, "WebMercatorQuad", z, x, y, "image/jpeg", styleId, stamp);
                 if (cached is { Length: > 0 })
                 {

@@ -138,6 +138,35 @@ public sealed class OgcServicesTests(OgcFixture fx) : IClassFixture<OgcFixture>
     }
 
     [Fact]
+    public async Task MapsJpgOfAGroupFollowsAMembersStyleAndItsWorkspacesServices()
+    {
+        var writer = fx.Host.Services.GetRequiredService<ICatalogWriter>();
+        await writer.UpsertStyleAsync(OgcFixture.Ws, new StyleConfig { Id = "gs", Definition = "{\"point\":{\"color\":\"#ff0000\",\"radius\":8}}" });
+        await writer.UpsertLayerAsync(OgcFixture.Ws, new LayerConfig
+        {
+            Id = "gplaces", DataStoreId = "pg", SourceObject = fx.Table, GeometryColumn = "geom", GeometryType = "Point", Srid = 4326,
+            Status = LayerStatus.Published, Protocols = ServiceProtocols.All, DefaultStyleId = "gs",
+        });
+        await writer.UpsertLayerGroupAsync(OgcFixture.Ws, new LayerGroup { Id = "grp", LayerIds = ["gplaces"] });
+        await writer.UpsertWorkspaceAsync(new Workspace { Id = "dark", EnabledServices = ServiceProtocols.Wfs });
+        await writer.UpsertLayerGroupAsync("dark", new LayerGroup { Id = "g" });
+        try
+        {
+            var red = await Bytes($"/maps/{OgcFixture.Ws}:grp/8/149/96.jpg", "image/jpeg");
+            await writer.UpsertStyleAsync(OgcFixture.Ws, new StyleConfig { Id = "gs", Definition = "{\"point\":{\"color\":\"#0000ff\",\"radius\":8}}" });
+            Assert.NotEqual(red, await Bytes($"/maps/{OgcFixture.Ws}:grp/8/149/96.jpg", "image/jpeg"));
+            await Text("/maps/dark:g/0/0/0.jpg", HttpStatusCode.NotFound);
+        }
+        finally
+        {
+            await writer.DeleteLayerGroupAsync(OgcFixture.Ws, "grp");
+            await writer.DeleteLayerAsync(OgcFixture.Ws, "gplaces");
+            await writer.DeleteStyleAsync(OgcFixture.Ws, "gs");
+            await writer.DeleteWorkspaceAsync("dark");
+        }
+    }
+
+    [Fact]
     public async Task OgcApiVectorTileAndTileJson()
     {
         await Bytes($"/ogc/collections/{Places}/tiles/WebMercatorQuad/8/149/96", "application/vnd.mapbox-vector-tile");
