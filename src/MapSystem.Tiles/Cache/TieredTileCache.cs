@@ -35,8 +35,9 @@ public sealed class TieredTileCache : ITileCache
 
     public async Task InvalidateLayerAsync(string workspaceId, string layerId, CancellationToken ct = default)
     {
-        // Both levels are cleared so a stale L1 entry cannot hide a fresh L2 miss.
-        await _l1.InvalidateLayerAsync(workspaceId, layerId, ct);
+        // Both levels are cleared so a stale L1 entry cannot hide a fresh L2 miss. L2 goes first, so a
+        // read between the two finds no stale L2 tile to back-fill into the cleared L1.
         await _l2.InvalidateLayerAsync(workspaceId, layerId, ct);
+        await _l1.InvalidateLayerAsync(workspaceId, layerId, ct);
     }
 }
