@@ -102,7 +102,8 @@ public static class MapRasterEndpoints
                 // A cached LAYER GROUP jpg renders straight from the viewport
                 // renderer (no per-tile mosaic artifacts); anything else goes
                 // the store → resolver path.
-                bool isGroup = ws.FindLayerGroup(parsed.Value.LayerId) is { Status: LayerStatus.Published };
+                var group = ws.FindLayerGroup(parsed.Value.LayerId);
+                bool isGroup = group is { Status: LayerStatus.Published };
                 // A group is served only where the workspace serves maps or tiles, as on the .png route.
                 if (isGroup && !ws.IsServiceEnabled(ServiceProtocols.OgcApiMaps | ServiceProtocols.OgcApiTiles))
                     return Results.NotFound();
@@ -111,8 +112,8 @@ public static class MapRasterEndpoints
                 var styleId = style ?? resolved?.Layer.DefaultStyleId;
                 // A group's stamp moves with the group and with each member layer and its default style.
                 long stamp = resolved is not null ? OgcShared.CacheStamp(ws, resolved.Layer, styleId)
-                    : ws.FindLayerGroup(parsed.Value.LayerId)!.LayerIds.Select(ws.FindLayer).OfType<LayerConfig>()
-                        .Aggregate(ws.FindLayerGroup(parsed.Value.LayerId)!.UpdatedUtc.UtcTicks, (acc, l) => unchecked(acc * 31 + OgcShared.CacheStamp(ws, l, l.DefaultStyleId)));
+                    : group!.LayerIds.Select(ws.FindLayer).OfType<LayerConfig>()
+                        .Aggregate(group.UpdatedUtc.UtcTicks, (acc, l) => unchecked(acc * 31 + OgcShared.CacheStamp(ws, l, l.DefaultStyleId)));
                 var cached = store.Get(parsed.Value.WorkspaceId, parsed.Value.LayerId, "WebMercatorQuad", z, x, y, "image/jpeg", styleId, stamp);
                 if (cached is { Length: > 0 })
                 {

@@ -261,8 +261,8 @@ public static class GridSetRegistry
 
     /// <summary>
     /// Project the entry's lon/lat area (the catalogue's, or an extent given in its place),
-    /// sampled on a 9×9 grid, into the CRS to get a projected bbox. Returns null if the CRS has no WKT or
-    /// projects to nothing.
+    /// sampled on a 9×9 grid, into the CRS to get a projected bbox. Returns null if the CRS
+    /// has no WKT or projects to nothing.
     /// </summary>
     internal static (double minX, double minY, double maxX, double maxY)? ProjectArea(
         int epsg, CrsEntry c)
